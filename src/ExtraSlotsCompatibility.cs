@@ -6,7 +6,7 @@ using BepInEx.Bootstrap;
 namespace VanillaInventoryPlus {
 #pragma warning disable CS0618
     internal static class ExtraSlotsCompatibility {
-        private const string ExtraSlotsGuid = "plugindev.ExtraSlots";
+        private const string ExtraSlotsGuid = "shudnal.ExtraSlots";
         private const string ExtraSlotsApiTypeName = "ExtraSlots.API";
 
         /// <summary>

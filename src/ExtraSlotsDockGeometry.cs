@@ -5,57 +5,172 @@ using UnityEngine.UI;
 
 namespace VanillaInventoryPlus
 {
+    // This shared layout keeps the extra player panel attached without nesting it in the base window
     internal static class ExtraSlotsDockGeometry
     {
-        internal const float GapReduction = 10f, Gap=30f, MaximumGap=246f, JoinedTolerance=2f, Padding=10f, MirrorHeight=52f, MirrorSpacing=8f;
         /// <summary>
-        /// NaN or infinite input falls back to Gap. Otherwise each call narrows by 10 within
-        /// 30..246, so 100 becomes 90 and 35 becomes 30.
+        /// Non-joined gaps shrink by this amount each step, but never below Gap and never above
+        /// MaximumGap.
         /// </summary>
-        internal static float NarrowGap(float previous)=>float.IsNaN(previous)||float.IsInfinity(previous)?Gap:Mathf.Clamp(previous-GapReduction,Gap,MaximumGap);
+        internal const float GapReduction = 10f;
+        internal const float Gap = 30f;
+        internal const float MaximumGap = 246f;
+        internal const float JoinedTolerance = 2f;
+        internal const float Padding = 10f;
+        internal const float MirrorHeight = 52f;
+        internal const float MirrorSpacing = 8f;
+
         /// <summary>
-        /// Adds 12 of padding before narrowing. A width of 50.3 gives ceil(62.3) - 10 = 53.
+        /// Any non-finite previous gap resets to Gap. Otherwise 60 becomes 50, and 35 clamps up to
+        /// 30.
         /// </summary>
-        internal static float RequiredGap(float textWidth)=>Mathf.Clamp(Mathf.Ceil(textWidth+12f)-GapReduction,Gap,MaximumGap);
-        internal static bool TrySnap(Rect inventory, Rect equipment,out Vector2 delta,float gapWidth=30f)=>TrySnapRange(inventory,equipment,out delta,gapWidth,false);
-        internal static bool TryKeepJoined(Rect inventory, Rect equipment, out Vector2 delta, float gapWidth=30f)=>TrySnapRange(inventory,equipment,out delta,gapWidth,true);
-        static bool TrySnapRange(Rect inventory, Rect equipment, out Vector2 delta, float gapWidth, bool joined)
+        internal static float NarrowGap(float previous)
         {
-            // Snapping accepts an edge gap of 0 plus or minus gapWidth. Keeping joined expects a
-            // gap of gapWidth plus or minus half of it. With inventory.xMax 500, equipment.xMin
-            // 520 and gapWidth 30, a snap gives delta.x = 10.
-            delta=Vector2.zero; var gap=equipment.xMin-inventory.xMax; var tolerance=joined?gapWidth*0.5f:gapWidth; var expected=joined?gapWidth:0f;
-            if(inventory.width<=0f||inventory.height<=0f||equipment.width<=0f||equipment.height<=0f||gapWidth<=0f||float.IsNaN(gapWidth)||float.IsInfinity(gapWidth)||Mathf.Abs(gap-expected)>tolerance||Mathf.Abs(equipment.yMax-inventory.yMax)>tolerance)return false;
-            delta=new Vector2(inventory.xMax+gapWidth-equipment.xMin,inventory.yMax-equipment.yMax);return true;
+            if (float.IsNaN(previous) || float.IsInfinity(previous)) return Gap;
+            return Mathf.Clamp(previous - GapReduction, Gap, MaximumGap);
         }
-        internal static bool IsJoined(Rect inventory,Rect equipment, float gapWidth=30f)=>Mathf.Abs(equipment.xMin-inventory.xMax-gapWidth)<=JoinedTolerance&&Mathf.Abs(equipment.yMax-inventory.yMax)<=JoinedTolerance;
-        internal static Rect Combined(Rect inventory,Rect equipment)=>Rect.MinMaxRect(inventory.xMin,inventory.yMin,equipment.xMax,inventory.yMax);
-        internal static bool AllowsSideFlag(Rect joined,Rect flag,float overlap)
+
+        /// <summary>
+        /// The gap fits the label text plus 12 units of margin, less the narrowing step. A width of
+        /// 100.4 gives ceil(112.4) - 10 = 103.
+        /// </summary>
+        internal static float RequiredGap(float textWidth)
         {
-            if(joined.width<=0f||joined.height<=0f||flag.width<=0f||flag.height<=0f)return false;
-            // Overlap is capped at half the flag's smaller side minus 1, so a 20x40 flag allows at
-            // most 9.
-            overlap=Mathf.Clamp(overlap,0f,Mathf.Max(0f,Mathf.Min(flag.width,flag.height)*0.5f-1f));const float tolerance=0.5f,verticalTolerance=0.5f;
-            return flag.center.x>joined.xMax&&flag.xMin>=joined.xMax-overlap-tolerance&&flag.xMin<=joined.xMax+tolerance&&flag.yMin>=joined.yMin-verticalTolerance&&flag.yMax<=joined.yMax+verticalTolerance;
+            return Mathf.Clamp(Mathf.Ceil(textWidth + 12f) - GapReduction, Gap, MaximumGap);
         }
-        internal static Rect Bridge(Rect inventory,Rect equipment)=>Rect.MinMaxRect(inventory.xMax,inventory.yMin+Padding,equipment.xMin,inventory.yMax-Padding);
-        internal static Rect Separate(Rect inventory,Rect equipment,bool extended)
+
+        // Snap the equipment panel beside the vanilla inventory panel with the given gap
+        internal static bool TrySnap(Rect inventory, Rect equipment, out Vector2 delta, float gapWidth = Gap)
         {
-            // Keeps yMax and sets the height to the inventory height, plus Gap unless extended. A
-            // 400 inventory gives a 430 panel.
-            equipment.yMin=equipment.yMax-inventory.height-(extended?0f:Gap);return equipment;
+            return TrySnapRange(inventory, equipment, out delta, gapWidth, false);
         }
-        internal static void BridgeSlots(Rect lane, System.Collections.Generic.List<Rect> obstacles, System.Collections.Generic.List<Rect> result)
+
+        internal static bool TryKeepJoined(Rect inventory, Rect equipment, out Vector2 delta, float gapWidth = Gap)
         {
-            result.Clear(); var top=lane.yMax;
-            // Fills the lane top-down with 52-high slots 8 apart. A lane from 100 to 300 with no
-            // obstacles yields slots at 248, 188 and 128. An obstacle within a 3 px margin lowers
-            // the top to 3 px below the obstacle and retries.
-            while(top-MirrorHeight>=lane.yMin)
+            return TrySnapRange(inventory, equipment, out delta, gapWidth, true);
+        }
+
+        /// <summary>
+        /// A free panel snaps when it sits within gapWidth of touching the inventory. A joined
+        /// panel stays joined only while it is within half the gap of its gap position. The
+        /// returned delta moves it to exactly gapWidth right of the inventory with bottoms... tops
+        /// aligned on yMax.
+        /// </summary>
+        private static bool TrySnapRange(Rect inventory, Rect equipment, out Vector2 delta, float gapWidth, bool joined)
+        {
+            delta = Vector2.zero;
+            float gap = equipment.xMin - inventory.xMax;
+            float tolerance = joined ? gapWidth * 0.5f : gapWidth;
+            float target = joined ? gapWidth : 0f;
+            // Empty rects and a non-finite or non-positive gap never snap, so delta stays zero.
+            if (inventory.width <= 0f || inventory.height <= 0f
+                || equipment.width <= 0f || equipment.height <= 0f || gapWidth <= 0f || float.IsNaN(gapWidth) || float.IsInfinity(gapWidth)
+                || Mathf.Abs(gap - target) > tolerance || Mathf.Abs(equipment.yMax - inventory.yMax) > tolerance)
+                return false;
+            delta = new Vector2(inventory.xMax + gapWidth - equipment.xMin, inventory.yMax - equipment.yMax);
+            return true;
+        }
+
+        // Check whether a rect already uses the narrow gap
+        internal static bool IsJoined(Rect inventory, Rect equipment, float gapWidth = Gap)
+        {
+            // Uses the fixed JoinedTolerance of 2 rather than the scaled snap tolerance.
+            return Mathf.Abs(equipment.xMin - inventory.xMax - gapWidth) <= JoinedTolerance
+                && Mathf.Abs(equipment.yMax - inventory.yMax) <= JoinedTolerance;
+        }
+
+        /// <summary>
+        /// The union takes its vertical extent from the inventory only, so a taller equipment panel
+        /// is cut off at the inventory's edges.
+        /// </summary>
+        internal static Rect Combined(Rect inventory, Rect equipment)
+        {
+            return Rect.MinMaxRect(
+                inventory.xMin,
+                inventory.yMin,
+                equipment.xMax,
+                inventory.yMax);
+        }
+
+        internal static bool AllowsSideFlag(
+            Rect joined,
+            Rect flag,
+            float overlap)
+        {
+            if (joined.width <= 0f || joined.height <= 0f || flag.width <= 0f
+                || flag.height <= 0f)
+                return false;
+            // Overlap is limited to just under half the flag's shorter side. A 20x40 flag allows
+            // at most 9.
+            overlap = Mathf.Clamp(
+                overlap,
+                0f,
+                Mathf.Max(0f, Mathf.Min(flag.width, flag.height) * 0.5f - 1f));
+            // Half a unit of slack absorbs float rounding at the panel edges.
+            const float join = 0.5f;
+            // The flag must remain on the outside of the joined panel.
+            return flag.center.x > joined.xMax
+                && flag.xMin >= joined.xMax - overlap - join
+                && flag.xMin <= joined.xMax + join
+                && flag.yMin >= joined.yMin - join
+                && flag.yMax <= joined.yMax + join;
+        }
+
+        /// <summary>
+        /// The strip spans the gap between the two panels, inset by Padding at top and bottom.
+        /// </summary>
+        internal static Rect Bridge(Rect inventory, Rect equipment)
+        {
+            return Rect.MinMaxRect(
+                inventory.xMax,
+                inventory.yMin + Padding,
+                equipment.xMin,
+                inventory.yMax - Padding);
+        }
+
+        internal static Rect Separate(Rect inventory, Rect equipment, bool extended)
+        {
+            // The equipment panel keeps its top edge and takes the inventory's height, plus Gap
+            // more when not extended.
+            equipment.yMin = equipment.yMax - inventory.height - (extended ? 0f : Gap);
+            return equipment;
+        }
+
+        /// <summary>
+        /// Fills the lane with MirrorHeight slots from the top down. A slot that touches an
+        /// obstacle (with a 3-unit margin) is skipped by moving the cursor to 3 units below that
+        /// obstacle. Each pass either adds a slot or lowers the cursor, so the loop ends at the
+        /// lane bottom.
+        /// </summary>
+        internal static void BridgeSlots(Rect lane, List<Rect> obstacles, List<Rect> result)
+        {
+            result.Clear();
+            float cursor = lane.yMax;
+            while (cursor - MirrorHeight >= lane.yMin)
             {
-                var bounds=new Rect(lane.xMin,top-MirrorHeight,lane.width,MirrorHeight);var limited=top;
-                foreach(var obstacle in obstacles)if(StatModuleDockLayout.Intersects(bounds,obstacle,MirrorSpacing*0.375f))limited=Mathf.Min(limited,obstacle.yMin-(MirrorSpacing*0.375f));
-                if(limited<top){top=limited;continue;}result.Add(bounds);top-=MirrorHeight+MirrorSpacing;
+                Rect candidate = new Rect(
+                    lane.xMin,
+                    cursor - MirrorHeight,
+                    lane.width,
+                    MirrorHeight);
+                float limit = cursor;
+                foreach (Rect obstacle in obstacles)
+                    if (StatModuleDockLayout.Intersects(
+                        candidate,
+                        obstacle,
+                        3f))
+                        limit = Mathf.Min(
+                            limit,
+                            obstacle.yMin - 3f);
+                // Limit drops below the cursor only when some obstacle overlapped, so retry from
+                // there without adding the slot.
+                if (limit < cursor)
+                {
+                    cursor = limit;
+                    continue;
+                }
+                result.Add(candidate);
+                cursor -= MirrorHeight + MirrorSpacing;
             }
         }
     }
@@ -171,95 +286,5 @@ namespace VanillaInventoryPlus
             internal Measurement(string stage){_active=_timing;_ticket=_active?Timing.Begin(stage,System.Diagnostics.Stopwatch.GetTimestamp()):default(InventoryUiTimingState.Ticket);}
             public void Dispose(){if(_active&&_timing)Timing.End(_ticket,System.Diagnostics.Stopwatch.GetTimestamp());}
         }
-    }
-    internal static class SpriteLoader
-    {
-        internal static Sprite Load(string fileName)
-        {
-            string resourceName = "VanillaInventoryPlus.Resources." + fileName;
-            var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-            using (var stream = assembly.GetManifestResourceStream(resourceName))
-            {
-                if (stream == null)
-                {
-                    Plugin.Log.LogError("Icon resource not found: " + resourceName);
-                    return null;
-                }
-                byte[] data;
-                using (var br = new System.IO.BinaryReader(stream))
-                    data = br.ReadBytes((int)stream.Length);
-                // LoadImage resizes this 2x2 texture to the image. On failure the texture is
-                // destroyed and callers get null.
-                var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = fileName };
-                bool loaded = UnityEngine.ImageConversion.LoadImage(texture, data, false);
-                if (!loaded)
-                {
-                    Plugin.Log.LogError("Failed to load icon: " + fileName);
-                    UnityEngine.Object.Destroy(texture);
-                    return null;
-                }
-                texture.filterMode = FilterMode.Bilinear;
-                texture.wrapMode = TextureWrapMode.Clamp;
-                var sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f), 100f);
-                sprite.name = fileName;
-                return sprite;
-            }
-        }
-    }
-    internal static class ToolbarDockTargets
-    {
-        internal const float SurfaceAlpha=0f;
-        internal static bool VisibleSide(Rect screenRect,Vector2 screenSize)
-        {
-            var overlap=Mathf.Min(screenRect.xMax,screenSize.x)-Mathf.Max(screenRect.xMin,0f);
-            // Needs to be fully inside vertically, but only half the width on screen. A 100-wide
-            // rect at xMin -40 overlaps 60 and passes.
-            return screenRect.width>0f&&screenRect.height>0f&&screenRect.yMin>=0f&&screenRect.yMax<=screenSize.y&&overlap>=screenRect.width*0.5f;
-        }
-        internal static bool IsReachable(Rect bounds,RectTransform window,Camera camera,bool vertical)
-        {
-            if(!vertical)return StatModuleDockLayout.OnScreen(bounds,window,camera);
-            var a=RectTransformUtility.WorldToScreenPoint(camera,window.TransformPoint((Vector3)bounds.min));
-            var b=RectTransformUtility.WorldToScreenPoint(camera,window.TransformPoint((Vector3)bounds.max));
-            return VisibleSide(Rect.MinMaxRect(a.x,a.y,b.x,b.y),new Vector2(Screen.width,Screen.height));
-        }
-        internal static Rect VisibleBounds(Rect bounds,RectTransform window,Camera camera)
-        {
-            var a=RectTransformUtility.WorldToScreenPoint(camera,window.TransformPoint((Vector3)bounds.min));
-            var b=RectTransformUtility.WorldToScreenPoint(camera,window.TransformPoint((Vector3)bounds.max));
-            Vector2 localA,localB;
-            // If either clamped corner cannot map back to window space, the unclamped bounds are
-            // returned.
-            if(!RectTransformUtility.ScreenPointToLocalPointInRectangle(window,new Vector2(Mathf.Clamp(a.x,0f,Screen.width),Mathf.Clamp(a.y,0f,Screen.height)),camera,out localA)||!RectTransformUtility.ScreenPointToLocalPointInRectangle(window,new Vector2(Mathf.Clamp(b.x,0f,Screen.width),Mathf.Clamp(b.y,0f,Screen.height)),camera,out localB))return bounds;
-            return Rect.MinMaxRect(localA.x,localA.y,localB.x,localB.y);
-        }
-        internal static int Pick(List<ToolbarDockTarget> targets,Vector2 pointer,Vector2 step)
-        {
-            if(!WindowDockGrid.ValidStep(step))return -1;
-            var best=-1;var bestDistance=float.PositiveInfinity;
-            for(var i=0;i<targets.Count;i++)
-            {
-                if(!targets[i].Available)continue;
-                var bounds=targets[i].Bounds;var nearest=pointer-new Vector2(Mathf.Clamp(pointer.x,bounds.xMin,bounds.xMax),Mathf.Clamp(pointer.y,bounds.yMin,bounds.yMax));
-                // Distance from the pointer to the nearest point of the target, scaled so 1 is
-                // half a grid step on each axis. With step (40,40), a pointer 15 px left of the
-                // bounds scores 0.5625 and counts; at 25 px it scores 1.5625 and is skipped.
-                var normalized=nearest.x*nearest.x/(step.x*step.x*0.25f)+nearest.y*nearest.y/(step.y*step.y*0.25f);
-                // The small centre-distance term breaks ties when the pointer is inside several
-                // targets, which all score 0. Being 100 px from a centre adds only 0.01.
-                if(normalized>1f)continue;normalized+=(bounds.center-pointer).sqrMagnitude*0.000001f;if(normalized>=bestDistance)continue;
-                bestDistance=normalized;best=i;
-            }
-            return best;
-        }
-    }
-    internal struct ToolbarRectSnapshot
-    {
-        private Vector2 _min,_max,_pivot,_size;
-        private Vector3 _position;
-        internal ToolbarRectSnapshot(RectTransform rect)
-        {_min=rect.anchorMin;_max=rect.anchorMax;_pivot=rect.pivot;_size=rect.sizeDelta;_position=rect.localPosition;}
-        internal void Restore(RectTransform rect)
-        {rect.anchorMin=_min;rect.anchorMax=_max;rect.pivot=_pivot;rect.sizeDelta=_size;rect.localPosition=_position;}
     }
 }

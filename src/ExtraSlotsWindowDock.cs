@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BepInEx;
 using System.Reflection;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;

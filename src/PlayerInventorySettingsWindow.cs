@@ -618,7 +618,7 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
         // also when there is no placement entry.
         if (!IsBottomPosition(GetCurrentSideIndex()) || entry == null) return;
         ToolbarPlacement placement = index == 0 ? ToolbarPlacement.Inside :
-            index == 1 ? ToolbarPlacement.Border : ToolbarPlacement.Outside;
+            index == 1 ? ToolbarPlacement.OnBorder : ToolbarPlacement.Outside;
         if (entry.Value == placement) return;
         entry.Value = placement;
         ModConfig.Save();
@@ -657,7 +657,7 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
 
         var placementEntry = GetPlacementEntry();
         // With no placement entry, Border is marked as the choice.
-        var placement = placementEntry != null ? placementEntry.Value : ToolbarPlacement.Border;
+        var placement = placementEntry != null ? placementEntry.Value : ToolbarPlacement.OnBorder;
         for (int i = 0; i < _placementMarks.Length; i++)
             SetSelected(_placementButtons[i], _placementMarks[i], i == (int)placement, keepUnselectedShade: false);
         RefreshStatModuleIcons();

@@ -34,7 +34,7 @@ namespace VanillaInventoryPlus
 
             // Direction is computed before sorting and stored only after, so the next click can
             // toggle from the last applied state; name defaults to descending.
-            bool desc = PlayerSortState.GetNextDirection(ContainerSortMode.Name, desiredDefault: true);
+            bool desc = PlayerSortState.GetNextDirection(ContainerSortMode.Name, defaultAscending: true);
             PlayerInventorySorter.Sort(gui, ContainerSortMode.Name, desc);
             PlayerSortState.Set(ContainerSortMode.Name, desc);
         }

@@ -34,7 +34,7 @@ namespace VanillaInventoryPlus
 
             // Read the next direction before sorting and record it afterwards so repeated clicks
             // toggle; type defaults to descending.
-            bool desc = PlayerSortState.GetNextDirection(ContainerSortMode.Type, desiredDefault: true);
+            bool desc = PlayerSortState.GetNextDirection(ContainerSortMode.Type, defaultAscending: true);
             PlayerInventorySorter.Sort(gui, ContainerSortMode.Type, desc);
             PlayerSortState.Set(ContainerSortMode.Type, desc);
         }

@@ -33,7 +33,7 @@ namespace VanillaInventoryPlus
 
             // Unlike name and type, weight starts ascending (desiredDefault false); the state is
             // saved after the sort so the next click reverses it.
-            bool desc = PlayerSortState.GetNextDirection(ContainerSortMode.Weight, desiredDefault: false);
+            bool desc = PlayerSortState.GetNextDirection(ContainerSortMode.Weight, defaultAscending: false);
             PlayerInventorySorter.Sort(gui, ContainerSortMode.Weight, desc);
             PlayerSortState.Set(ContainerSortMode.Weight, desc);
         }

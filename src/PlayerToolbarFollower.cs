@@ -312,7 +312,7 @@ internal sealed class PlayerToolbarFollower : MonoBehaviour
         if (width <= 0) return false;
         // Declared rows only (base + backpack), ignoring the attached extra-slot rows,
         // which would otherwise push the bottom anchor out of the player background.
-        if (!ExtraSlotsCompatibility.TryGetRegularInventoryHeight(playerInventory, out int totalRows, logIfUnavailable: true)
+        if (!ExtraSlotsCompatibility.TryGetRegularInventoryHeight(playerInventory, out int totalRows, logFailure: true)
             || totalRows <= 0)
         {
             return false;
@@ -350,7 +350,7 @@ internal sealed class PlayerToolbarFollower : MonoBehaviour
         if (width <= 0) return;
         // Declared rows only (base + backpack), ignoring the attached extra-slot rows,
         // which would otherwise push the bottom anchor out of the player background.
-        if (!ExtraSlotsCompatibility.TryGetRegularInventoryHeight(playerInventory, out int totalRows, logIfUnavailable: true)
+        if (!ExtraSlotsCompatibility.TryGetRegularInventoryHeight(playerInventory, out int totalRows, logFailure: true)
             || totalRows <= 0)
         {
             return;
@@ -400,7 +400,7 @@ internal sealed class PlayerToolbarFollower : MonoBehaviour
         if (width <= 0) return false;
         // Declared rows only (base + backpack), ignoring the attached extra-slot rows,
         // which would otherwise push the bottom anchor out of the player background.
-        if (!ExtraSlotsCompatibility.TryGetRegularInventoryHeight(playerInventory, out int totalRows, logIfUnavailable: true)
+        if (!ExtraSlotsCompatibility.TryGetRegularInventoryHeight(playerInventory, out int totalRows, logFailure: true)
             || totalRows <= 0)
         {
             return false;

@@ -847,26 +847,6 @@ internal sealed class PlayerToolbarPlacementQuickControl : MonoBehaviour, IPoint
 		CloseSettingsPopup();
 	}
 
-	private void SelectPlacement(int index)
-	{
-		// Index 0 means left and 1 means right. Any other value means both.
-		ToolbarPlacement placement = index switch
-		{
-			0 => ToolbarPlacement.Left,
-			1 => ToolbarPlacement.Right,
-			_ => ToolbarPlacement.Both
-		};
-		ConfigEntry<ToolbarPlacement> entry = _storage ? ModConfig.StorageToolbarPlacement : ModConfig.PlayerToolbarPlacement;
-		// The config is saved only when the value actually changes, so repeated clicks on the
-		// current choice cause no file writes.
-		if (entry == null || entry.Value == placement)
-		{
-			return;
-		}
-		entry.Value = placement;
-		ModConfig.Save();
-	}
-
 	private void SelectSide(bool rightSide)
 	{
 		if (_storage)

@@ -34,7 +34,7 @@ namespace VanillaInventoryPlus
 
             // Next direction is read before sorting and saved after, so clicks alternate; name
             // defaults to descending.
-            bool descending = SortState.GetNextDirection(ContainerSortMode.Name, desiredDefault: true);
+            bool descending = SortState.GetNextDirection(ContainerSortMode.Name, defaultAscending: true);
             InventorySorter.SortOpenContainer(gui, ContainerSortMode.Name, descending);
             SortState.Set(ContainerSortMode.Name, descending);
         }

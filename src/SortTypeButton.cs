@@ -40,7 +40,7 @@ namespace VanillaInventoryPlus
             if (gui == null) return;
 
             // Type defaults to descending; saving after the sort lets the next click reverse it.
-            bool descending = SortState.GetNextDirection(ContainerSortMode.Type, desiredDefault: true);
+            bool descending = SortState.GetNextDirection(ContainerSortMode.Type, defaultAscending: true);
             InventorySorter.SortOpenContainer(gui, ContainerSortMode.Type, descending);
             SortState.Set(ContainerSortMode.Type, descending);
         }

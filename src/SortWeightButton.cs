@@ -32,7 +32,7 @@ namespace VanillaInventoryPlus
 
             // Weight starts ascending, unlike name and type; state is stored after sorting so the
             // next click toggles.
-            bool descending = SortState.GetNextDirection(ContainerSortMode.Weight, desiredDefault: false);
+            bool descending = SortState.GetNextDirection(ContainerSortMode.Weight, defaultAscending: false);
             InventorySorter.SortOpenContainer(gui, ContainerSortMode.Weight, descending);
             SortState.Set(ContainerSortMode.Weight, descending);
         }

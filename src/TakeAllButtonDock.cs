@@ -87,7 +87,7 @@ namespace VanillaInventoryPlus {
         /// </summary>
         internal void ApplyCompact(Rect bounds) {
             if (_active == this || _rect == null) return;
-            _compact = WantsInside && UniversalSideModuleMirror.IsExtended() && bounds.width > 0f && bounds.height > 0f;
+            _compact = WantsInside && UniversalSideModuleMirror.IsExtended(true) && bounds.width > 0f && bounds.height > 0f;
             if (_compact) {
                 _rect.anchorMin = _rect.anchorMax = _rect.pivot = new Vector2(0.5f, 0.5f);
                 _rect.sizeDelta = bounds.size;
@@ -108,7 +108,7 @@ namespace VanillaInventoryPlus {
         internal bool TryGetInsideBounds(out Rect bounds) {
             bounds = default;
             RectTransform background = InventoryUiBuilder.FindStorageBackground(_window);
-            if (!UniversalSideModuleMirror.IsExtended() || background == null
+            if (!UniversalSideModuleMirror.IsExtended(true) || background == null
                 || !StatModuleDockLayout.TryBounds(background, _window, out Rect content)) return false;
             // Fixed 6 units plus 7 screen pixels converted to local units, so the gap keeps a
             // visible size at any canvas scale.
@@ -196,7 +196,7 @@ namespace VanillaInventoryPlus {
                 else UpdateDrag(Input.mousePosition);
                 return;
             }
-            if (!WantsInside || !UniversalSideModuleMirror.IsExtended()) { ApplyCompact(default); return; }
+            if (!WantsInside || !UniversalSideModuleMirror.IsExtended(true)) { ApplyCompact(default); return; }
             // With no side bar follower nothing else lays the button out, so it is put back
             // outside.
             if (Follower == null) ApplyCompact(default);
