@@ -11,6 +11,7 @@ using UnityEngine.Sprites;
 using System.Collections;
 using System.IO;
 using System.Reflection;
+using Object = UnityEngine.Object;
 
 namespace VanillaInventoryPlus
 {

@@ -294,7 +294,7 @@ namespace VanillaInventoryPlus
                 {
                     ToolbarPlacement placement = verticalSide
                         ? axisPlacement : (ToolbarPlacement)p;
-                    Rect bounds;
+                    Rect bounds = default;
                     bool found = _storage
                         ? _storageFollower != null
                             && _storageFollower.TryGetDockBounds(

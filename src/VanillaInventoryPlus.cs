@@ -136,8 +136,8 @@ namespace VanillaInventoryPlus
             }
             // Two different sources that resolve to the same id would share config, so the later
             // one is refused.
-            foreach (Entry existing in ForWindow(window))
-                if (existing.Id == id && existing.Source != source) return null;
+            foreach (Entry other in ForWindow(window))
+                if (other.Id == id && other.Source != source) return null;
             if (piece == null) piece = source.gameObject.AddComponent<StatModuleIdentity>();
             piece.Id = id;
             ConfigEntry<StatDisplayMode> mode = armor ? ModConfig.PlayerArmorDisplay

@@ -1,0 +1,327 @@
+// The host's part: loads the plug-in through the chainloader as BepInEx does, makes the game world (a local player,
+// the console, the inventory screen) and carries out a person's typed commands. Everything else is the plug-in's code.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Object = UnityEngine.Object;
+
+namespace Example
+{
+    public sealed class HostSession : IDisposable
+    {
+        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+        private readonly Dictionary<string, ItemDrop.ItemData.SharedData> _kinds = new Dictionary<string, ItemDrop.ItemData.SharedData>();
+        private readonly Dictionary<string, Container> _chests = new Dictionary<string, Container>();
+        private readonly StringBuilder _out = new StringBuilder();
+        private GameObject _hovered;
+
+        public BaseUnityPlugin Plugin { get; }
+        public Player Player { get; }
+        public Terminal Console { get; }
+        public InventoryGui Gui => InventoryGui.instance;
+
+        /// <summary>Starts the host: loads the plug-in (and the named stand-in plug-ins from the plugins folder).</summary>
+        public HostSession(string configPath, IEnumerable<string> with = null)
+        {
+            Engine.Reset();
+            Chainloader.Reset();
+            BepInEx.Logging.Logger.Lines.Clear();
+            Paths.ConfigPath = configPath;
+            var assemblies = new List<Assembly>();
+            foreach (string name in with ?? Enumerable.Empty<string>())
+                assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "plugins", name + ".dll")));
+            assemblies.Add(Assembly.Load(new AssemblyName("VanillaInventoryPlus")));
+            Plugin = Chainloader.LoadPlugins(assemblies.ToArray()).Last();
+            Player = new GameObject("Player").AddComponent<Player>();
+            Console = new GameObject("Console").AddComponent<Terminal>();
+            new GameObject("InventoryGui").AddComponent<InventoryGui>();
+            Engine.Step();
+        }
+
+        public void Dispose() => Engine.Reset();
+
+        /// <summary>Runs a whole script, a command a line; returns what it printed.</summary>
+        public string RunAll(string script)
+        {
+            var text = new StringBuilder();
+            foreach (string line in script.Split('\n')) text.Append(Run(line));
+            return text.ToString();
+        }
+
+        /// <summary>Runs one command and returns what it printed.</summary>
+        public string Run(string line)
+        {
+            _out.Clear();
+            int hash = line.IndexOf('#');
+            string[] words = (hash >= 0 ? line.Substring(0, hash) : line).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return "";
+            try { Do(words[0], words.Skip(1).ToArray(), line.Trim()); }
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException || e is KeyNotFoundException)
+            { Say("error: " + e.Message); }
+            return _out.ToString();
+        }
+
+        private void Say(string text) { System.Console.WriteLine(text); _out.AppendLine(text); }
+
+        private void Do(string verb, string[] a, string line)
+        {
+            switch (verb)
+            {
+                case "give": { var item = MakeItem(a); Place(Player.GetInventory(), item, a); Say($"gave {item.m_stack} {item.m_shared.m_name}"); break; }
+                case "equip": { var item = Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == a[0]); Player.EquipItem(item); Say("equipped " + a[0]); break; }
+                case "chest": MakeChest(a); break;
+                case "put": { var item = MakeItem(a.Skip(1).ToArray()); Place(_chests[a[0]].GetInventory(), item, a); Say($"put {item.m_stack} {item.m_shared.m_name} into chest {a[0]}"); break; }
+                case "ward":
+                {
+                    var ward = new GameObject("Ward").AddComponent<PrivateArea>();
+                    ward.transform.position = new Vector3(F(a[0]), F(a[1]), F(a[2]));
+                    ward.m_radius = F(a[3]);
+                    Say("ward at " + ward.transform.position);
+                    break;
+                }
+                case "filter": Filter(a); break;
+                case "drag-item": Gui.m_dragItem = a[0] == "none" ? null : Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == a[0]); Say("holding " + a[0]); break;
+                case "open": Gui.Show(a.Length > 0 ? _chests[a[0]] : null); Frames(2); Say(a.Length > 0 ? "opened chest " + a[0] : "opened inventory"); break;
+                case "close": Gui.Hide(); Frames(2); Say("closed"); break;
+                case "click": Click(Find(a[0])); break;
+                case "hover": Hover(Find(a[0])); break;
+                case "unhover": Unhover(); Say("unhovered"); break;
+                case "drag": Drag(Find(a[0]), F(a[1]), F(a[2]), a.Length > 3 ? int.Parse(a[3], Inv) : 5); break;
+                case "key": Input.PressKey(Key(a[0])); Engine.Step(); Say("pressed " + a[0]); break;
+                case "hold": Input.SetKey(Key(a[0]), true); Engine.Step(); Say("holding " + a[0]); break;
+                case "release": Input.SetKey(Key(a[0]), false); Engine.Step(); Say("released " + a[0]); break;
+                case "console":
+                {
+                    int before = Console.m_history.Count;
+                    if (!Console.TryRunCommand(line.Substring(line.IndexOf(' ') + 1).Trim())) Say("unknown command");
+                    foreach (string text in Console.m_history.Skip(before)) _out.AppendLine(text);
+                    break;
+                }
+                case "lang": Localization.instance.SetLanguage(a[0]); Say("language " + a[0]); break;
+                case "set": Set(a[0], string.Join(" ", a.Skip(1))); break;
+                case "frames": Frames(int.Parse(a[0], Inv)); break;
+                case "wait": for (float left = F(a[0]); left > 0f; left -= 0.1f) Engine.Step(0.1f); break;
+                case "print": Print(a); break;
+                default: Say("unknown command " + verb); break;
+            }
+        }
+
+        private static float F(string text) => float.Parse(text, Inv);
+        private static KeyCode Key(string text) => (KeyCode)Enum.Parse(typeof(KeyCode), text, true);
+        private static void Frames(int count) { for (int i = 0; i < count; i++) Engine.Step(); }
+
+        private static string Option(string[] a, string name, string fallback)
+        {
+            string found = a.FirstOrDefault(w => w.StartsWith(name + "=", StringComparison.Ordinal));
+            return found != null ? found.Substring(name.Length + 1) : fallback;
+        }
+
+        /// <summary>NAME COUNT [type=..] [weight=..] [stack=..] [value=..] [armor=..]: items of one name share their data, as in the game.</summary>
+        private ItemDrop.ItemData MakeItem(string[] a)
+        {
+            bool known = _kinds.TryGetValue(a[0], out var shared);
+            if (!known) _kinds[a[0]] = shared = new ItemDrop.ItemData.SharedData { m_name = a[0], m_maxStackSize = 50 };
+            shared.m_itemType = (ItemDrop.ItemData.ItemType)Enum.Parse(typeof(ItemDrop.ItemData.ItemType), Option(a, "type", shared.m_itemType.ToString()), true);
+            shared.m_weight = F(Option(a, "weight", shared.m_weight.ToString(Inv)));
+            shared.m_maxStackSize = int.Parse(Option(a, "stack", shared.m_maxStackSize.ToString(Inv)), Inv);
+            shared.m_value = int.Parse(Option(a, "value", shared.m_value.ToString(Inv)), Inv);
+            shared.m_armor = F(Option(a, "armor", shared.m_armor.ToString(Inv)));
+            return new ItemDrop.ItemData { m_shared = shared, m_stack = a.Length > 1 ? int.Parse(a[1], Inv) : 1 };
+        }
+
+        private void Place(Inventory inventory, ItemDrop.ItemData item, string[] a)
+        {
+            string at = Option(a, "at", null);
+            bool placed = at == null ? inventory.AddItem(item)
+                : inventory.AddItem(item, int.Parse(at.Split(',')[0], Inv), int.Parse(at.Split(',')[1], Inv));
+            if (!placed) throw new ArgumentException("no room for " + item.m_shared.m_name);
+        }
+
+        /// <summary>chest ID X Y Z [w=8] [h=4] [built=player|world] [wagon] [ship] [private] [name=TEXT]</summary>
+        private void MakeChest(string[] a)
+        {
+            var go = new GameObject("Chest " + a[0]);
+            if (a.Contains("wagon") || a.Contains("ship"))
+            {
+                var vehicle = new GameObject(a.Contains("wagon") ? "Wagon" : "Ship");
+                if (a.Contains("ship")) vehicle.AddComponent<Ship>();
+                go.transform.SetParent(vehicle.transform, false);
+            }
+            go.transform.position = new Vector3(F(a[1]), F(a[2]), F(a[3]));
+            go.AddComponent<ZNetView>();
+            var piece = go.AddComponent<Piece>();
+            piece.m_creator = Option(a, "built", "player") == "world" ? 0 : a.Contains("private") ? Player.GetPlayerID() + 1000 : Player.GetPlayerID();
+            var chest = go.AddComponent<Container>();
+            if (a.Contains("wagon")) chest.m_wagon = go.transform.parent.gameObject.AddComponent<Wagon>();
+            chest.m_width = int.Parse(Option(a, "w", "8"), Inv);
+            chest.m_height = int.Parse(Option(a, "h", "4"), Inv);
+            chest.m_name = Option(a, "name", "Chest " + a[0]);
+            if (a.Contains("private")) chest.m_privacy = Container.PrivacySetting.Private;
+            _chests[a[0]] = chest;
+            Say($"chest {a[0]} at {go.transform.position}");
+        }
+
+        /// <summary>filter ID NAME... [priority=0..2]: sets what the storage-filter plug-in lets the chest accept.</summary>
+        private void Filter(string[] a)
+        {
+            Type filters = Type.GetType("VanillaChestItemCategory.StorageFilterCore, VanillaChestItemCategory");
+            if (filters == null) { Say("no storage-filter plug-in loaded"); return; }
+            string[] names = a.Skip(1).Where(w => !w.Contains('=')).ToArray();
+            filters.GetMethod("SetFilter").Invoke(null, new object[] { _chests[a[0]], names, int.Parse(Option(a, "priority", "1"), Inv) });
+            Say($"chest {a[0]} accepts {string.Join(", ", names)}");
+        }
+
+        /// <summary>The object a person points at: by name (or path) among the active objects of the screen, else the inactive.</summary>
+        private GameObject Find(string name)
+        {
+            var all = Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                .Where(t => name.Contains('/') ? PathOf(t).EndsWith("/" + name, StringComparison.Ordinal) || PathOf(t) == name : t.name == name).ToList();
+            var found = all.FirstOrDefault(t => t.gameObject.activeInHierarchy) ?? all.FirstOrDefault();
+            if (found == null) throw new ArgumentException("no object named " + name);
+            return found.gameObject;
+        }
+
+        private static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+
+        private static Rect ScreenRect(GameObject go)
+        {
+            var rect = go.GetComponent<RectTransform>();
+            if (rect == null) return new Rect(go.transform.position.x, go.transform.position.y, 0f, 0f);
+            var corners = new Vector3[4];
+            rect.GetWorldCorners(corners);
+            return Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
+        }
+
+        private PointerEventData Pointer(GameObject go, Vector2 at)
+        {
+            var hit = new RaycastResult { gameObject = go, screenPosition = at };
+            return new PointerEventData(EventSystem.current)
+            {
+                button = PointerEventData.InputButton.Left, position = at, pressPosition = at,
+                pointerCurrentRaycast = hit, pointerPressRaycast = hit, pointerEnter = go, clickCount = 1, eligibleForClick = true
+            };
+        }
+
+        private void Click(GameObject go)
+        {
+            Vector2 at = ScreenRect(go).center;
+            Input.mousePosition = at;
+            var data = Pointer(go, at);
+            Input.SetMouseButton(0, true);
+            var down = ExecuteEvents.GetEventHandler<IPointerDownHandler>(go);
+            if (down != null) ExecuteEvents.Execute(down, data, ExecuteEvents.pointerDownHandler);
+            Input.SetMouseButton(0, false);
+            var up = ExecuteEvents.GetEventHandler<IPointerUpHandler>(go);
+            if (up != null) ExecuteEvents.Execute(up, data, ExecuteEvents.pointerUpHandler);
+            var click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
+            bool handled = click != null && ExecuteEvents.Execute(click, data, ExecuteEvents.pointerClickHandler);
+            Engine.Step();
+            Say(handled ? "clicked " + go.name : "nothing to click on " + go.name);
+        }
+
+        private void Hover(GameObject go)
+        {
+            Unhover();
+            Input.mousePosition = ScreenRect(go).center;
+            var target = ExecuteEvents.GetEventHandler<IPointerEnterHandler>(go);
+            if (target != null) ExecuteEvents.Execute(target, Pointer(go, Input.mousePosition), ExecuteEvents.pointerEnterHandler);
+            _hovered = target;
+            Engine.Step();
+            var tip = Object.FindObjectsByType<Transform>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).FirstOrDefault(t => t.name == "VIT_Tooltip");
+            if (tip == null) { Say("no tooltip on " + go.name); return; }
+            Say("tooltip: " + tip.Find("Title")?.GetComponent<TMP_Text>()?.text);
+            Say(tip.Find("Text")?.GetComponent<TMP_Text>()?.text ?? "");
+        }
+
+        private void Unhover()
+        {
+            if (_hovered != null) ExecuteEvents.Execute(_hovered, Pointer(_hovered, Input.mousePosition), ExecuteEvents.pointerExitHandler);
+            _hovered = null;
+            Engine.Step();
+        }
+
+        /// <summary>Holds the configured drag modifier, presses on NAME and moves the mouse by DX, DY in steps, then lets go.</summary>
+        private void Drag(GameObject go, float dx, float dy, int steps)
+        {
+            var modifier = Plugin.Config.FirstOrDefault(e => e.Key.Key == "ModuleDragModifier").Value?.BoxedValue is KeyCode k ? k : KeyCode.None;
+            if (modifier != KeyCode.None) Input.SetKey(modifier, true);
+            Vector2 start = ScreenRect(go).center;
+            Input.mousePosition = start;
+            Engine.Step();
+            var data = Pointer(go, start);
+            Input.SetMouseButton(0, true);
+            var down = ExecuteEvents.GetEventHandler<IPointerDownHandler>(go);
+            if (down != null) ExecuteEvents.Execute(down, data, ExecuteEvents.pointerDownHandler);
+            var target = ExecuteEvents.GetEventHandler<IDragHandler>(go) ?? ExecuteEvents.GetEventHandler<IBeginDragHandler>(go);
+            if (target != null)
+            {
+                data.pointerDrag = target;
+                ExecuteEvents.Execute(target, data, ExecuteEvents.initializePotentialDrag);
+                ExecuteEvents.Execute(target, data, ExecuteEvents.beginDragHandler);
+                data.dragging = true;
+                for (int i = 1; i <= steps; i++)
+                {
+                    Vector2 at = start + new Vector2(dx, dy) * ((float)i / steps);
+                    data.delta = at - data.position;
+                    data.position = at;
+                    Input.mousePosition = at;
+                    ExecuteEvents.Execute(target, data, ExecuteEvents.dragHandler);
+                    Engine.Step();
+                }
+                ExecuteEvents.Execute(target, data, ExecuteEvents.endDragHandler);
+                data.dragging = false;
+            }
+            Input.SetMouseButton(0, false);
+            var up = ExecuteEvents.GetEventHandler<IPointerUpHandler>(go);
+            if (up != null) ExecuteEvents.Execute(up, data, ExecuteEvents.pointerUpHandler);
+            if (modifier != KeyCode.None) Input.SetKey(modifier, false);
+            Frames(2);
+            Say(target != null ? $"dragged {go.name} by {dx},{dy}" : "nothing to drag on " + go.name);
+        }
+
+        private void Set(string name, string value)
+        {
+            int dot = name.LastIndexOf('.');
+            ConfigEntryBase entry = Plugin.Config[name.Substring(0, dot), name.Substring(dot + 1)];
+            entry.BoxedValue = TomlTypeConverter.ConvertToValue(value, entry.SettingType);
+            Say($"{name} = {entry.GetSerializedValue()}");
+        }
+
+        private void Print(string[] a)
+        {
+            switch (a[0])
+            {
+                case "inventory": PrintItems(Player.GetInventory()); break;
+                case "chest": PrintItems(_chests[a[1]].GetInventory()); break;
+                case "ui": PrintUi(a.Length > 1 ? Find(a[1]).transform : Gui.transform, 0); break;
+                case "config": foreach (var entry in Plugin.Config) Say($"{entry.Key} = {entry.Value.GetSerializedValue()}"); break;
+                case "log": foreach (string text in BepInEx.Logging.Logger.Lines) Say(text); break;
+                default: Say("print inventory|chest ID|ui [NAME]|config|log"); break;
+            }
+        }
+
+        private void PrintItems(Inventory inventory)
+        {
+            foreach (var item in inventory.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
+                Say($"{item.m_gridPos.x},{item.m_gridPos.y} {item.m_shared.m_name} x{item.m_stack}{(item.m_equipped ? " (equipped)" : "")}");
+            Say($"weight {inventory.GetTotalWeight().ToString("0.#", Inv)}");
+        }
+
+        private void PrintUi(Transform t, int depth)
+        {
+            Rect r = ScreenRect(t.gameObject);
+            Say($"{new string(' ', depth * 2)}{t.name} {(t.gameObject.activeSelf ? "on" : "off")} [{r.xMin:0.#},{r.yMin:0.#} {r.width:0.#}x{r.height:0.#}]");
+            foreach (Transform child in t) PrintUi(child, depth + 1);
+        }
+    }
+}
