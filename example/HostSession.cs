@@ -91,7 +91,7 @@ namespace Example
                 }
                 case "filter": Filter(a); break;
                 case "drag-item": Gui.m_dragItem = a[0] == "none" ? null : Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == a[0]); Say("holding " + a[0]); break;
-                case "open": Gui.Show(a.Length > 0 ? _chests[a[0]] : null); Frames(2); Say(a.Length > 0 ? "opened chest " + a[0] : "opened inventory"); break;
+                case "open": Gui.Show(a.Length > 0 ? _chests[a[0]] : null); Frames(3); Say(a.Length > 0 ? "opened chest " + a[0] : "opened inventory"); break;
                 case "close": Gui.Hide(); Frames(2); Say("closed"); break;
                 case "click": Click(Find(a[0])); break;
                 case "hover": Hover(Find(a[0])); break;
@@ -186,7 +186,8 @@ namespace Example
         {
             var all = Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
                 .Where(t => name.Contains('/') ? PathOf(t).EndsWith("/" + name, StringComparison.Ordinal) || PathOf(t) == name : t.name == name).ToList();
-            var found = all.FirstOrDefault(t => t.gameObject.activeInHierarchy) ?? all.FirstOrDefault();
+            all = all.OrderByDescending(t => Gui != null && t.IsChildOf(Gui.transform)).ThenByDescending(t => t.gameObject.activeInHierarchy).ToList();
+            var found = all.FirstOrDefault();
             if (found == null) throw new ArgumentException("no object named " + name);
             return found.gameObject;
         }

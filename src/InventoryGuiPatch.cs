@@ -23,9 +23,16 @@ internal static class InventoryGuiPatch
 [HarmonyPatch(typeof(InventoryGui), "Show")]
 internal static class InventoryGuiShowPatch
 {
+    [HarmonyPrefix]
+    private static void Prefix()
+    {
+        InventoryUiPreparation.BeginOpen();
+    }
+
     [HarmonyPostfix]
     private static void Postfix(InventoryGui __instance)
     {
+        InventoryUiPreparation.EndShow();
         // Show notifies the mirror first and Hide notifies it last, so the stat display is nested
         // inside the mirror lifetime.
         UniversalSideModuleMirror.NotifyInventoryOpened(__instance);
@@ -41,6 +48,7 @@ internal static class InventoryGuiHidePatch
     {
         StatModuleDisplayController.NotifyClosed(__instance);
         UniversalSideModuleMirror.NotifyInventoryClosed(__instance);
+        InventoryUiPreparation.EndOpen();
     }
 }
 

@@ -55,6 +55,8 @@ public static class Engine
     public static void Reset()
     {
         foreach (GameObject go in s_objects.ToArray()) if (!go.m_destroyed && go.m_transform?.m_parent == null) DestroyNow(go);
+        // Whatever an OnDestroy made meanwhile, or queued, goes too.
+        foreach (GameObject go in s_objects) { go.m_destroyed = true; foreach (Component c in go.m_components) c.m_destroyed = true; }
         foreach (Object o in s_pending) o.m_destroyed = true;
         s_objects.Clear();
         s_behaviours.Clear();
@@ -203,7 +205,13 @@ public sealed class Coroutine : YieldInstruction
         bool more;
         try { more = m_routine.MoveNext(); }
         catch (Exception e) { Debug.LogException(e); more = false; }
-        if (!more || m_done) { Finish(); return; }
+        if (!more || m_done)
+        {
+            Finish();
+            // A routine waiting for this one goes on at once, as the nested routine ends.
+            if (!more) foreach (Coroutine waiting in Engine.s_coroutines.ToArray()) if (waiting.m_wait == this && !waiting.m_done) waiting.Advance();
+            return;
+        }
         object wait = m_routine.Current;
         if (wait is IEnumerator nested) wait = m_owner.StartCoroutine(nested);
         m_wait = wait;
