@@ -37,6 +37,7 @@ namespace Example
             Chainloader.Reset();
             BepInEx.Logging.Logger.Lines.Clear();
             Paths.ConfigPath = configPath;
+            Localization.instance.SetLanguage("English");
             var assemblies = new List<Assembly>();
             foreach (string name in with ?? Enumerable.Empty<string>())
                 assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "plugins", name + ".dll")));
