@@ -67,7 +67,7 @@ namespace Example
             string[] words = (hash >= 0 ? line.Substring(0, hash) : line).Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) return "";
             try { Do(words[0], words.Skip(1).ToArray(), line.Trim()); }
-            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException || e is KeyNotFoundException)
+            catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is FormatException || e is IndexOutOfRangeException || e is KeyNotFoundException)
             { Say("error: " + e.Message); }
             return _out.ToString();
         }
@@ -78,10 +78,10 @@ namespace Example
         {
             switch (verb)
             {
-                case "give": { var item = MakeItem(a); Place(Player.GetInventory(), item, a); Say($"gave {item.m_stack} {item.m_shared.m_name}"); break; }
+                case "give": { var item = MakeItem(a); Say($"gave {item.m_stack} {item.m_shared.m_name}"); Place(Player.GetInventory(), item, a); break; }
                 case "equip": { var item = Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == a[0]); Player.EquipItem(item); Say("equipped " + a[0]); break; }
                 case "chest": MakeChest(a); break;
-                case "put": { var item = MakeItem(a.Skip(1).ToArray()); Place(_chests[a[0]].GetInventory(), item, a); Say($"put {item.m_stack} {item.m_shared.m_name} into chest {a[0]}"); break; }
+                case "put": { var item = MakeItem(a.Skip(1).ToArray()); Say($"put {item.m_stack} {item.m_shared.m_name} into chest {a[0]}"); Place(_chests[a[0]].GetInventory(), item, a); break; }
                 case "ward":
                 {
                     var ward = new GameObject("Ward").AddComponent<PrivateArea>();

@@ -6,7 +6,6 @@ namespace UnityEngine;
 
 public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
-[RequireComponent(typeof(RectTransform))]
 public sealed class Canvas : Behaviour
 {
     public delegate void WillRenderCanvases();
@@ -18,25 +17,11 @@ public sealed class Canvas : Behaviour
     public int sortingOrder { get; set; }
     public int sortingLayerID { get; set; }
     public Camera worldCamera { get; set; }
-    public float scaleFactor { get; set; } = 1f;
-    public bool isRootCanvas => rootCanvas == this;
-
-    /// <summary>The outermost canvas at or above this one.</summary>
-    public Canvas rootCanvas
-    {
-        get
-        {
-            Canvas root = this;
-            for (Transform t = transform.parent; t != null; t = t.parent)
-                if (t.GetComponent<Canvas>() is Canvas c) root = c;
-            return root;
-        }
-    }
 
     // A canvas added with no canvas above it is a screen-space-overlay root: it is stretched over the screen.
     internal override void OnAdded()
     {
-        if (!isRootCanvas || !(transform is RectTransform rect)) return;
+        if (transform.parent != null && transform.parent.GetComponentInParent<Canvas>(true) != null || !(transform is RectTransform rect)) return;
         rect.anchorMin = Vector2.zero;
         rect.anchorMax = Vector2.one;
         rect.pivot = new Vector2(0.5f, 0.5f);

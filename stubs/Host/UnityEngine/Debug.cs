@@ -8,8 +8,6 @@ public enum LogType { Error, Assert, Warning, Log, Exception }
 
 public static class Debug
 {
-    public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null", "");
-    public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null", "");
     public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null", "");
     public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");
 
@@ -24,7 +22,6 @@ public static class Application
 {
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
     public static event LogCallback logMessageReceived;
-    public static bool isPlaying => true;
 
     internal static void Raise(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
     internal static void ResetStatics() => logMessageReceived = null;

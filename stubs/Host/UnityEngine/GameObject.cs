@@ -28,10 +28,8 @@ public sealed class GameObject : Object
 
     public Transform transform => m_transform;
     public int layer { get; set; }
-    public string tag { get; set; } = "Untagged";
     public bool activeSelf => m_active;
     public bool activeInHierarchy => m_active && (m_transform?.m_parent == null || m_transform.m_parent.m_gameObject.activeInHierarchy);
-    public bool CompareTag(string tag) => this.tag == tag;
 
     public void SetActive(bool value)
     {
@@ -54,8 +52,6 @@ public sealed class GameObject : Object
     {
         if (typeof(Transform).IsAssignableFrom(componentType))
             return componentType == typeof(RectTransform) && !(m_transform is RectTransform) ? ToRectTransform() : m_transform;
-        foreach (RequireComponent required in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-            if (required.m_Type0 != null && GetComponent(required.m_Type0) == null) AddComponent(required.m_Type0);
         var c = (Component)Activator.CreateInstance(componentType, true);
         Attach(c);
         c.OnAdded();
@@ -84,7 +80,6 @@ public sealed class GameObject : Object
     }
 
     public T GetComponent<T>() => GetComponent(typeof(T)) is T t ? t : default;
-    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
 
     public T[] GetComponents<T>()
     {
@@ -93,7 +88,6 @@ public sealed class GameObject : Object
         return found.ToArray();
     }
 
-    public Component[] GetComponents(Type type) => m_components.FindAll(type.IsInstanceOfType).ToArray();
 
     public T GetComponentInChildren<T>(bool includeInactive = false)
     {
@@ -103,7 +97,6 @@ public sealed class GameObject : Object
     }
 
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) { var found = new List<T>(); GetComponentsInChildren(includeInactive, found); return found.ToArray(); }
-    public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
     public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Children(m_transform, includeInactive, ParentActive(), results, false); }
 
     public T GetComponentInParent<T>(bool includeInactive = false)
@@ -147,8 +140,6 @@ public class Component : Object
 
     public GameObject gameObject => m_gameObject;
     public Transform transform => m_gameObject?.m_transform;
-    public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
-    public bool CompareTag(string tag) => m_gameObject.tag == tag;
     internal override string GetName() => m_gameObject != null ? m_gameObject.name : base.GetName();
     internal override void SetName(string value) { if (m_gameObject != null) m_gameObject.name = value; else base.SetName(value); }
 
@@ -160,12 +151,9 @@ public class Component : Object
 
     public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
     public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-    public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-    public Component[] GetComponents(Type type) => m_gameObject.GetComponents(type);
     public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-    public void GetComponentsInChildren<T>(List<T> results) => m_gameObject.GetComponentsInChildren(false, results);
     public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInChildren(includeInactive, results);
     public T GetComponentInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentInParent<T>(includeInactive);
     public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
@@ -215,11 +203,6 @@ public class MonoBehaviour : Behaviour
     }
 
     public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_owner == this) routine.Finish(); }
-
-    public void StopCoroutine(IEnumerator routine)
-    {
-        foreach (Coroutine c in Engine.s_coroutines.ToArray()) if (c.m_owner == this && c.m_routine == routine) c.Finish();
-    }
 
     public void StopAllCoroutines()
     {

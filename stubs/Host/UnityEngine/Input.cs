@@ -10,8 +10,6 @@ public static class Input
     private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
 
     public static Vector3 mousePosition { get; set; }
-    public static bool anyKey => s_held.Count > 0 || s_down.Count > 0;
-    public static bool anyKeyDown => s_down.Count > 0;
 
     /// <summary>Held, or pressed this frame.</summary>
     public static bool GetKey(KeyCode key) => s_held.Contains(key) || s_down.Contains(key);
@@ -19,7 +17,6 @@ public static class Input
     public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
     public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
     public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
     /// <summary>Stand-in only: holds or releases a key; a change also counts as pressed (or released) this frame.</summary>
     public static void SetKey(KeyCode key, bool held)

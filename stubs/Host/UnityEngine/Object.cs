@@ -22,17 +22,6 @@ public sealed class DefaultExecutionOrder : Attribute
     public int order { get; }
 }
 
-[AttributeUsage(AttributeTargets.Field)]
-public sealed class SerializeField : Attribute { }
-
-/// <summary>AddComponent adds the named component first when the object lacks it.</summary>
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public sealed class RequireComponent : Attribute
-{
-    public Type m_Type0;
-    public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-}
-
 public class Object
 {
     private static int s_nextId;
@@ -63,7 +52,6 @@ public class Object
     }
 
     public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) Engine.DestroyNow(obj); }
-    public static void DontDestroyOnLoad(Object target) { }
 
     public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
 
@@ -80,15 +68,13 @@ public class Object
         return found.ToArray();
     }
 
-    public static T FindObjectOfType<T>() where T : Object { T[] all = FindObjectsByType<T>(FindObjectsSortMode.None); return all.Length > 0 ? all[0] : null; }
-
     public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null);
 
     /// <summary>The copy keeps its local position, rotation and scale under the new parent.</summary>
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent);
 
     // Instantiate copies a GameObject hierarchy (or a component's, returning the copied component) like this:
-    // every GameObject with its name, active state, layer, tag and hideFlags; every component as a new instance of its
+    // every GameObject with its name, active state, layer and hideFlags; every component as a new instance of its
     // class (its constructor and field initializers run), then each instance field of the class and its base classes,
     // public or private, except [NonSerialized] ones: values and strings as they are; references to GameObjects and
     // components inside the hierarchy point at their copies, other Object references are shared; arrays and List<T>
@@ -126,7 +112,7 @@ public class Object
 
     private static GameObject CopyTree(GameObject source, Dictionary<object, object> map, List<KeyValuePair<Component, Component>> pairs)
     {
-        var go = new GameObject(source.name, true) { layer = source.layer, tag = source.tag, hideFlags = source.hideFlags };
+        var go = new GameObject(source.name, true) { layer = source.layer, hideFlags = source.hideFlags };
         go.m_active = source.m_active;
         map[source] = go;
         foreach (Component c in source.m_components.ToArray())

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Texture, Texture2D, Sprite, Material, Shader, ImageConversion and their enums: images hold
+// Stand-in for UnityEngine's Texture, Texture2D, Sprite, Material, ImageConversion and their enums: images hold
 // their size and pixels; LoadImage reads a PNG's size from its header (no decoding) and refuses data that isn't PNG.
 using System;
 
@@ -7,7 +7,6 @@ namespace UnityEngine;
 public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
 public enum FilterMode { Point, Bilinear, Trilinear }
 public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-public enum SpriteMeshType { FullRect, Tight }
 
 public class Texture : Object
 {
@@ -22,12 +21,9 @@ public sealed class Texture2D : Texture
 {
     private Color[] m_pixels;
 
-    public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { format = textureFormat; Reinitialize(width, height); }
+    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => Reinitialize(width, height);
 
-    public TextureFormat format { get; }
-
-    public bool Reinitialize(int width, int height)
+    internal bool Reinitialize(int width, int height)
     {
         m_width = width;
         m_height = height;
@@ -41,9 +37,6 @@ public sealed class Texture2D : Texture
         Array.Copy(colors, m_pixels, colors.Length);
     }
 
-    public void SetPixel(int x, int y, Color color) => m_pixels[y * m_width + x] = color;
-    public Color GetPixel(int x, int y) => m_pixels[y * m_width + x];
-    public Color[] GetPixels() => (Color[])m_pixels.Clone();
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 }
 
@@ -53,30 +46,18 @@ public sealed class Sprite : Object
     public Rect rect { get; private set; }
     public Rect textureRect => rect;
     public Vector2 textureRectOffset => Vector2.zero;
-    /// <summary>In pixels from the rect's lower-left corner.</summary>
-    public Vector2 pivot { get; private set; }
     public float pixelsPerUnit { get; private set; }
     /// <summary>Left, bottom, right, top, in pixels.</summary>
     public Vector4 border { get; private set; }
 
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-        Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
-        new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border };
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
+        new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit };
 }
 
-public sealed class Shader : Object
-{
-    public static Shader Find(string name) => new Shader { name = name };
-}
-
+/// <summary>Only carried from one graphic to another.</summary>
 public class Material : Object
 {
-    public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
-    public Material(Material source) { shader = source.shader; name = source.name; color = source.color; }
-    public Shader shader { get; set; }
-    public Color color { get; set; } = Color.white;
+    public Material(Material source) { name = source.name; }
 }
 
 public static class ImageConversion

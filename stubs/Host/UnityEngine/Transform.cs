@@ -130,7 +130,6 @@ public class Transform : Component, IEnumerable
 public sealed class RectTransform : Transform
 {
     public enum Axis { Horizontal, Vertical }
-    public enum Edge { Left, Right, Top, Bottom }
 
     private Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f), m_AnchorMax = new Vector2(0.5f, 0.5f), m_Pivot = new Vector2(0.5f, 0.5f);
     private Vector2 m_SizeDelta = new Vector2(100f, 100f), m_AnchoredPosition;
@@ -186,39 +185,20 @@ public sealed class RectTransform : Transform
         m_SizeDelta = sizeDelta;
     }
 
-    public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-    {
-        int i = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-        bool end = edge == Edge.Top || edge == Edge.Right;
-        m_AnchorMin[i] = m_AnchorMax[i] = end ? 1f : 0f;
-        m_SizeDelta[i] = size;
-        m_AnchoredPosition[i] = end ? -inset - size * (1f - m_Pivot[i]) : inset + size * m_Pivot[i];
-    }
-
-    public void ForceUpdateRectTransforms() { }
-
-    /// <summary>Bottom-left, top-left, top-right, bottom-right.</summary>
-    public void GetLocalCorners(Vector3[] fourCornersArray)
-    {
-        Rect r = rect;
-        fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
-        fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0f);
-        fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
-        fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0f);
-    }
-
+    /// <summary>Bottom-left, top-left, top-right, bottom-right, in world space.</summary>
     public void GetWorldCorners(Vector3[] fourCornersArray)
     {
-        GetLocalCorners(fourCornersArray);
-        for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
+        Rect r = rect;
+        fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
+        fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
+        fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
+        fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
     }
 }
 
 /// <summary>Screen-space overlay: screen points are world points, whatever the camera.</summary>
 public static class RectTransformUtility
 {
-    public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
-
     public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) =>
         ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local) && rect.rect.Contains(local);
 
@@ -228,13 +208,5 @@ public static class RectTransformUtility
         return true;
     }
 
-    public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
-    {
-        worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect.position.z);
-        return true;
-    }
-
     public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => worldPoint;
-    public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas) => rectTransform.rect;
-    public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas) => point;
 }
