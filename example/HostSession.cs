@@ -41,8 +41,9 @@ namespace Example
             var assemblies = new List<Assembly>();
             foreach (string name in with ?? Enumerable.Empty<string>())
                 assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "plugins", name + ".dll")));
-            assemblies.Add(Assembly.Load(new AssemblyName("VanillaInventoryPlus")));
-            Plugin = Chainloader.LoadPlugins(assemblies.ToArray()).Last();
+            Assembly plugin = Assembly.Load(new AssemblyName("VanillaInventoryPlus"));
+            assemblies.Add(plugin);
+            Plugin = Chainloader.LoadPlugins(assemblies.ToArray()).Last(p => p.GetType().Assembly == plugin);
             Player = new GameObject("Player").AddComponent<Player>();
             Console = new GameObject("Console").AddComponent<Terminal>();
             new GameObject("InventoryGui").AddComponent<InventoryGui>();
@@ -97,7 +98,7 @@ namespace Example
                 case "click": Click(Find(a[0])); break;
                 case "hover": Hover(Find(a[0])); break;
                 case "unhover": Unhover(); Say("unhovered"); break;
-                case "drag": Drag(Find(a[0]), F(a[1]), F(a[2]), a.Length > 3 ? int.Parse(a[3], Inv) : 5); break;
+                case "drag": Drag(a[0], F(a[1]), F(a[2]), a.Length > 3 ? int.Parse(a[3], Inv) : 5); break;
                 case "key": Input.PressKey(Key(a[0])); Engine.Step(); Say("pressed " + a[0]); break;
                 case "hold": Input.SetKey(Key(a[0]), true); Engine.Step(); Say("holding " + a[0]); break;
                 case "release": Input.SetKey(Key(a[0]), false); Engine.Step(); Say("released " + a[0]); break;
@@ -109,7 +110,7 @@ namespace Example
                     break;
                 }
                 case "lang": Localization.instance.SetLanguage(a[0]); Say("language " + a[0]); break;
-                case "set": Set(a[0], string.Join(" ", a.Skip(1))); break;
+                case "set": Set(a[0], string.Join(" ", a.Skip(1))); Engine.Step(); break;
                 case "frames": Frames(int.Parse(a[0], Inv)); break;
                 case "wait": for (float left = F(a[0]); left > 0f; left -= 0.1f) Engine.Step(0.1f); break;
                 case "print": Print(a); break;
@@ -175,19 +176,23 @@ namespace Example
         /// <summary>filter ID NAME... [priority=0..2]: sets what the storage-filter plug-in lets the chest accept.</summary>
         private void Filter(string[] a)
         {
-            Type filters = Type.GetType("VanillaChestItemCategory.StorageFilterCore, VanillaChestItemCategory");
+            // Among this session's plug-ins (an assembly loaded by an earlier session in the same process doesn't count).
+            Type filters = Chainloader.PluginInfos.Values.Select(p => p.Instance.GetType().Assembly.GetType("VanillaChestItemCategory.StorageFilterCore"))
+                .FirstOrDefault(t => t != null);
             if (filters == null) { Say("no storage-filter plug-in loaded"); return; }
             string[] names = a.Skip(1).Where(w => !w.Contains('=')).ToArray();
             filters.GetMethod("SetFilter").Invoke(null, new object[] { _chests[a[0]], names, int.Parse(Option(a, "priority", "1"), Inv) });
             Say($"chest {a[0]} accepts {string.Join(", ", names)}");
         }
 
-        /// <summary>The object a person points at: by name (or path) among the active objects of the screen, else the inactive.</summary>
+        /// <summary>The object a person points at: by name (or path) among the active objects of the screen (first those open to
+        /// the pointer: no CanvasGroup above them blocks raycasts), else the inactive.</summary>
         private GameObject Find(string name)
         {
             var all = Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
                 .Where(t => name.Contains('/') ? PathOf(t).EndsWith("/" + name, StringComparison.Ordinal) || PathOf(t) == name : t.name == name).ToList();
-            all = all.OrderByDescending(t => Gui != null && t.IsChildOf(Gui.transform)).ThenByDescending(t => t.gameObject.activeInHierarchy).ToList();
+            all = all.OrderByDescending(t => Gui != null && t.IsChildOf(Gui.transform)).ThenByDescending(t => t.gameObject.activeInHierarchy)
+                .ThenByDescending(t => t.GetComponentsInParent<CanvasGroup>().All(g => g.blocksRaycasts)).ToList();
             var found = all.FirstOrDefault();
             if (found == null) throw new ArgumentException("no object named " + name);
             return found.gameObject;
@@ -253,10 +258,12 @@ namespace Example
         }
 
         /// <summary>Holds the configured drag modifier, presses on NAME and moves the mouse by DX, DY in steps, then lets go.</summary>
-        private void Drag(GameObject go, float dx, float dy, int steps)
+        private void Drag(string name, float dx, float dy, int steps)
         {
             var modifier = Plugin.Config.FirstOrDefault(e => e.Key.Key == "ModuleDragModifier").Value?.BoxedValue is KeyCode k ? k : KeyCode.None;
-            if (modifier != KeyCode.None) Input.SetKey(modifier, true);
+            // Holding the modifier first lets what shows only then (a drag surface) take its place before the press.
+            if (modifier != KeyCode.None) { Input.SetKey(modifier, true); Engine.Step(); }
+            GameObject go = Find(name);
             Vector2 start = ScreenRect(go).center;
             Input.mousePosition = start;
             Engine.Step();
@@ -265,6 +272,7 @@ namespace Example
             var down = ExecuteEvents.GetEventHandler<IPointerDownHandler>(go);
             if (down != null) ExecuteEvents.Execute(down, data, ExecuteEvents.pointerDownHandler);
             var target = ExecuteEvents.GetEventHandler<IDragHandler>(go) ?? ExecuteEvents.GetEventHandler<IBeginDragHandler>(go);
+            bool found = target != null; // the dragged object may be gone once dropped (a mirror row dragged out)
             if (target != null)
             {
                 data.pointerDrag = target;
@@ -280,20 +288,29 @@ namespace Example
                     ExecuteEvents.Execute(target, data, ExecuteEvents.dragHandler);
                     Engine.Step();
                 }
-                ExecuteEvents.Execute(target, data, ExecuteEvents.endDragHandler);
-                data.dragging = false;
             }
             Input.SetMouseButton(0, false);
             var up = ExecuteEvents.GetEventHandler<IPointerUpHandler>(go);
             if (up != null) ExecuteEvents.Execute(up, data, ExecuteEvents.pointerUpHandler);
+            // As Unity's input module on release: the object pressed and dragged is clicked when the pointer is still over
+            // it, then the drag ends.
+            var click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
+            if (target != null && target == (down ?? click) && click != null && ScreenRect(click).Contains(Input.mousePosition))
+                ExecuteEvents.Execute(click, data, ExecuteEvents.pointerClickHandler);
+            if (target != null)
+            {
+                ExecuteEvents.Execute(target, data, ExecuteEvents.endDragHandler);
+                data.dragging = false;
+            }
             if (modifier != KeyCode.None) Input.SetKey(modifier, false);
             Frames(2);
-            Say(target != null ? $"dragged {go.name} by {dx},{dy}" : "nothing to drag on " + go.name);
+            Say(found ? $"dragged {go.name} by {dx},{dy}" : "nothing to drag on " + go.name);
         }
 
         private void Set(string name, string value)
         {
-            int dot = name.LastIndexOf('.');
+            // Sections hold no dot; keys may (per-module keys such as "API/coins.Mode").
+            int dot = name.IndexOf('.');
             ConfigEntryBase entry = Plugin.Config[name.Substring(0, dot), name.Substring(dot + 1)];
             entry.BoxedValue = TomlTypeConverter.ConvertToValue(value, entry.SettingType);
             Say($"{name} = {entry.GetSerializedValue()}");

@@ -38,6 +38,8 @@ namespace VanillaInventoryPlus
         internal static void Bind(ConfigFile config)
         {
             _config = config;
+            // Per-module entries belong to the file they were bound to.
+            ModuleEntries.Clear();
             // The dock entries are read and written in their readable form, so the converter must
             // exist before the first of them is bound.
             StatDockPositionCodec.Register();

@@ -1,6 +1,8 @@
 // Stand-in for BepInEx's Chainloader: loads BaseUnityPlugin classes with BepInPlugin from the assemblies it is
 // given, dependencies first (BepInDependency), records them in PluginInfos and creates each on its own
-// GameObject (its Awake runs). LoadPlugins and Reset are stand-in only.
+// GameObject (its Awake runs). An assembly asked for by name (Type.GetType("T, Name")) that the runtime doesn't find is
+// looked for among the loaded plug-ins' assemblies, as BepInEx resolves its plug-ins' assemblies. LoadPlugins and Reset
+// are stand-in only.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,6 +17,9 @@ namespace BepInEx.Bootstrap
         private static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+
+        static Chainloader() => AppDomain.CurrentDomain.AssemblyResolve += (sender, args) => PluginInfos.Values
+            .Select(info => info.Instance?.GetType().Assembly).FirstOrDefault(a => a != null && a.GetName().Name == new AssemblyName(args.Name).Name);
 
         /// <summary>Stand-in only: forgets every loaded plug-in (the objects themselves go with Engine.Reset).</summary>
         public static void Reset() => PluginInfos.Clear();

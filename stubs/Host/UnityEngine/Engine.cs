@@ -215,8 +215,9 @@ public sealed class Coroutine : YieldInstruction
         object wait = m_routine.Current;
         if (wait is IEnumerator nested) wait = m_owner.StartCoroutine(nested);
         m_wait = wait;
-        // Yielded inside a frame, it resumes in the next one; yielded between frames (by the host), in the next Step.
-        m_frame = Time.frameCount + (wait is WaitForEndOfFrame ? (Engine.s_inEndOfFrame ? 1 : 0) : (Engine.s_inStep ? 1 : 0));
+        // The host's input between frames belongs to the next Step (as the event system's Update): `yield return null`
+        // resumes in the frame after that one, WaitForEndOfFrame at its end (or the next frame's, when yielded there).
+        m_frame = Time.frameCount + (wait is WaitForEndOfFrame ? (Engine.s_inEndOfFrame ? 1 : 0) : 1);
         if (wait is WaitForSeconds seconds) m_until = Time.time + seconds.m_Seconds;
     }
 
