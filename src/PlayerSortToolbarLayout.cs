@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace VanillaInventoryPlus
 {
@@ -34,23 +33,10 @@ namespace VanillaInventoryPlus
         internal static GameObject Create(Transform player, int count, float width, float height, float spacing)
         {
             PlayerToolbarSide side = ModConfig.PlayerInventoryToolbarSide.Value;
-            bool vertical = ToolbarLayout.IsVertical(side);
-
-            GameObject toolbar = new GameObject("VIT_PlayerSortToolbar", typeof(RectTransform));
-            toolbar.transform.SetParent(player, false);
-            RectTransform rect = toolbar.GetComponent<RectTransform>();
-            float span = (vertical ? height : width) * count + spacing * Mathf.Max(0, count - 1);
-            rect.sizeDelta = vertical ? new Vector2(width, span) : new Vector2(span, height);
-
-            HorizontalOrVerticalLayoutGroup layout = vertical
-                ? toolbar.AddComponent<VerticalLayoutGroup>()
-                : (HorizontalOrVerticalLayoutGroup)toolbar.AddComponent<HorizontalLayoutGroup>();
-            layout.spacing = spacing;
-            layout.childForceExpandWidth = false;
-            layout.childForceExpandHeight = false;
-
-            toolbar.AddComponent<PlayerToolbarFollower>().Setup(rect, player as RectTransform, side);
-            return toolbar;
+            RectTransform rect = ToolbarLayout.CreateBar("VIT_PlayerSortToolbar", player, count, width, height, spacing,
+                ToolbarLayout.IsVertical(side));
+            rect.gameObject.AddComponent<PlayerToolbarFollower>().Setup(rect, player as RectTransform, side);
+            return rect.gameObject;
         }
 
         internal static float GetInsideRequiredPadding() => InsideRequiredPadding;

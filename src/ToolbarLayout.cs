@@ -29,11 +29,22 @@ namespace VanillaInventoryPlus
         internal static GameObject Create(Transform container, int count, float width, float height)
         {
             ToolbarSide side = ModConfig.ContainerToolbarSide.Value;
-            float spacing = ModConfig.ContainerToolbarSpacing.Value;
-            bool vertical = IsVertical(side);
+            RectTransform rect = CreateBar("VIT_ContainerToolbar", container, count, width, height,
+                ModConfig.ContainerToolbarSpacing.Value, IsVertical(side));
+            if (IsVertical(side)) PositionVertical(rect, side);
+            rect.gameObject.AddComponent<StorageToolbarFollower>().Setup(rect, container as RectTransform, side);
+            return rect.gameObject;
+        }
 
-            GameObject toolbar = new GameObject("VIT_ContainerToolbar", typeof(RectTransform));
-            toolbar.transform.SetParent(container, false);
+        /// <summary>
+        /// A toolbar object sized for its buttons and laying them out in a row or, on a vertical
+        /// side, in a column; shared by both toolbars.
+        /// </summary>
+        internal static RectTransform CreateBar(string name, Transform parent, int count, float width, float height,
+            float spacing, bool vertical)
+        {
+            GameObject toolbar = new GameObject(name, typeof(RectTransform));
+            toolbar.transform.SetParent(parent, false);
             RectTransform rect = toolbar.GetComponent<RectTransform>();
             // Spacing only between buttons: three 30-wide buttons with spacing 4 give 98.
             float span = (vertical ? height : width) * count + spacing * Mathf.Max(0, count - 1);
@@ -45,10 +56,7 @@ namespace VanillaInventoryPlus
             layout.spacing = spacing;
             layout.childForceExpandWidth = false;
             layout.childForceExpandHeight = false;
-
-            if (vertical) PositionVertical(rect, side);
-            toolbar.AddComponent<StorageToolbarFollower>().Setup(rect, container as RectTransform, side);
-            return toolbar;
+            return rect;
         }
 
         internal static float GetCustomButtonScale(bool storage) => 1f;

@@ -22,10 +22,13 @@ namespace VanillaInventoryPlus.Tests
             UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
                 .Where(t => t.name == name).Select(t => t.gameObject).OrderByDescending(g => g.activeInHierarchy).FirstOrDefault();
 
-        internal static Rect Rect(string name)
+        internal static Rect Rect(string name) => Rect(Find(name).transform);
+
+        /// <summary>A UI object's rect in screen pixels.</summary>
+        internal static Rect Rect(Transform t)
         {
             var corners = new Vector3[4];
-            Find(name).GetComponent<RectTransform>().GetWorldCorners(corners);
+            ((RectTransform)t).GetWorldCorners(corners);
             return UnityEngine.Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
         }
     }

@@ -13,12 +13,7 @@ namespace VanillaInventoryPlus.Tests
     {
         private static string Cfg(HostSession host) => File.ReadAllText(host.Plugin.Config.ConfigFilePath);
 
-        private static Rect Rect(HostSession host, string path)
-        {
-            var corners = new Vector3[4];
-            ((RectTransform)host.Gui.transform.Find(path)).GetWorldCorners(corners);
-            return UnityEngine.Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
-        }
+        private static Rect Rect(HostSession host, string path) => Host.Rect(host.Gui.transform.Find(path));
 
         [Theory]
         [InlineData("VIT_PlayerBackgroundToggle", "root/Player/Bkg", "ExtendPlayerBackground")]

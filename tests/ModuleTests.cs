@@ -17,13 +17,6 @@ namespace VanillaInventoryPlus.Tests
         private static float Alpha(Transform t) => t.GetComponent<CanvasGroup>()?.alpha ?? 1f;
         private static bool Marked(string radio) => Host.Find(radio).transform.Find("Ring/Selected").gameObject.activeSelf;
 
-        private static Rect Bounds(Transform t)
-        {
-            var corners = new Vector3[4];
-            ((RectTransform)t).GetWorldCorners(corners);
-            return Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
-        }
-
         private static string DragTo(string name, Vector2 to)
         {
             Vector2 by = to - Host.Rect(name).center;
@@ -95,12 +88,12 @@ namespace VanillaInventoryPlus.Tests
             Assert.Equal(0f, Alpha(armor));
             host.RunAll("click ArmorStatVisibility\nframes 2");
             Assert.Equal(1f, Alpha(armor));
-            Rect own = Bounds(armor);
+            Rect own = Host.Rect(armor);
             host.RunAll("set Stats.PlayerArmorDock Bottom1\nframes 2");
-            Assert.NotEqual(own, Bounds(armor));
+            Assert.NotEqual(own, Host.Rect(armor));
             host.RunAll("click ArmorStatReset\nframes 2");
             Assert.Contains("PlayerArmorDock = Default", Cfg(host));
-            Assert.Equal(own, Bounds(armor));
+            Assert.Equal(own, Host.Rect(armor));
         }
 
         [Fact]
@@ -136,7 +129,7 @@ namespace VanillaInventoryPlus.Tests
             using var host = Host.Start();
             Transform armor = Window(host).Find("Armor");
             host.RunAll("set Player.ExtendPlayerBackground true\nopen");
-            Rect bkg = Bounds(Window(host).Find("Bkg")), grid = Bounds(Window(host).Find("PlayerGrid"));
+            Rect bkg = Host.Rect(Window(host).Find("Bkg")), grid = Host.Rect(Window(host).Find("PlayerGrid"));
             host.Run(DragTo("VIT_ModuleHandle_Armor", new Vector2(bkg.xMin + 100f, (bkg.yMin + grid.yMin) / 2f)));
             Assert.True(Host.Find("Module_Armor").activeInHierarchy);
             Assert.Equal(0f, Alpha(armor));

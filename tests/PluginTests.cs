@@ -39,12 +39,7 @@ namespace VanillaInventoryPlus.Tests
         private static string Items(Inventory inventory) =>
             string.Join(" ", inventory.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).Select(i => $"{i.m_shared.m_name}{i.m_stack}@{i.m_gridPos.x},{i.m_gridPos.y}"));
 
-        private static Rect Player(HostSession host, string path)
-        {
-            var corners = new Vector3[4];
-            ((RectTransform)host.Gui.transform.Find("root/Player/" + path)).GetWorldCorners(corners);
-            return Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
-        }
+        private static Rect Player(HostSession host, string path) => Host.Rect(host.Gui.transform.Find("root/Player/" + path));
 
         private static bool Active(string name) => Host.Find(name)?.activeInHierarchy == true;
 

@@ -31,8 +31,8 @@ namespace VanillaInventoryPlus.Tests
                     host.RunAll($"set Storage.ContainerToolbarSide {side}\nset Storage.StorageToolbarPlacement {placement}\n" +
                         $"set Player.PlayerInventoryToolbarSide {side}\nset Player.PlayerToolbarPlacement {placement}\nframes 3");
                     var gui = host.Gui.transform;
-                    AssertPlaced(Host.Rect("VIT_ContainerToolbar"), Rect(gui.Find("root/Player/Container/Bkg")), side, placement);
-                    AssertPlaced(Host.Rect("VIT_PlayerSortToolbar"), Rect(gui.Find("root/Player/Bkg")), side, placement);
+                    AssertPlaced(Host.Rect("VIT_ContainerToolbar"), Host.Rect(gui.Find("root/Player/Container/Bkg")), side, placement);
+                    AssertPlaced(Host.Rect("VIT_PlayerSortToolbar"), Host.Rect(gui.Find("root/Player/Bkg")), side, placement);
                 }
         }
 
@@ -46,13 +46,6 @@ namespace VanillaInventoryPlus.Tests
             Rect after = Host.Rect("VIT_PlayerSortToolbar");
             Assert.Equal(before.x + 25f, after.x, 1);
             Assert.Equal(before.y - 10f, after.y, 1);
-        }
-
-        private static Rect Rect(Transform t)
-        {
-            var corners = new Vector3[4];
-            ((RectTransform)t).GetWorldCorners(corners);
-            return UnityEngine.Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
         }
 
         [Fact]
