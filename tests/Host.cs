@@ -22,6 +22,9 @@ namespace VanillaInventoryPlus.Tests
             UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
                 .Where(t => t.name == name).Select(t => t.gameObject).OrderByDescending(g => g.activeInHierarchy).FirstOrDefault();
 
+        /// <summary>The plug-in's .cfg file as saved.</summary>
+        internal static string Cfg(HostSession host) => File.ReadAllText(host.Plugin.Config.ConfigFilePath);
+
         internal static Rect Rect(string name) => Rect(Find(name).transform);
 
         /// <summary>A UI object's rect in screen pixels.</summary>

@@ -16,7 +16,7 @@ namespace VanillaInventoryPlus.Tests
         {
             using var host = Host.Start();
             Assert.Contains(Logger.Lines, l => l.EndsWith("Vanilla Inventory Plus 1.3.2 loaded!"));
-            string cfg = File.ReadAllText(host.Plugin.Config.ConfigFilePath);
+            string cfg = Host.Cfg(host);
             Assert.Contains("ShowSortNameButton = true", cfg);
             Assert.Contains("PlayerArmorDock = Default", cfg);
             var awake = AccessTools.Method(typeof(InventoryGui), "Awake");
@@ -69,7 +69,7 @@ namespace VanillaInventoryPlus.Tests
             host.Run("frames 2");
             Assert.Null(Host.Find("VIT_SortName"));
             Assert.NotNull(Host.Find("VIT_SortWeight"));
-            Assert.Contains("ShowSortNameButton = false", File.ReadAllText(host.Plugin.Config.ConfigFilePath));
+            Assert.Contains("ShowSortNameButton = false", Host.Cfg(host));
         }
 
         [Fact]

@@ -11,8 +11,6 @@ namespace VanillaInventoryPlus.Tests
     /// the grid, dock-target and flag-rail rules they rest on.</summary>
     public class LayoutTests
     {
-        private static string Cfg(HostSession host) => File.ReadAllText(host.Plugin.Config.ConfigFilePath);
-
         private static Rect Rect(HostSession host, string path) => Host.Rect(host.Gui.transform.Find(path));
 
         [Theory]
@@ -24,11 +22,11 @@ namespace VanillaInventoryPlus.Tests
             host.RunAll("chest 1 2 0 0\nopen 1");
             float height = Rect(host, bkg).height;
             host.RunAll($"click {toggle}\nframes 2");
-            Assert.Contains(key + " = true", Cfg(host));
+            Assert.Contains(key + " = true", Host.Cfg(host));
             Assert.Equal(height + 30f, Rect(host, bkg).height, 1);
             Assert.Equal(Quaternion.Euler(0f, 0f, 180f), Host.Find(toggle).transform.Find("ArrowVisual/Chevron").localRotation);
             host.RunAll($"click {toggle}\nframes 2");
-            Assert.Contains(key + " = false", Cfg(host));
+            Assert.Contains(key + " = false", Host.Cfg(host));
             Assert.Equal(height, Rect(host, bkg).height, 1);
         }
 
@@ -64,7 +62,7 @@ namespace VanillaInventoryPlus.Tests
             host.RunAll("chest 1 2 0 0\nset Player.ExtendPlayerBackground true\nopen 1");
             Rect before = Host.Rect(bar);
             host.Run($"drag {surface} {dx} {dy}");
-            Assert.Contains(saved, Cfg(host));
+            Assert.Contains(saved, Host.Cfg(host));
             Rect after = Host.Rect(bar);
             Assert.True(Vector2.Distance(after.center, before.center + new Vector2(dx, dy)) < Vector2.Distance(before.center, after.center),
                 $"{bar} moved toward the drop: {before} -> {after}");
@@ -80,10 +78,10 @@ namespace VanillaInventoryPlus.Tests
         {
             using var host = Host.Start();
             host.RunAll($"give Wood 5\nchest 1 2 0 0\nset Storage.ExtendStorageBackground true\nopen 1\n{setup}");
-            string cfg = Cfg(host);
+            string cfg = Host.Cfg(host);
             Rect before = Host.Rect(moved);
             host.Run($"drag {name} {dx} {dy}");
-            Assert.Equal(cfg, Cfg(host));
+            Assert.Equal(cfg, Host.Cfg(host));
             Assert.Equal(before, Host.Rect(moved));
         }
 
@@ -107,7 +105,7 @@ namespace VanillaInventoryPlus.Tests
             Input.SetMouseButton(0, false);
             host.Run("frames 2");
             Assert.Equal(before, Host.Rect("VIT_PlayerSortToolbar"));
-            Assert.Contains("PlayerInventoryToolbarSide = DownRight", Cfg(host));
+            Assert.Contains("PlayerInventoryToolbarSide = DownRight", Host.Cfg(host));
         }
 
         [Theory]
@@ -144,12 +142,12 @@ namespace VanillaInventoryPlus.Tests
             float bottom = Rect(host, "root/Player/Container/Bkg").yMin, gridBottom = Rect(host, "root/Player/Container/ContainerGrid").yMin;
             float footer = (bottom + gridBottom) / 2f;
             host.Run($"drag VIT_TakeAll 0 {footer - outside.center.y}");
-            Assert.Contains("TakeAllInside = true", Cfg(host));
+            Assert.Contains("TakeAllInside = true", Host.Cfg(host));
             Rect inside = Host.Rect("VIT_TakeAll");
             Assert.Equal(outside.center.x, inside.center.x, 1);
             Assert.True(inside.yMin >= bottom && inside.yMax <= gridBottom, $"{inside} in the footer {bottom}..{gridBottom}");
             host.Run($"drag VIT_TakeAll 0 {outside.center.y - footer}");
-            Assert.Contains("TakeAllInside = false", Cfg(host));
+            Assert.Contains("TakeAllInside = false", Host.Cfg(host));
             Assert.Equal(outside, Host.Rect("VIT_TakeAll"));
         }
 

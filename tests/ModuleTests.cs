@@ -12,7 +12,6 @@ namespace VanillaInventoryPlus.Tests
     /// J25), other plug-ins' modules (J28), and the dock, lane and registry rules they rest on.</summary>
     public class ModuleTests
     {
-        private static string Cfg(HostSession host) => File.ReadAllText(host.Plugin.Config.ConfigFilePath);
         private static Transform Window(HostSession host) => host.Gui.transform.Find("root/Player");
         private static float Alpha(Transform t) => t.GetComponent<CanvasGroup>()?.alpha ?? 1f;
         private static bool Marked(string radio) => Host.Find(radio).transform.Find("Ring/Selected").gameObject.activeSelf;
@@ -52,14 +51,14 @@ namespace VanillaInventoryPlus.Tests
         {
             using var host = Host.Start();
             host.RunAll($"chest 1 2 0 0\nopen 1\nclick {options}\nclick Position_LeftTop");
-            Assert.Contains($"{side} = LeftTop", Cfg(host));
+            Assert.Contains($"{side} = LeftTop", Host.Cfg(host));
             Assert.True(Marked("Position_LeftTop"));
             Assert.False(Marked("Position_DownRight"));
             host.Run("click Additional_0");
-            Assert.DoesNotContain($"{placement} = Inside", Cfg(host));
+            Assert.DoesNotContain($"{placement} = Inside", Host.Cfg(host));
             host.RunAll("click Position_DownLeft\nclick Additional_0");
-            Assert.Contains($"{side} = DownLeft", Cfg(host));
-            Assert.Contains($"{placement} = Inside", Cfg(host));
+            Assert.Contains($"{side} = DownLeft", Host.Cfg(host));
+            Assert.Contains($"{placement} = Inside", Host.Cfg(host));
             Assert.True(Marked("Additional_0"));
             Assert.False(Marked("Additional_1"));
         }
@@ -69,11 +68,11 @@ namespace VanillaInventoryPlus.Tests
         {
             using var host = Host.Start();
             host.RunAll("open\nclick VIT_PlayerToolbarPlacementOptions\nclick ToolbarButtonVisibility_3\nframes 2");
-            Assert.Contains("ShowNearbyStashButton = false", Cfg(host));
+            Assert.Contains("ShowNearbyStashButton = false", Host.Cfg(host));
             Assert.Null(Host.Find("VIT_StashNearby"));
             Assert.Equal(0.5f, Alpha(Host.Find("ToolbarButtonVisibility_3").transform));
             host.RunAll("click ToolbarButtonVisibility_3\nframes 2");
-            Assert.Contains("ShowNearbyStashButton = true", Cfg(host));
+            Assert.Contains("ShowNearbyStashButton = true", Host.Cfg(host));
             Assert.NotNull(Host.Find("VIT_StashNearby"));
             Assert.Equal(1f, Alpha(Host.Find("ToolbarButtonVisibility_3").transform));
         }
@@ -84,7 +83,7 @@ namespace VanillaInventoryPlus.Tests
             using var host = Host.Start();
             Transform armor = Window(host).Find("Armor");
             host.RunAll("open\nclick VIT_PlayerToolbarPlacementOptions\nclick ArmorStatVisibility\nframes 2");
-            Assert.Contains("PlayerArmorDisplay = Hidden", Cfg(host));
+            Assert.Contains("PlayerArmorDisplay = Hidden", Host.Cfg(host));
             Assert.Equal(0f, Alpha(armor));
             host.RunAll("click ArmorStatVisibility\nframes 2");
             Assert.Equal(1f, Alpha(armor));
@@ -92,7 +91,7 @@ namespace VanillaInventoryPlus.Tests
             host.RunAll("set Stats.PlayerArmorDock Bottom1\nframes 2");
             Assert.NotEqual(own, Host.Rect(armor));
             host.RunAll("click ArmorStatReset\nframes 2");
-            Assert.Contains("PlayerArmorDock = Default", Cfg(host));
+            Assert.Contains("PlayerArmorDock = Default", Host.Cfg(host));
             Assert.Equal(own, Host.Rect(armor));
         }
 
@@ -103,7 +102,7 @@ namespace VanillaInventoryPlus.Tests
             host.Run("open");
             Rect own = Host.Rect("Armor");
             host.Run("drag VIT_ModuleHandle_Armor 0 -100");
-            Assert.Matches(@"PlayerArmorDock = Free\(-?[\d.]+;-?[\d.]+;TR;Side\)", Cfg(host));
+            Assert.Matches(@"PlayerArmorDock = Free\(-?[\d.]+;-?[\d.]+;TR;Side\)", Host.Cfg(host));
             Assert.Equal(own.center.y - 100f, Host.Rect("Armor").center.y, 1);
         }
 
@@ -119,7 +118,7 @@ namespace VanillaInventoryPlus.Tests
             host.RunAll(setup + "\nopen");
             Rect own = Host.Rect("Armor");
             host.Run($"drag VIT_ModuleHandle_Armor {dx} {dy}");
-            Assert.Contains("PlayerArmorDock = Default", Cfg(host));
+            Assert.Contains("PlayerArmorDock = Default", Host.Cfg(host));
             Assert.Equal(own, Host.Rect("Armor"));
         }
 
@@ -133,12 +132,12 @@ namespace VanillaInventoryPlus.Tests
             host.Run(DragTo("VIT_ModuleHandle_Armor", new Vector2(bkg.xMin + 100f, (bkg.yMin + grid.yMin) / 2f)));
             Assert.True(Host.Find("Module_Armor").activeInHierarchy);
             Assert.Equal(0f, Alpha(armor));
-            string cfg = Cfg(host);
+            string cfg = Host.Cfg(host);
             Assert.Contains("PlayerArmorDisplay = MirrorInside", cfg);
             Assert.Contains("root/Player/Armor.Order = 0", cfg);
             Assert.Contains("root/Player/Armor.CompactPosition = 0", cfg);
             host.Run(DragTo("Module_Armor", new Vector2(bkg.xMax + 40f, bkg.center.y)));
-            Assert.Contains("PlayerArmorDisplay = Original", Cfg(host));
+            Assert.Contains("PlayerArmorDisplay = Original", Host.Cfg(host));
             Assert.True(ModConfig.PlayerArmorDock.Value.IsFree);
             Assert.Equal(1f, Alpha(armor));
             Assert.False(Host.Find("Module_Armor")?.activeInHierarchy ?? false);
@@ -196,7 +195,7 @@ namespace VanillaInventoryPlus.Tests
             Assert.Equal(0f, Alpha(coins));
             host.RunAll("set PlayerModules.API/coins.Mode Original\nframes 2\ndrag VIT_ModuleHandle_Coins 0 -40");
             Assert.Equal(1f, Alpha(coins));
-            Assert.Contains("API/coins.Position = Free(", Cfg(host));
+            Assert.Contains("API/coins.Position = Free(", Host.Cfg(host));
             host.RunAll("set Player.ExtendPlayerBackground true\nset PlayerModules.API/coins.Mode MirrorInside\nwait 1");
             Assert.True(Host.Find("Module_Coins").activeInHierarchy);
             Assert.Equal(0f, Alpha(coins));
@@ -208,7 +207,7 @@ namespace VanillaInventoryPlus.Tests
             using var host = Host.Start();
             RectTransform fish = AddPanel(Window(host), "Fish", new Vector2(340f, 0f));
             host.RunAll("open\nwait 1");
-            Assert.Contains("root/Player/Fish.Order = 20", Cfg(host));
+            Assert.Contains("root/Player/Fish.Order = 20", Host.Cfg(host));
             host.RunAll("set PlayerModules.root/Player/Fish.Mode Hidden\nframes 2");
             Assert.Equal(0f, Alpha(fish));
         }
@@ -230,7 +229,7 @@ namespace VanillaInventoryPlus.Tests
             RectTransform grid = AddPanel(window, "Grid", new Vector2(340f, -90f));
             grid.gameObject.AddComponent<InventoryGrid>();
             Assert.False(InventoryStatModules.Register(grid.gameObject, false, "grid"));
-            Assert.DoesNotContain("API/outside", Cfg(host));
+            Assert.DoesNotContain("API/outside", Host.Cfg(host));
         }
 
         [Fact]
