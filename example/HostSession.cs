@@ -13,6 +13,8 @@ using BepInEx.Configuration;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using VanillaInventoryPlus;
 using Object = UnityEngine.Object;
 
 namespace Example
@@ -24,6 +26,7 @@ namespace Example
         private readonly Dictionary<string, Container> _chests = new Dictionary<string, Container>();
         private readonly StringBuilder _out = new StringBuilder();
         private GameObject _hovered;
+        private int _modules;
 
         public BaseUnityPlugin Plugin { get; }
         public Player Player { get; }
@@ -92,13 +95,14 @@ namespace Example
                     break;
                 }
                 case "filter": Filter(a); break;
+                case "module": Module(a[0], a.Contains("storage")); break;
                 case "drag-item": Gui.m_dragItem = a[0] == "none" ? null : Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == a[0]); Say("holding " + a[0]); break;
                 case "open": Gui.Show(a.Length > 0 ? _chests[a[0]] : null); Frames(3); Say(a.Length > 0 ? "opened chest " + a[0] : "opened inventory"); break;
                 case "close": Gui.Hide(); Frames(2); Say("closed"); break;
-                case "click": Click(Find(a[0])); break;
-                case "hover": Hover(Find(a[0])); break;
+                case "click": Click(Pointable(a[0])); break;
+                case "hover": Hover(Pointable(a[0])); break;
                 case "unhover": Unhover(); Say("unhovered"); break;
-                case "drag": Drag(a[0], F(a[1]), F(a[2]), a.Length > 3 ? int.Parse(a[3], Inv) : 5); break;
+                case "drag": Drag(a[0], F(a[1]), F(a[2]), a.Length > 3 && !a[3].Contains('=') ? int.Parse(a[3], Inv) : 5, Option(a, "press", null)); break;
                 case "key": Input.PressKey(Key(a[0])); Engine.Step(); Say("pressed " + a[0]); break;
                 case "hold": Input.SetKey(Key(a[0]), true); Engine.Step(); Say("holding " + a[0]); break;
                 case "release": Input.SetKey(Key(a[0]), false); Engine.Step(); Say("released " + a[0]); break;
@@ -185,6 +189,36 @@ namespace Example
             Say($"chest {a[0]} accepts {string.Join(", ", names)}");
         }
 
+        /// <summary>module ID [storage]: another plug-in's part: a plain panel named ID beside the player (or storage) window,
+        /// whose click prints "ID clicked", handed to the plug-in's InventoryStatModules.Register.</summary>
+        private void Module(string id, bool storage)
+        {
+            RectTransform panel = MakePanel(storage ? Gui.m_container : Gui.m_player, id, new Vector2(340f, -70f * _modules++));
+            panel.gameObject.AddComponent<Button>().onClick.AddListener(() => Say(id + " clicked"));
+            Say((InventoryStatModules.Register(panel.gameObject, storage, id) ? "registered " : "not registered ") + id);
+        }
+
+        /// <summary>A 64x64 stat panel centred at AT in PARENT: a bkg flag, an icon above, a value text.</summary>
+        public static RectTransform MakePanel(Transform parent, string name, Vector2 at)
+        {
+            var sprite = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0f, 0f, 4f, 4f), Vector2.zero, 100f);
+            sprite.name = "stat";
+            RectTransform Part(string part, Transform under, float anchorY, Vector2 position, float width, float height)
+            {
+                var rect = new GameObject(part, typeof(RectTransform)).GetComponent<RectTransform>();
+                rect.SetParent(under, false);
+                rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0.5f, anchorY);
+                rect.sizeDelta = new Vector2(width, height);
+                rect.anchoredPosition = position;
+                return rect;
+            }
+            RectTransform root = Part(name, parent, 0.5f, at, 64f, 64f);
+            Part("bkg", root, 0f, Vector2.zero, 64f, 30f).gameObject.AddComponent<Image>().sprite = sprite;
+            Part("icon", root, 1f, new Vector2(0f, -2f), 32f, 32f).gameObject.AddComponent<Image>().sprite = sprite;
+            Part("value", root, 0f, new Vector2(0f, 2f), 64f, 26f).gameObject.AddComponent<TextMeshProUGUI>().text = "7";
+            return root;
+        }
+
         /// <summary>The object a person points at: by name (or path) among the active objects of the screen (first those open to
         /// the pointer: no CanvasGroup above them blocks raycasts), else the inactive.</summary>
         private GameObject Find(string name)
@@ -196,6 +230,14 @@ namespace Example
             var found = all.FirstOrDefault();
             if (found == null) throw new ArgumentException("no object named " + name);
             return found.gameObject;
+        }
+
+        /// <summary>The object by name, refused when a CanvasGroup keeps it from raycasts, as Unity's raycaster does.</summary>
+        private GameObject Pointable(string name)
+        {
+            GameObject go = Find(name);
+            if (go.GetComponentsInParent<CanvasGroup>().Any(g => !g.blocksRaycasts)) throw new ArgumentException(name + " takes no pointer (hidden)");
+            return go;
         }
 
         private static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
@@ -257,8 +299,9 @@ namespace Example
             Engine.Step();
         }
 
-        /// <summary>Holds the configured drag modifier, presses on NAME and moves the mouse by DX, DY in steps, then lets go.</summary>
-        private void Drag(string name, float dx, float dy, int steps)
+        /// <summary>Holds the configured drag modifier, presses on NAME and moves the mouse by DX, DY in steps, then (after
+        /// pressing KEY for a frame, if given) lets go.</summary>
+        private void Drag(string name, float dx, float dy, int steps, string press)
         {
             var modifier = Plugin.Config.FirstOrDefault(e => e.Key.Key == "ModuleDragModifier").Value?.BoxedValue is KeyCode k ? k : KeyCode.None;
             // Holding the modifier first lets what shows only then (a drag surface) take its place before the press.
@@ -289,6 +332,7 @@ namespace Example
                     Engine.Step();
                 }
             }
+            if (press != null) { Input.PressKey(Key(press)); Engine.Step(); }
             Input.SetMouseButton(0, false);
             var up = ExecuteEvents.GetEventHandler<IPointerUpHandler>(go);
             if (up != null) ExecuteEvents.Execute(up, data, ExecuteEvents.pointerUpHandler);
@@ -339,7 +383,8 @@ namespace Example
         private void PrintUi(Transform t, int depth)
         {
             Rect r = ScreenRect(t.gameObject);
-            Say($"{new string(' ', depth * 2)}{t.name} {(t.gameObject.activeSelf ? "on" : "off")} [{r.xMin:0.#},{r.yMin:0.#} {r.width:0.#}x{r.height:0.#}]");
+            string state = !t.gameObject.activeSelf ? "off" : t.GetComponentsInParent<CanvasGroup>().Any(g => g.alpha == 0f) ? "hidden" : "on";
+            Say($"{new string(' ', depth * 2)}{t.name} {state} [{r.xMin:0.#},{r.yMin:0.#} {r.width:0.#}x{r.height:0.#}]");
             foreach (Transform child in t) PrintUi(child, depth + 1);
         }
     }

@@ -60,8 +60,8 @@ namespace VanillaInventoryPlus
             ContainerToolbarSide = Entry("Storage", "ContainerToolbarSide", ToolbarSide.DownRight, "Side of the storage window the toolbar is placed on.", rebuild);
             StorageToolbarPlacement = Entry("Storage", "StorageToolbarPlacement", ToolbarPlacement.Outside, "Toolbar placement relative to the window edge: Inside, OnBorder or Outside.", rebuild);
             ContainerToolbarSpacing = Entry("Storage", "ContainerToolbarSpacing", 2f, "Space between the toolbar buttons.", rebuild);
-            ContainerToolbarOffsetX = Entry("Storage", "ContainerToolbarOffsetX", 0f, "Extra horizontal offset of the toolbar.");
-            ContainerToolbarOffsetY = Entry("Storage", "ContainerToolbarOffsetY", 0f, "Extra vertical offset of the toolbar.");
+            ContainerToolbarOffsetX = Entry("Storage", "ContainerToolbarOffsetX", 0f, "Extra horizontal offset of the toolbar.", rebuild);
+            ContainerToolbarOffsetY = Entry("Storage", "ContainerToolbarOffsetY", 0f, "Extra vertical offset of the toolbar.", rebuild);
 
             ShowPlayerSortNameButton = Entry("Player", "ShowPlayerSortNameButton", true, "Show the sort by name button on the inventory toolbar.", rebuild);
             ShowPlayerSortWeightButton = Entry("Player", "ShowPlayerSortWeightButton", true, "Show the sort by weight button on the inventory toolbar.", rebuild);
@@ -71,8 +71,8 @@ namespace VanillaInventoryPlus
             PlayerInventoryToolbarSide = Entry("Player", "PlayerInventoryToolbarSide", PlayerToolbarSide.DownRight, "Side of the inventory window the toolbar is placed on.", rebuild);
             PlayerToolbarPlacement = Entry("Player", "PlayerToolbarPlacement", ToolbarPlacement.OnBorder, "Toolbar placement relative to the window edge: Inside, OnBorder or Outside.", rebuild);
             PlayerToolbarSpacing = Entry("Player", "PlayerToolbarSpacing", 2f, "Space between the toolbar buttons.", rebuild);
-            PlayerToolbarOffsetX = Entry("Player", "PlayerToolbarOffsetX", 0f, "Extra horizontal offset of the toolbar.");
-            PlayerToolbarOffsetY = Entry("Player", "PlayerToolbarOffsetY", 0f, "Extra vertical offset of the toolbar.");
+            PlayerToolbarOffsetX = Entry("Player", "PlayerToolbarOffsetX", 0f, "Extra horizontal offset of the toolbar.", rebuild);
+            PlayerToolbarOffsetY = Entry("Player", "PlayerToolbarOffsetY", 0f, "Extra vertical offset of the toolbar.", rebuild);
 
             PlayerArmorDisplay = Entry("Stats", "PlayerArmorDisplay", StatDisplayMode.Original, "How the armor stat is shown: Original, MirrorInside or Hidden.", modules);
             PlayerWeightDisplay = Entry("Stats", "PlayerWeightDisplay", StatDisplayMode.Original, "How the inventory weight stat is shown: Original, MirrorInside or Hidden.", modules);

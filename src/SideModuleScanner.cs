@@ -91,8 +91,9 @@ namespace VanillaInventoryPlus
         private static bool IsNative(Transform source, Transform window, bool storage) =>
             (!storage && source == window.Find("Armor")) || source == window.Find("Weight");
 
+        // The plug-in's own objects (VIT_ names and the placement popup) are left out.
         private static bool LooksLikeModule(Transform child) =>
-            !child.name.StartsWith("VIT_", System.StringComparison.Ordinal)
+            !child.name.StartsWith("VIT_", System.StringComparison.Ordinal) && child.name != "PlacementPopup"
             && child.GetComponentInChildren<InventoryGrid>(true) == null
             && UniversalSideModuleFollower.FindText(child) != null
             && UniversalSideModuleFollower.FindIcon(child) != null;

@@ -70,7 +70,7 @@ namespace VanillaInventoryPlus
         internal static bool UseCompactStorageButtons() => true;
 
         internal static bool IsVertical(ToolbarSide side) =>
-            side != ToolbarSide.DownLeft && side != ToolbarSide.DownRight;
+            side == ToolbarSide.LeftTop || side == ToolbarSide.LeftDown || side == ToolbarSide.RightTop || side == ToolbarSide.RightDown;
 
         internal static bool IsVertical(PlayerToolbarSide side) => IsVertical(ToToolbarSide(side));
 

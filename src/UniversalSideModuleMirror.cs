@@ -120,6 +120,7 @@ namespace VanillaInventoryPlus
         {
             try
             {
+                using InventoryUiPreparation.Measurement _ = InventoryUiPreparation.Measure("BaseTooltips");
                 AttachBaseStatTooltips();
             }
             catch (Exception ex)

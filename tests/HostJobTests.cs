@@ -92,7 +92,10 @@ namespace VanillaInventoryPlus.Tests
             string scan = host.Run("console vip_statscan");
             Assert.Contains("Armor", scan);
             Assert.Contains("Weight", scan);
-            Assert.True(host.Run("console vip_statscan_full").Length > scan.Length);
+            host.Run("click VIT_PlayerToolbarPlacementOptions");
+            string full = host.Run("console vip_statscan_full");
+            Assert.True(full.Length > scan.Length);
+            Assert.DoesNotContain("PlacementPopup", full);
         }
 
         [Fact]
@@ -102,7 +105,7 @@ namespace VanillaInventoryPlus.Tests
             host.Run("set Diagnostics.LogInventoryOpenTiming true");
             host.Run("open");
             host.Run("close");
-            Assert.Contains(Logger.Lines, l => l.Contains("[VIT UI] open=1") && l.Contains("workMs={"));
+            Assert.Contains(Logger.Lines, l => l.Contains("[VIT UI] open=1") && l.Contains("workMs={") && l.Contains("BaseTooltips="));
         }
     }
 }

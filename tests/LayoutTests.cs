@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using Example;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 
 namespace VanillaInventoryPlus.Tests
@@ -89,23 +88,14 @@ namespace VanillaInventoryPlus.Tests
         public void J15_escape_mid_drag_puts_the_toolbar_back()
         {
             using var host = Host.Start();
-            host.RunAll("chest 1 2 0 0\nopen 1\nhold LeftAlt");
+            host.RunAll("chest 1 2 0 0\nopen 1");
             Rect before = Host.Rect("VIT_PlayerSortToolbar");
-            GameObject surface = host.Gui.transform.Find("root/Player/VIT_ToolbarDragSurface").gameObject;
-            var data = new PointerEventData(EventSystem.current) { position = before.center, pressPosition = before.center };
-            Input.mousePosition = before.center;
-            Input.SetMouseButton(0, true);
-            ExecuteEvents.Execute(surface, data, ExecuteEvents.beginDragHandler);
-            data.position = Input.mousePosition = before.center + new Vector2(-400f, 0f);
-            ExecuteEvents.Execute(surface, data, ExecuteEvents.dragHandler);
-            host.Run("frames 1");
-            Assert.NotEqual(before, Host.Rect("VIT_PlayerSortToolbar"));
-            host.Run("key Escape");
-            ExecuteEvents.Execute(surface, data, ExecuteEvents.endDragHandler);
-            Input.SetMouseButton(0, false);
-            host.Run("frames 2");
+            string cfg = Host.Cfg(host);
+            host.Run("drag Player/VIT_ToolbarDragSurface -400 0 press=Escape");
             Assert.Equal(before, Host.Rect("VIT_PlayerSortToolbar"));
-            Assert.Contains("PlayerInventoryToolbarSide = DownRight", Host.Cfg(host));
+            Assert.Equal(cfg, Host.Cfg(host));
+            host.Run("drag Player/VIT_ToolbarDragSurface -400 0");
+            Assert.NotEqual(cfg, Host.Cfg(host));
         }
 
         [Theory]

@@ -22,28 +22,6 @@ namespace VanillaInventoryPlus.Tests
             return $"drag {name} {by.x} {by.y}";
         }
 
-        /// <summary>A stat panel as another plug-in adds one, 64x64 at a place from the window's centre: a value
-        /// text on a flag, an icon above.</summary>
-        private static RectTransform AddPanel(Transform parent, string name, Vector2 at)
-        {
-            var sprite = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0f, 0f, 4f, 4f), Vector2.zero, 100f);
-            sprite.name = "stat";
-            RectTransform Part(string part, Transform under, float anchorY, Vector2 position, float width, float height)
-            {
-                var rect = new GameObject(part, typeof(RectTransform)).GetComponent<RectTransform>();
-                rect.SetParent(under, false);
-                rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0.5f, anchorY);
-                rect.sizeDelta = new Vector2(width, height);
-                rect.anchoredPosition = position;
-                return rect;
-            }
-            RectTransform root = Part(name, parent, 0.5f, at, 64f, 64f);
-            Part("bkg", root, 0f, Vector2.zero, 64f, 30f).gameObject.AddComponent<Image>().sprite = sprite;
-            Part("icon", root, 1f, new Vector2(0f, -2f), 32f, 32f).gameObject.AddComponent<Image>().sprite = sprite;
-            Part("value", root, 0f, new Vector2(0f, 2f), 64f, 26f).gameObject.AddComponent<TextMeshProUGUI>().text = "7";
-            return root;
-        }
-
         [Theory]
         [InlineData("VIT_PlayerToolbarPlacementOptions", "PlayerInventoryToolbarSide", "PlayerToolbarPlacement")]
         [InlineData("VIT_StorageToolbarPlacementOptions", "ContainerToolbarSide", "StorageToolbarPlacement")]
@@ -84,9 +62,10 @@ namespace VanillaInventoryPlus.Tests
             Transform armor = Window(host).Find("Armor");
             host.RunAll("open\nclick VIT_PlayerToolbarPlacementOptions\nclick ArmorStatVisibility\nframes 2");
             Assert.Contains("PlayerArmorDisplay = Hidden", Host.Cfg(host));
-            Assert.Equal(0f, Alpha(armor));
+            Assert.StartsWith("Armor hidden", host.Run("print ui Armor"));
+            Assert.StartsWith("error:", host.Run("hover armor_icon"));
             host.RunAll("click ArmorStatVisibility\nframes 2");
-            Assert.Equal(1f, Alpha(armor));
+            Assert.StartsWith("Armor on", host.Run("print ui Armor"));
             Rect own = Host.Rect(armor);
             host.RunAll("set Stats.PlayerArmorDock Bottom1\nframes 2");
             Assert.NotEqual(own, Host.Rect(armor));
@@ -147,15 +126,10 @@ namespace VanillaInventoryPlus.Tests
         public void J22_clicking_a_mirror_row_runs_the_hidden_originals_click_handler()
         {
             using var host = Host.Start();
-            int clicks = 0;
-            Transform weight = Window(host).Find("Weight");
-            weight.gameObject.AddComponent<Button>().onClick.AddListener(() => clicks++);
-            host.RunAll("set Player.ExtendPlayerBackground true\nset Stats.PlayerWeightDisplay MirrorInside\nopen\nwait 1");
-            Assert.Equal(0f, Alpha(weight));
-            host.Run("click Module_Weight");
-            Assert.Equal(1, clicks);
-            host.RunAll("hold LeftAlt\nclick Module_Weight");
-            Assert.Equal(1, clicks);
+            host.RunAll("open\nmodule Fish\nset Player.ExtendPlayerBackground true\nset PlayerModules.API/Fish.Mode MirrorInside\nwait 1");
+            Assert.Equal(0f, Alpha(Window(host).Find("Fish")));
+            Assert.Contains("Fish clicked", host.Run("click Module_Fish"));
+            Assert.DoesNotContain("Fish clicked", host.RunAll("hold LeftAlt\nclick Module_Fish"));
         }
 
         [Fact]
@@ -165,7 +139,7 @@ namespace VanillaInventoryPlus.Tests
             host.Run("open");
             Assert.Contains("tooltip: Armor: 0\nNo armor equipped", host.Run("hover armor_icon"));
             host.RunAll("give Chest 1 type=Chest stack=1 armor=12\ngive Helmet 1 type=Helmet stack=1 armor=4\n" +
-                "give Sword 1 type=OneHandedWeapon stack=1\nequip Chest\nequip Helmet\nequip Sword");
+                "give Sword 1 type=OneHandedWeapon stack=1 armor=3\nequip Chest\nequip Helmet\nequip Sword");
             string tip = host.Run("hover armor_icon");
             Assert.Contains("tooltip: Armor: 16\nHelmet (level 1) +4\nChest (level 1) +12\n", tip);
             Assert.DoesNotContain("Sword", tip);
@@ -189,14 +163,14 @@ namespace VanillaInventoryPlus.Tests
         {
             using var host = Host.Start();
             host.Run("open");
-            RectTransform coins = AddPanel(Window(host), "Coins", new Vector2(340f, 0f));
-            Assert.True(InventoryStatModules.Register(coins.gameObject, false, "coins"));
-            host.RunAll("wait 1\nset PlayerModules.API/coins.Mode Hidden\nframes 2");
+            Assert.StartsWith("registered Coins", host.Run("module Coins"));
+            Transform coins = Window(host).Find("Coins");
+            host.RunAll("wait 1\nset PlayerModules.API/Coins.Mode Hidden\nframes 2");
             Assert.Equal(0f, Alpha(coins));
-            host.RunAll("set PlayerModules.API/coins.Mode Original\nframes 2\ndrag VIT_ModuleHandle_Coins 0 -40");
+            host.RunAll("set PlayerModules.API/Coins.Mode Original\nframes 2\ndrag VIT_ModuleHandle_Coins 0 -40");
             Assert.Equal(1f, Alpha(coins));
-            Assert.Contains("API/coins.Position = Free(", Host.Cfg(host));
-            host.RunAll("set Player.ExtendPlayerBackground true\nset PlayerModules.API/coins.Mode MirrorInside\nwait 1");
+            Assert.Contains("API/Coins.Position = Free(", Host.Cfg(host));
+            host.RunAll("set Player.ExtendPlayerBackground true\nset PlayerModules.API/Coins.Mode MirrorInside\nwait 1");
             Assert.True(Host.Find("Module_Coins").activeInHierarchy);
             Assert.Equal(0f, Alpha(coins));
         }
@@ -205,7 +179,7 @@ namespace VanillaInventoryPlus.Tests
         public void J28_a_panel_another_plugin_adds_beside_the_window_is_picked_up()
         {
             using var host = Host.Start();
-            RectTransform fish = AddPanel(Window(host), "Fish", new Vector2(340f, 0f));
+            RectTransform fish = HostSession.MakePanel(Window(host), "Fish", new Vector2(340f, 0f));
             host.RunAll("open\nwait 1");
             Assert.Contains("root/Player/Fish.Order = 20", Host.Cfg(host));
             host.RunAll("set PlayerModules.root/Player/Fish.Mode Hidden\nframes 2");
@@ -218,15 +192,15 @@ namespace VanillaInventoryPlus.Tests
             using var host = Host.Start();
             host.Run("open");
             Transform window = Window(host);
-            RectTransform outside = AddPanel(host.Gui.transform.Find("root"), "Outside", new Vector2(700f, 0f));
+            RectTransform outside = HostSession.MakePanel(host.Gui.transform.Find("root"), "Outside", new Vector2(700f, 0f));
             Assert.False(InventoryStatModules.Register(outside.gameObject, false, "outside"));
-            RectTransform first = AddPanel(window, "First", new Vector2(340f, 0f));
+            RectTransform first = HostSession.MakePanel(window, "First", new Vector2(340f, 0f));
             Assert.False(InventoryStatModules.Register(first.gameObject, false, " "));
             Assert.False(InventoryStatModules.Register(first.gameObject, true, "first"));
             Assert.True(InventoryStatModules.Register(first.gameObject, false, "first"));
-            RectTransform second = AddPanel(window, "Second", new Vector2(340f, 90f));
+            RectTransform second = HostSession.MakePanel(window, "Second", new Vector2(340f, 90f));
             Assert.False(InventoryStatModules.Register(second.gameObject, false, "first"));
-            RectTransform grid = AddPanel(window, "Grid", new Vector2(340f, -90f));
+            RectTransform grid = HostSession.MakePanel(window, "Grid", new Vector2(340f, -90f));
             grid.gameObject.AddComponent<InventoryGrid>();
             Assert.False(InventoryStatModules.Register(grid.gameObject, false, "grid"));
             Assert.DoesNotContain("API/outside", Host.Cfg(host));
@@ -238,7 +212,7 @@ namespace VanillaInventoryPlus.Tests
             using var host = Host.Start();
             host.Run("open");
             var window = (RectTransform)Window(host);
-            RectTransform a = AddPanel(window, "Slot(Clone)", new Vector2(340f, 0f)), b = AddPanel(window, "Slot(Clone)", new Vector2(340f, 90f));
+            RectTransform a = HostSession.MakePanel(window, "Slot(Clone)", new Vector2(340f, 0f)), b = HostSession.MakePanel(window, "Slot(Clone)", new Vector2(340f, 90f));
             Assert.Equal("root/Player/Slot", StatModuleRegistry.Register(a, window, false).Id);
             Assert.Equal("root/Player/Slot#1", StatModuleRegistry.Register(b, window, false).Id);
             Assert.Null(StatModuleRegistry.Register(a, (RectTransform)window.Find("Container"), true));
@@ -252,7 +226,7 @@ namespace VanillaInventoryPlus.Tests
             var entries = new List<StatModuleRegistry.Entry>();
             foreach (string id in new[] { "a", "b", "c" })
             {
-                RectTransform panel = AddPanel(Window(host), id, new Vector2(340f, 90f * entries.Count - 90f));
+                RectTransform panel = HostSession.MakePanel(Window(host), id, new Vector2(340f, 90f * entries.Count - 90f));
                 InventoryStatModules.Register(panel.gameObject, false, id);
                 entries.Add(StatModuleRegistry.Find(panel));
                 entries[^1].Mode.Value = StatDisplayMode.MirrorInside;

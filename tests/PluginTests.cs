@@ -56,6 +56,8 @@ namespace VanillaInventoryPlus.Tests
             host.RunAll("unhover\nset Player.ExtendPlayerBackground true\nframes 2\nset PlayerModules.root/Player/MoneyPanel.Mode MirrorInside\nframes 2");
             Assert.Same(EconomyInfoPresentation.MirrorIcon, Host.Find("Module_MoneyPanel").transform.Find("Icon").GetComponent<Image>().sprite);
             Assert.Contains("Total value: 150", host.Run("hover Module_MoneyPanel"));
+            host.RunAll("close\nchest 1 2 0 0\nput 1 Ruby 4 value=20\nput 1 Coins 7\nopen 1");
+            Assert.Contains("Total value: 87", host.Run("hover Container/MoneyPanel/coins_icon"));
         }
 
         /// <summary>The last row is an extra-slot row with the stand-in, a regular one without it.</summary>

@@ -34,18 +34,27 @@ namespace VanillaInventoryPlus.Tests
                     AssertPlaced(Host.Rect("VIT_ContainerToolbar"), Host.Rect(gui.Find("root/Player/Container/Bkg")), side, placement);
                     AssertPlaced(Host.Rect("VIT_PlayerSortToolbar"), Host.Rect(gui.Find("root/Player/Bkg")), side, placement);
                 }
+            // A side that isn't listed falls back to a row below the window.
+            host.RunAll("set Storage.ContainerToolbarSide 9\nset Player.PlayerInventoryToolbarSide 9\nframes 3");
+            foreach ((string bar, string bkg) in new[] { ("VIT_ContainerToolbar", "root/Player/Container/Bkg"), ("VIT_PlayerSortToolbar", "root/Player/Bkg") })
+            {
+                Rect rect = Host.Rect(bar);
+                Assert.True(rect.width > rect.height && rect.yMax <= Host.Rect(host.Gui.transform.Find(bkg)).yMin, $"{bar}: {rect}");
+            }
         }
 
-        [Fact]
-        public void J14_offsets_move_the_toolbar()
+        [Theory]
+        [InlineData("DownRight")]
+        [InlineData("LeftTop")]
+        public void J14_offsets_move_the_toolbar(string side)
         {
             using var host = Host.Start();
-            host.RunAll("chest 1 2 0 0\nopen 1");
-            Rect before = Host.Rect("VIT_PlayerSortToolbar");
-            host.RunAll("set Player.PlayerToolbarOffsetX 25\nset Player.PlayerToolbarOffsetY -10\nframes 2");
-            Rect after = Host.Rect("VIT_PlayerSortToolbar");
-            Assert.Equal(before.x + 25f, after.x, 1);
-            Assert.Equal(before.y - 10f, after.y, 1);
+            host.RunAll($"chest 1 2 0 0\nset Storage.ContainerToolbarSide {side}\nset Player.PlayerInventoryToolbarSide {side}\nopen 1");
+            Rect player = Host.Rect("VIT_PlayerSortToolbar"), storage = Host.Rect("VIT_ContainerToolbar");
+            host.RunAll("set Player.PlayerToolbarOffsetX 25\nset Player.PlayerToolbarOffsetY -10\n" +
+                "set Storage.ContainerToolbarOffsetX 25\nset Storage.ContainerToolbarOffsetY -10\nframes 2");
+            Assert.Equal(player.position + new Vector2(25f, -10f), Host.Rect("VIT_PlayerSortToolbar").position);
+            Assert.Equal(storage.position + new Vector2(25f, -10f), Host.Rect("VIT_ContainerToolbar").position);
         }
 
         [Fact]

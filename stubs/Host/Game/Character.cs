@@ -1,6 +1,6 @@
 // Stand-in for the game's Character, Humanoid, Player and MessageHud: a character shows messages (printed to the
 // console as "[Center] text" and kept in m_messageLog), a humanoid carries an inventory and equips items, and the
-// player is the local player (set when created) with a body armor sum and a carry limit.
+// player is the local player (set when created) with a body armor sum (of the armor slots) and a carry limit.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -75,7 +75,10 @@ public class Player : Humanoid
     public float GetBodyArmor()
     {
         float armor = 0f;
-        foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems()) armor += item.GetArmor();
+        // Only what is worn in the armor slots counts; a weapon's armor value doesn't.
+        foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems())
+            if (item.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Helmet or ItemDrop.ItemData.ItemType.Chest
+                or ItemDrop.ItemData.ItemType.Legs or ItemDrop.ItemData.ItemType.Shoulder) armor += item.GetArmor();
         return armor;
     }
 
