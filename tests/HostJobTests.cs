@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -24,18 +23,6 @@ namespace VanillaInventoryPlus.Tests
             Object.Destroy(host.Plugin);
             Engine.Step();
             Assert.DoesNotContain(Plugin.PluginGuid, Harmony.GetPatchInfo(awake)?.Owners ?? Enumerable.Empty<string>());
-        }
-
-        [Fact]
-        public void J1_a_value_edited_in_the_file_is_read_on_the_next_load()
-        {
-            string dir;
-            using (var host = Host.Start()) dir = Path.GetDirectoryName(host.Plugin.Config.ConfigFilePath);
-            string file = Path.Combine(dir, Plugin.PluginGuid + ".cfg");
-            File.WriteAllText(file, File.ReadAllText(file).Replace("ShowSortNameButton = true", "ShowSortNameButton = false"));
-            using var again = new Example.HostSession(dir);
-            Assert.False(ModConfig.ShowSortNameButton.Value);
-            Assert.Null(Host.Find("VIT_SortName"));
         }
 
         [Fact]

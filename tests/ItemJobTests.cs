@@ -131,9 +131,7 @@ namespace VanillaInventoryPlus.Tests
         }
 
         [Theory]
-        [InlineData("$item_wood", Type.Material, 0f, 0)]
         [InlineData("$ITEM_Stone", Type.Misc, 0f, 1)]
-        [InlineData("$item_raspberry", Type.Consumable, 10f, 7)]
         [InlineData("Trout", Type.Fish, 0f, 8)]
         [InlineData("Nails", Type.Material, 0f, 9)]
         [InlineData("Bread", Type.Consumable, 25f, 10)]

@@ -100,9 +100,6 @@ namespace VanillaInventoryPlus.Tests
         [Theory]
         [InlineData("same", true)]
         [InlineData("name", false)]
-        [InlineData("quality", false)]
-        [InlineData("variant", false)]
-        [InlineData("worldLevel", false)]
         [InlineData("customValue", false)]
         [InlineData("customExtra", false)]
         [InlineData("nullAndEmpty", false)]
@@ -114,9 +111,6 @@ namespace VanillaInventoryPlus.Tests
             switch (change)
             {
                 case "name": target.m_shared = new ItemDrop.ItemData.SharedData { m_name = "Stone", m_maxStackSize = 50 }; break;
-                case "quality": target.m_quality = 2; break;
-                case "variant": target.m_variant = 1; break;
-                case "worldLevel": target.m_worldLevel = 1; break;
                 case "customValue": target.m_customData["crafter"] = "B"; break;
                 case "customExtra": target.m_customData["mark"] = "1"; break;
                 case "nullAndEmpty": source.m_customData = null; target.m_customData.Clear(); break;

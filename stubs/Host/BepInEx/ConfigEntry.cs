@@ -1,8 +1,7 @@
-// Stand-in for BepInEx.Configuration's ConfigEntryBase / ConfigEntry<T>: a bound setting whose Value setter
-// clamps to the acceptable values, and on a change saves the file (SaveOnConfigSet) and raises SettingChanged.
+// Stand-in for BepInEx.Configuration's ConfigEntryBase / ConfigEntry<T>: a bound setting whose Value setter, on a
+// change, saves the file (SaveOnConfigSet) and raises SettingChanged.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 
 namespace BepInEx.Configuration
@@ -57,14 +56,8 @@ namespace BepInEx.Configuration
                 foreach (string line in Description.Description.Replace("\r", "").Split('\n')) sb.Append("## ").Append(line).AppendLine();
             sb.Append("# Setting type: ").Append(SettingType.Name).AppendLine();
             sb.Append("# Default value: ").Append(TomlTypeConverter.ConvertToString(DefaultValue, SettingType)).AppendLine();
-            if (Description.AcceptableValues != null) sb.Append(Description.AcceptableValues.ToDescriptionString()).AppendLine();
-            else if (SettingType.IsEnum)
-            {
+            if (SettingType.IsEnum)
                 sb.Append("# Acceptable values: ").Append(string.Join(", ", Enum.GetNames(SettingType))).AppendLine();
-                if (SettingType.IsDefined(typeof(FlagsAttribute), false))
-                    sb.Append("# Multiple values can be set at the same time by separating them with , (e.g. ")
-                      .Append(string.Join(", ", Enum.GetNames(SettingType).Take(2))).Append(')').AppendLine();
-            }
         }
 
         protected void OnSettingChanged() => ConfigFile.OnSettingChanged(this);
@@ -79,7 +72,7 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(typeof(T), configFile, definition, description, defaultValue)
         {
-            _value = Clamp(defaultValue);
+            _value = defaultValue;
         }
 
         public T Value
@@ -87,7 +80,6 @@ namespace BepInEx.Configuration
             get => _value;
             set
             {
-                value = Clamp(value);
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
                 OnSettingChanged();
@@ -99,9 +91,7 @@ namespace BepInEx.Configuration
 
         internal override void LoadSerializedValue(string value)
         {
-            if (TryParse(value, out object parsed)) _value = Clamp((T)parsed);
+            if (TryParse(value, out object parsed)) _value = (T)parsed;
         }
-
-        private T Clamp(T value) => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
     }
 }

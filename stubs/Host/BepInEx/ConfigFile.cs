@@ -1,7 +1,7 @@
-// Stand-in for BepInEx.Configuration's ConfigFile, ConfigDefinition, ConfigDescription and the acceptable-value
-// checks: binds entries, reads the saved value of each key from its .cfg file at bind (values of keys not bound
-// yet are kept and written back), saves in the BepInEx layout ([Section], ## description, # Setting type,
-// # Default value, Key = value) whenever a value is set while SaveOnConfigSet is on.
+// Stand-in for BepInEx.Configuration's ConfigFile, ConfigDefinition and ConfigDescription: binds entries, reads the
+// saved value of each key from its .cfg file at bind (values of keys not bound yet are kept and written back), saves
+// in the BepInEx layout ([Section], ## description, # Setting type, # Default value, Key = value) whenever a value is
+// set while SaveOnConfigSet is on.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -45,64 +45,11 @@ namespace BepInEx.Configuration
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
 
         public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description)
         {
             Description = description ?? "";
-            AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
-    }
-
-    public abstract class AcceptableValueBase
-    {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
-        public abstract string ToDescriptionString();
-    }
-
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-    {
-        public T MinValue { get; }
-        public T MaxValue { get; }
-
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
-        {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue has to be bigger than minValue");
-            MinValue = minValue;
-            MaxValue = maxValue;
-        }
-
-        public override object Clamp(object value)
-        {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            if (MaxValue.CompareTo(value) < 0) return MaxValue;
-            return value;
-        }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        public override string ToDescriptionString() => "# Acceptable value range: From "
-            + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) + " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public T[] AcceptableValues { get; }
-
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
-            AcceptableValues = acceptableValues;
-        }
-
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-        public override string ToDescriptionString() => "# Acceptable values: "
-            + string.Join(", ", AcceptableValues.Select(x => TomlTypeConverter.ConvertToString(x, typeof(T))));
     }
 
     public sealed class SettingChangedEventArgs : EventArgs
@@ -122,10 +69,8 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public ICollection<ConfigDefinition> Keys => _entries.Keys;
         public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
 
-        public event EventHandler ConfigReloaded;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
@@ -135,8 +80,6 @@ namespace BepInEx.Configuration
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
         }
-
-        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -188,7 +131,6 @@ namespace BepInEx.Configuration
                 }
             }
             finally { _reloading = false; }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()

@@ -7,10 +7,7 @@ public class Localization
 {
     private static readonly Dictionary<string, string> Words = new Dictionary<string, string>
     {
-        { "item_wood", "Wood" }, { "item_finewood", "Fine wood" }, { "item_stone", "Stone" }, { "item_flint", "Flint" },
-        { "item_resin", "Resin" }, { "item_coal", "Coal" }, { "item_copperore", "Copper ore" }, { "item_copper", "Copper" },
-        { "item_tin", "Tin" }, { "item_bronze", "Bronze" }, { "item_iron", "Iron" }, { "item_feather", "Feather" },
-        { "item_raspberry", "Raspberry" }, { "item_honey", "Honey" }, { "item_deermeat", "Deer meat" },
+        { "item_wood", "Wood" }, { "item_stone", "Stone" }, { "item_flint", "Flint" }, { "item_coal", "Coal" },
         { "ui_chest", "Chest" }, { "ui_stackall", "Stack all" }, { "ui_takeall", "Take all" }, { "ui_stacked", "Stacked {0} items" }
     };
     private static readonly Regex Token = new Regex(@"\$([A-Za-z0-9_]+)");

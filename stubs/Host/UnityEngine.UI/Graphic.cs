@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.UI's Graphic and Image: the drawn UI elements. No renderer: when the canvases render, a graphic
 // marked dirty or whose rect changed rebuilds its mesh (a quad over its rect in its colour, then every BaseMeshEffect on
-// its GameObject) and keeps the result in meshVertices (stand-in only) for the host to read back.
+// its GameObject).
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -9,7 +9,6 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour
     {
         private static readonly HashSet<Graphic> s_Enabled = new HashSet<Graphic>();
-        [System.NonSerialized] private List<UIVertex> m_Mesh;
         [System.NonSerialized] private bool m_Dirty;
         [System.NonSerialized] private Rect m_BuiltRect;
         private Color m_Color = Color.white;
@@ -18,8 +17,6 @@ namespace UnityEngine.UI
         public Material material { get; set; }
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
-        public IReadOnlyList<UIVertex> meshVertices => Mesh;
-        private List<UIVertex> Mesh => m_Mesh ??= new List<UIVertex>();
 
         public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : default;
 
@@ -27,7 +24,7 @@ namespace UnityEngine.UI
 
         protected override void OnEnable() { s_Enabled.Add(this); m_Dirty = true; CanvasUpdate.Hook(); }
         // A disabled graphic draws nothing.
-        protected override void OnDisable() { s_Enabled.Remove(this); Mesh.Clear(); }
+        protected override void OnDisable() => s_Enabled.Remove(this);
 
         // A graphic rebuilds when marked dirty or when its rect changed since the last build.
         internal static void RebuildAll()
@@ -41,8 +38,6 @@ namespace UnityEngine.UI
             var vh = new VertexHelper();
             OnPopulateMesh(vh);
             foreach (BaseMeshEffect effect in GetComponents<BaseMeshEffect>()) effect.ModifyMesh(vh);
-            Mesh.Clear();
-            Mesh.AddRange(vh.Vertices);
             m_Dirty = false;
             m_BuiltRect = GetPixelAdjustedRect();
         }

@@ -236,7 +236,6 @@ public static class Time
     public static float unscaledTime { get; private set; }
     public static float deltaTime { get; internal set; } = 1f / 60f;
     public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
-    public static float realtimeSinceStartup => unscaledTime;
 
     internal static void Advance(float deltaTime)
     {

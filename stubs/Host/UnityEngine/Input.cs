@@ -1,27 +1,27 @@
 // Stand-in for UnityEngine's Input, KeyCode and Screen. Input is state the host sets (stand-in only: SetKey, PressKey,
-// SetMouseButton, a settable mousePosition); what was pressed or released this frame is cleared at the end of
-// Engine.Step. The screen is 1920x1080.
+// SetMouseButton, a settable mousePosition); what was pressed this frame is cleared at the end of Engine.Step. The
+// screen is 1920x1080.
 using System.Collections.Generic;
 
 namespace UnityEngine;
 
 public static class Input
 {
-    private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
+    private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>();
 
     public static Vector3 mousePosition { get; set; }
 
     /// <summary>Held, or pressed this frame.</summary>
     public static bool GetKey(KeyCode key) => s_held.Contains(key) || s_down.Contains(key);
     public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-    public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
     public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
     public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
-    /// <summary>Stand-in only: holds or releases a key; a change also counts as pressed (or released) this frame.</summary>
+    /// <summary>Stand-in only: holds or releases a key; a new hold also counts as pressed this frame.</summary>
     public static void SetKey(KeyCode key, bool held)
     {
-        if (held ? s_held.Add(key) : s_held.Remove(key)) (held ? s_down : s_up).Add(key);
+        if (!held) s_held.Remove(key);
+        else if (s_held.Add(key)) s_down.Add(key);
     }
 
     /// <summary>Stand-in only: the key is down (GetKeyDown, GetKey) until the end of the next Step.</summary>
@@ -30,7 +30,7 @@ public static class Input
     /// <summary>Stand-in only: 0 left, 1 right, 2 middle.</summary>
     public static void SetMouseButton(int button, bool held) => SetKey(KeyCode.Mouse0 + button, held);
 
-    internal static void EndFrame() { s_down.Clear(); s_up.Clear(); }
+    internal static void EndFrame() => s_down.Clear();
     internal static void Reset() { s_held.Clear(); EndFrame(); mousePosition = Vector3.zero; }
 }
 

@@ -192,7 +192,6 @@ public struct Color : IEquatable<Color>
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color clear => new Color(0f, 0f, 0f, 0f);
     public static Color white => new Color(1f, 1f, 1f, 1f);
-    public static Color black => new Color(0f, 0f, 0f, 1f);
     public static bool operator ==(Color a, Color b) => (Vector4)a == (Vector4)b;
     public static bool operator !=(Color a, Color b) => !(a == b);
     public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);

@@ -119,7 +119,6 @@ public class Transform : Component, IEnumerable
         siblings.Insert(Mathf.Clamp(index, 0, siblings.Count), this);
     }
 
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 }
 
