@@ -151,7 +151,6 @@ namespace VanillaInventoryPlus
         /// </summary>
         internal static void ToggleModuleVisibility(ConfigEntry<StatDisplayMode> mode)
         {
-            if (mode == null) return;
             BatchModuleSettings(() => mode.Value = mode.Value == StatDisplayMode.Hidden ? StatDisplayMode.Original : StatDisplayMode.Hidden);
         }
 

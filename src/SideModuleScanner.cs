@@ -17,7 +17,6 @@ namespace VanillaInventoryPlus
         /// </summary>
         internal static void Run(Terminal context, bool full)
         {
-            if (context == null) return;
             if (InventoryGui.instance == null)
             {
                 context.AddString("[VIP] No inventory screen to scan.");

@@ -26,7 +26,6 @@ namespace VanillaInventoryPlus
             TMP_Text fontSource = null, string descKey = null, Func<string> title = null,
             Func<string> hotkeyTextProvider = null)
         {
-            if (target == null) return;
             // Adding again to the same object replaces its tooltip instead of stacking a second one.
             TooltipTrigger trigger = target.GetComponent<TooltipTrigger>();
             if (trigger == null) trigger = target.AddComponent<TooltipTrigger>();
