@@ -226,7 +226,7 @@ namespace Example
             var all = Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
                 .Where(t => name.Contains('/') ? PathOf(t).EndsWith("/" + name, StringComparison.Ordinal) || PathOf(t) == name : t.name == name).ToList();
             all = all.OrderByDescending(t => Gui != null && t.IsChildOf(Gui.transform)).ThenByDescending(t => t.gameObject.activeInHierarchy)
-                .ThenByDescending(t => t.GetComponentsInParent<CanvasGroup>().All(g => g.blocksRaycasts)).ToList();
+                .ThenByDescending(TakesPointer).ToList();
             var found = all.FirstOrDefault();
             if (found == null) throw new ArgumentException("no object named " + name);
             return found.gameObject;
@@ -236,9 +236,12 @@ namespace Example
         private GameObject Pointable(string name)
         {
             GameObject go = Find(name);
-            if (go.GetComponentsInParent<CanvasGroup>().Any(g => !g.blocksRaycasts)) throw new ArgumentException(name + " takes no pointer (hidden)");
+            if (!TakesPointer(go.transform)) throw new ArgumentException(name + " takes no pointer (hidden)");
             return go;
         }
+
+        /// <summary>No CanvasGroup on it or above it blocks raycasts.</summary>
+        private static bool TakesPointer(Transform t) => t.GetComponentsInParent<CanvasGroup>().All(g => g.blocksRaycasts);
 
         private static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 

@@ -215,7 +215,7 @@ namespace VanillaInventoryPlus
         }
 
         /// <summary>
-        /// Entries read by InventoryUiBuilder.Build (buttons, sides, placements, spacing,
+        /// Entries read by InventoryUiBuilder.Build (buttons, sides, placements, spacing, offsets,
         /// backgrounds, take all mode, icon colour) rebuild the controls the next frame.
         /// </summary>
         private static void OnBuildSettingChanged(object sender, EventArgs args)
