@@ -33,10 +33,10 @@ namespace VanillaInventoryPlus
             if (gui == null) return;
 
             // Direction is computed before sorting and stored only after, so the next click can
-            // toggle from the last applied state; name defaults to descending.
-            bool desc = PlayerSortState.GetNextDirection(ContainerSortMode.Name, defaultAscending: true);
-            PlayerInventorySorter.Sort(gui, ContainerSortMode.Name, desc);
-            PlayerSortState.Set(ContainerSortMode.Name, desc);
+            // toggle from the last applied state; name defaults to ascending.
+            bool ascending = PlayerSortState.GetNextDirection(ContainerSortMode.Name, defaultAscending: true);
+            PlayerInventorySorter.Sort(gui, ContainerSortMode.Name, ascending);
+            PlayerSortState.Set(ContainerSortMode.Name, ascending);
         }
     }
 }

@@ -33,10 +33,10 @@ namespace VanillaInventoryPlus
             if (gui == null) return;
 
             // Read the next direction before sorting and record it afterwards so repeated clicks
-            // toggle; type defaults to descending.
-            bool desc = PlayerSortState.GetNextDirection(ContainerSortMode.Type, defaultAscending: true);
-            PlayerInventorySorter.Sort(gui, ContainerSortMode.Type, desc);
-            PlayerSortState.Set(ContainerSortMode.Type, desc);
+            // toggle; type defaults to ascending.
+            bool ascending = PlayerSortState.GetNextDirection(ContainerSortMode.Type, defaultAscending: true);
+            PlayerInventorySorter.Sort(gui, ContainerSortMode.Type, ascending);
+            PlayerSortState.Set(ContainerSortMode.Type, ascending);
         }
     }
 }

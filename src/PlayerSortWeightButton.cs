@@ -31,11 +31,11 @@ namespace VanillaInventoryPlus
             InventoryGui gui = InventoryGui.instance;
             if (gui == null) return;
 
-            // Unlike name and type, weight starts ascending (defaultAscending false); the state is
+            // Unlike name and type, weight starts descending (defaultAscending false); the state is
             // saved after the sort so the next click reverses it.
-            bool desc = PlayerSortState.GetNextDirection(ContainerSortMode.Weight, defaultAscending: false);
-            PlayerInventorySorter.Sort(gui, ContainerSortMode.Weight, desc);
-            PlayerSortState.Set(ContainerSortMode.Weight, desc);
+            bool ascending = PlayerSortState.GetNextDirection(ContainerSortMode.Weight, defaultAscending: false);
+            PlayerInventorySorter.Sort(gui, ContainerSortMode.Weight, ascending);
+            PlayerSortState.Set(ContainerSortMode.Weight, ascending);
         }
     }
 }

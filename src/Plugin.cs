@@ -25,12 +25,14 @@ namespace VanillaInventoryPlus
         public const string PluginVersion = "1.3.2";
 
         internal static ManualLogSource Log;
+        internal static Plugin Instance;
 
         private Harmony _harmony;
 
         private void Awake()
         {
             Log = Logger;
+            Instance = this;
             ModConfig.Bind(Config);
 
             _harmony = new Harmony(PluginGuid);
@@ -275,7 +277,9 @@ namespace VanillaInventoryPlus
 
             _refreshPending = true;
 
-            gui.StartCoroutine(RefreshNextFrame(gui));
+            // Run by the plug-in, not the GUI, so the routine outlives a GUI destroyed or switched off
+            // before the next frame and always clears the flag.
+            Plugin.Instance.StartCoroutine(RefreshNextFrame(gui));
         }
 
         /// <summary>

@@ -33,10 +33,10 @@ namespace VanillaInventoryPlus
             if (gui == null) return;
 
             // Next direction is read before sorting and saved after, so clicks alternate; name
-            // defaults to descending.
-            bool descending = SortState.GetNextDirection(ContainerSortMode.Name, defaultAscending: true);
-            InventorySorter.SortOpenContainer(gui, ContainerSortMode.Name, descending);
-            SortState.Set(ContainerSortMode.Name, descending);
+            // defaults to ascending.
+            bool ascending = SortState.GetNextDirection(ContainerSortMode.Name, defaultAscending: true);
+            InventorySorter.SortOpenContainer(gui, ContainerSortMode.Name, ascending);
+            SortState.Set(ContainerSortMode.Name, ascending);
         }
     }
 }

@@ -39,10 +39,10 @@ namespace VanillaInventoryPlus
             InventoryGui gui = InventoryGui.instance;
             if (gui == null) return;
 
-            // Type defaults to descending; saving after the sort lets the next click reverse it.
-            bool descending = SortState.GetNextDirection(ContainerSortMode.Type, defaultAscending: true);
-            InventorySorter.SortOpenContainer(gui, ContainerSortMode.Type, descending);
-            SortState.Set(ContainerSortMode.Type, descending);
+            // Type defaults to ascending; saving after the sort lets the next click reverse it.
+            bool ascending = SortState.GetNextDirection(ContainerSortMode.Type, defaultAscending: true);
+            InventorySorter.SortOpenContainer(gui, ContainerSortMode.Type, ascending);
+            SortState.Set(ContainerSortMode.Type, ascending);
         }
     }
 }

@@ -30,11 +30,11 @@ namespace VanillaInventoryPlus
             InventoryGui gui = InventoryGui.instance;
             if (gui == null) return;
 
-            // Weight starts ascending, unlike name and type; state is stored after sorting so the
+            // Weight starts descending, unlike name and type; state is stored after sorting so the
             // next click toggles.
-            bool descending = SortState.GetNextDirection(ContainerSortMode.Weight, defaultAscending: false);
-            InventorySorter.SortOpenContainer(gui, ContainerSortMode.Weight, descending);
-            SortState.Set(ContainerSortMode.Weight, descending);
+            bool ascending = SortState.GetNextDirection(ContainerSortMode.Weight, defaultAscending: false);
+            InventorySorter.SortOpenContainer(gui, ContainerSortMode.Weight, ascending);
+            SortState.Set(ContainerSortMode.Weight, ascending);
         }
     }
 }

@@ -42,7 +42,7 @@ internal sealed class StorageToolbarFollower : MonoBehaviour
 
         // The background child may not exist yet when Setup runs, so the lookup is retried each
         // frame until it resolves.
-        if (_storageBackgroundRect == null)
+        if (_storageBackgroundRect == null || _storageBackgroundRect == _parentRect)
         {
             FindStorageBackground();
         }

@@ -57,6 +57,14 @@ namespace VanillaInventoryPlus.Tests
             Assert.Null(Host.Find("VIT_SortName"));
             Assert.NotNull(Host.Find("VIT_SortWeight"));
             Assert.Contains("ShowSortNameButton = false", Host.Cfg(host));
+            // The screen's object switched off while the rebuild waits its frame: later changes still rebuild.
+            host.Run("set Storage.ShowSortNameButton true");
+            host.Gui.gameObject.SetActive(false);
+            host.Run("frames 2");
+            host.Gui.gameObject.SetActive(true);
+            host.RunAll("set Storage.ShowSortWeightButton false\nframes 2");
+            Assert.NotNull(Host.Find("VIT_SortName"));
+            Assert.Null(Host.Find("VIT_SortWeight"));
         }
 
         [Fact]
