@@ -1299,7 +1299,9 @@ namespace VanillaInventoryPlus
             // TryHandleStackResponse reads this radius to revalidate the chest when its reply
             // arrives. It stays set until ProcessContainers finishes.
             _activeRadius = radius;
-            player.StartCoroutine(ProcessContainers(player, containers, radius));
+            // Run by the plug-in so the routine outlives a player destroyed or switched off mid-run,
+            // sees the null player and clears _running.
+            Plugin.Instance.StartCoroutine(ProcessContainers(player, containers, radius));
         }
 
         private static List<Container> FindNearbyContainers(Player player, float radius)

@@ -35,6 +35,19 @@ namespace VanillaInventoryPlus.Tests
         }
 
         [Fact]
+        public void J9_a_player_switched_off_while_a_stash_waits_a_frame_leaves_later_stashes_working()
+        {
+            using var host = Host.Start();
+            host.RunAll("give Wood 1 at=0,1\ngive Stone 1 at=1,1\ngive Flint 1 at=2,1\ngive Resin 1 at=3,1\nchest 1 2 0 0\nput 1 Wood 1\nchest 2 2 0 0\nput 2 Stone 1\n"
+                + "chest 3 2 0 0\nput 3 Flint 1\nchest 4 2 0 0\nput 4 Resin 1\nopen\nclick VIT_StashNearby");
+            host.Player.gameObject.SetActive(false); // the run yields after three chests
+            host.Run("frames 2");
+            host.Player.gameObject.SetActive(true);
+            host.RunAll("give Wood 3 at=0,1\nclick VIT_StashNearby");
+            Assert.Equal(0, Count(host.Player.GetInventory(), "Wood"));
+        }
+
+        [Fact]
         public void J9_hotkey_stashes_with_the_inventory_closed_once_enabled()
         {
             using var host = Host.Start();
