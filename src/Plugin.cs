@@ -1248,10 +1248,10 @@ namespace VanillaInventoryPlus
             // usable range.
             float radius = Mathf.Max(0.5f, ModConfig.NearbyStashRadius.Value);
             Vector3 pos = player.transform.position;
-            int n = 0;
+            int count = 0;
             foreach (Container c in UnityEngine.Object.FindObjectsByType<Container>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
-                if (IsValidContainer(c, player, pos, radius)) n++;
-            return n;
+                if (IsValidContainer(c, player, pos, radius)) count++;
+            return count;
         }
 
         internal static StashPreview GetPreview(Player player)
@@ -1263,11 +1263,11 @@ namespace VanillaInventoryPlus
             List<Container> chests = FindNearbyContainers(player, radius);
             // When the player inventory or dragged item cannot be read, the chest count is still
             // reported with zero items and weight.
-            if (!TryGetPlayerInventoryArea(player, out Inventory pi, out int w, out int h)
-                || !TryGetDraggedItem(out ItemDrop.ItemData dr))
+            if (!TryGetPlayerInventoryArea(player, out Inventory playerInventory, out int inventoryWidth, out int regularHeight)
+                || !TryGetDraggedItem(out ItemDrop.ItemData draggedItem))
                 return new StashPreview(chests.Count, 0, 0f);
 
-            List<ItemDrop.ItemData> movable = pi.GetAllItems().Where(item => CanMoveItem(item, player, w, h, dr)).ToList();
+            List<ItemDrop.ItemData> movable = playerInventory.GetAllItems().Where(item => CanMoveItem(item, player, inventoryWidth, regularHeight, draggedItem)).ToList();
             return NearbyStashPreview.Estimate(movable,
                 chests.Select(c => c.GetInventory()).ToList(), CanStackTogether);
         }
@@ -2051,14 +2051,14 @@ namespace VanillaInventoryPlus
 
             try
             {
-                ZNetView z = Traverse
+                ZNetView nview = Traverse
                     .Create(container)
                     .Field<ZNetView>("m_nview")
                     .Value;
 
-                if (z != null)
+                if (nview != null)
                 {
-                    return z;
+                    return nview;
                 }
             }
             catch
