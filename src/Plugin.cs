@@ -759,7 +759,7 @@ namespace VanillaInventoryPlus
             _containerGapRect = rect;
             rect.anchoredPosition = _containerOffset.ResolveBase(rect.anchoredPosition);
             float clearance = 10f;
-            bool right = ModConfig.PlayerToolbarPlacement != null && ModConfig.PlayerToolbarPlacement.Value == ToolbarPlacement.Outside
+            bool toolbarOutsideBelow = ModConfig.PlayerToolbarPlacement != null && ModConfig.PlayerToolbarPlacement.Value == ToolbarPlacement.Outside
                 && ModConfig.PlayerInventoryToolbarSide != null
                 && !ToolbarLayout.IsVertical(ModConfig.PlayerInventoryToolbarSide.Value);
             bool playerButtons =
@@ -767,7 +767,7 @@ namespace VanillaInventoryPlus
                 || (ModConfig.ShowPlayerSortWeightButton != null && ModConfig.ShowPlayerSortWeightButton.Value)
                 || (ModConfig.ShowPlayerSortTypeButton != null && ModConfig.ShowPlayerSortTypeButton.Value)
                 || (ModConfig.ShowNearbyStashButton != null && ModConfig.ShowNearbyStashButton.Value);
-            if (right && playerButtons) clearance += 15f;
+            if (toolbarOutsideBelow && playerButtons) clearance += 15f;
             // The drop matches how far the player background's bottom moved, plus clearance.
             // Example: a 30 shift with both the outside toolbar and player buttons (10 + 15
             // clearance) drops the window by 55.
