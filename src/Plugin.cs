@@ -1921,8 +1921,7 @@ namespace VanillaInventoryPlus
                         y
                     );
 
-                    int empty = Math.Max(0, before - sourceItem.m_stack);
-                    moved += empty;
+                    moved += Math.Max(0, before - sourceItem.m_stack);
                 }
             }
 
