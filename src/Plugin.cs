@@ -787,7 +787,7 @@ namespace VanillaInventoryPlus
                     // The overlap is measured in the module window's space. It is converted to
                     // world space and then into the container parent's local space, so scaled
                     // canvases still move by the right distance.
-                    float overlap = StatModuleDockLayout.RequiredContainerDrop(bounds, _moduleFootprints, 3f);
+                    float overlap = StatModuleDockLayout.RequiredContainerDrop(bounds, _moduleFootprints, StatModuleDockStyle.Separation);
                     Vector3 worldShift = _moduleWindow.TransformVector(Vector3.down * overlap);
                     rect.anchoredPosition += (Vector2)rect.parent.InverseTransformVector(worldShift);
                 }
