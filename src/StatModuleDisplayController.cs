@@ -344,9 +344,9 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         List<Transform> discovered = StatModuleRegistry.Discover(_window, _storage);
         // The built-in armor and weight panels are added even when the registry does not report
         // them.
-        Transform native = !_storage ? _window.Find("Armor") : null;
+        Transform armor = !_storage ? _window.Find("Armor") : null;
         Transform weight = _window.Find("Weight");
-        if (native != null && !discovered.Contains(native)) discovered.Add(native);
+        if (armor != null && !discovered.Contains(armor)) discovered.Add(armor);
         if (weight != null && !discovered.Contains(weight)) discovered.Add(weight);
         HashSet<int> ids = new HashSet<int>();
         foreach (Transform source in discovered)
@@ -547,9 +547,9 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         }
         if (module.Source.parent == _window && foreground != null && foreground.parent == _window)
         {
-            int source = module.Source.GetSiblingIndex();
-            int after = ExtraSlotsWindowDock.IndexAfter(source, foreground.GetSiblingIndex());
-            if (source != after) module.Source.SetSiblingIndex(after);
+            int sourceIndex = module.Source.GetSiblingIndex();
+            int after = ExtraSlotsWindowDock.IndexAfter(sourceIndex, foreground.GetSiblingIndex());
+            if (sourceIndex != after) module.Source.SetSiblingIndex(after);
             foreground = module.Source;
         }
         if (module.Background != null)
@@ -795,9 +795,9 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         // Negative padding lets neighbouring flags overlap each other by the allowed border.
         foreach (Rect placed in _placed) AddClearances(candidates, wanted, placed, -FlagBorderOverlap);
         bool prefersBottom = wanted.center.y < background.yMin;
-        for (int phase = 0; phase < 2; phase++)
+        for (int attempt = 0; attempt < 2; attempt++)
         {
-            bool bottom = phase == 0 ? prefersBottom : !prefersBottom;
+            bool bottom = attempt == 0 ? prefersBottom : !prefersBottom;
             float overlap = RailOverlap(module, background, bottom);
             float bestDistance = float.PositiveInfinity;
             bool found = false;
@@ -1037,8 +1037,8 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         if (inventory == null || DraggedItemField == null || DraggedItemField.GetValue(inventory) != null) return false;
         if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(_window, screen, EventCamera, out Vector2 pointer) ||
             !StatModuleDockLayout.TryModuleBounds(module.Source, _window, out _dragStartBounds)) return false;
-        Transform mirrorSource = _window.Find("VIT_UniversalSideBar");
-        _mirrorFollower = mirrorSource != null ? mirrorSource.GetComponent<UniversalSideModuleFollower>() : null;
+        Transform sideBar = _window.Find("VIT_UniversalSideBar");
+        _mirrorFollower = sideBar != null ? sideBar.GetComponent<UniversalSideModuleFollower>() : null;
         _dragged = module;
         _dragOwner = this;
         _dropInMirror = false;
