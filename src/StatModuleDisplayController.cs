@@ -692,8 +692,7 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         Vector2 difference = center - ModuleCenter(module);
         if (difference.sqrMagnitude > .0001f)
         {
-            RectTransform source = module.Source;
-            source.position += _window.TransformVector(new Vector3(difference.x, difference.y, 0f));
+            module.Source.position += _window.TransformVector(new Vector3(difference.x, difference.y, 0f));
         }
         module.AppliedPosition = module.Source.anchoredPosition;
         module.Moved = true;
@@ -951,8 +950,7 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         if (!StatModuleDockLayout.TryModuleBounds(module.Source, _window, out Rect bounds)) return;
         Vector2 delta = center - bounds.center;
         if (delta.sqrMagnitude <= .0001f) return;
-        RectTransform source = module.Source;
-        source.position += _window.TransformVector(new Vector3(delta.x, delta.y, 0f));
+        module.Source.position += _window.TransformVector(new Vector3(delta.x, delta.y, 0f));
         module.AppliedPosition = module.Source.anchoredPosition;
         module.Moved = true;
     }
