@@ -222,7 +222,7 @@ namespace VanillaInventoryPlus
             }
             // Any failed sample resets the run, so stability always needs two fresh consecutive
             // good frames.
-            if (!IsUsableRect(probe) || probe.parent == null || !probe.transform.IsChildOf(_parent))
+            if (!IsUsableRect(probe) || probe.parent == null || !probe.IsChildOf(_parent))
             { _previousGeometry = null; _sampleFrame = Time.frameCount; _stableSamples = 0; return false; }
             GeometrySnapshot snapshot;
             if (!TryCaptureGeometry(probe, out snapshot))
@@ -268,8 +268,8 @@ namespace VanillaInventoryPlus
 
         private bool TryCaptureGeometry(RectTransform source, out GeometrySnapshot snapshot)
         {
-            snapshot = new GeometrySnapshot(); if (!IsUsableRect(source) || source.parent == null || !source.transform.IsChildOf(_parent) ||
-                !IsUsableRect(_background) || _background.parent == null || !_background.transform.IsChildOf(_parent) ||
+            snapshot = new GeometrySnapshot(); if (!IsUsableRect(source) || source.parent == null || !source.IsChildOf(_parent) ||
+                !IsUsableRect(_background) || _background.parent == null || !_background.IsChildOf(_parent) ||
                 _gridRoot == null || !_gridRoot.gameObject.activeInHierarchy || !_gridRoot.IsChildOf(_parent)) return false;
             float gridY = GetLowestGridY();
             if (float.IsNaN(gridY) || float.IsInfinity(gridY)) return false;
