@@ -557,10 +557,10 @@ namespace VanillaInventoryPlus
         private bool TryGetStatRowCenterY(float backgroundBottomY, float backgroundTopY, float gridBottomY, out float centerY)
         {
             float toolbarMargin = _storage ? 6f + ToolbarLayout.ScreenPixelsToLocalUnits(_parent, 7f, true) : 2f;
-            float playerBaseline = _storage ? backgroundBottomY + ModuleGap + toolbarMargin :
+            float preferredCenter = _storage ? backgroundBottomY + ModuleGap + toolbarMargin :
                 UniversalSideModuleMirror.GetPlayerInsideCenterY(backgroundBottomY, gridBottomY, PlayerSortToolbarLayout.GetInsideVerticalBias());
             float maximum = _storage ? backgroundTopY : gridBottomY;
-            return UniversalSideModuleMirror.TryGetInsideCenterY(backgroundBottomY, backgroundTopY, maximum, RowHeight, playerBaseline, toolbarMargin, out centerY);
+            return UniversalSideModuleMirror.TryGetInsideCenterY(backgroundBottomY, backgroundTopY, maximum, RowHeight, preferredCenter, toolbarMargin, out centerY);
         }
 
         internal bool TryGetInsideRowCenter(out float centerY)
