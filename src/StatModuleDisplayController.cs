@@ -344,9 +344,9 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         List<Transform> discovered = StatModuleRegistry.Discover(_window, _storage);
         // The built-in armor and weight panels are added even when the registry does not report
         // them.
-        Transform native = !_storage ? _window.Find("Armor") : null;
+        Transform armor = !_storage ? _window.Find("Armor") : null;
         Transform weight = _window.Find("Weight");
-        if (native != null && !discovered.Contains(native)) discovered.Add(native);
+        if (armor != null && !discovered.Contains(armor)) discovered.Add(armor);
         if (weight != null && !discovered.Contains(weight)) discovered.Add(weight);
         HashSet<int> ids = new HashSet<int>();
         foreach (Transform source in discovered)
@@ -547,9 +547,9 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         }
         if (module.Source.parent == _window && foreground != null && foreground.parent == _window)
         {
-            int source = module.Source.GetSiblingIndex();
-            int after = ExtraSlotsWindowDock.IndexAfter(source, foreground.GetSiblingIndex());
-            if (source != after) module.Source.SetSiblingIndex(after);
+            int sourceIndex = module.Source.GetSiblingIndex();
+            int after = ExtraSlotsWindowDock.IndexAfter(sourceIndex, foreground.GetSiblingIndex());
+            if (sourceIndex != after) module.Source.SetSiblingIndex(after);
             foreground = module.Source;
         }
         if (module.Background != null)
@@ -692,8 +692,7 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         Vector2 difference = center - ModuleCenter(module);
         if (difference.sqrMagnitude > .0001f)
         {
-            RectTransform source = module.Source;
-            source.position += _window.TransformVector(new Vector3(difference.x, difference.y, 0f));
+            module.Source.position += _window.TransformVector(new Vector3(difference.x, difference.y, 0f));
         }
         module.AppliedPosition = module.Source.anchoredPosition;
         module.Moved = true;
@@ -795,9 +794,9 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         // Negative padding lets neighbouring flags overlap each other by the allowed border.
         foreach (Rect placed in _placed) AddClearances(candidates, wanted, placed, -FlagBorderOverlap);
         bool prefersBottom = wanted.center.y < background.yMin;
-        for (int phase = 0; phase < 2; phase++)
+        for (int attempt = 0; attempt < 2; attempt++)
         {
-            bool bottom = phase == 0 ? prefersBottom : !prefersBottom;
+            bool bottom = attempt == 0 ? prefersBottom : !prefersBottom;
             float overlap = RailOverlap(module, background, bottom);
             float bestDistance = float.PositiveInfinity;
             bool found = false;
@@ -951,8 +950,7 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         if (!StatModuleDockLayout.TryModuleBounds(module.Source, _window, out Rect bounds)) return;
         Vector2 delta = center - bounds.center;
         if (delta.sqrMagnitude <= .0001f) return;
-        RectTransform source = module.Source;
-        source.position += _window.TransformVector(new Vector3(delta.x, delta.y, 0f));
+        module.Source.position += _window.TransformVector(new Vector3(delta.x, delta.y, 0f));
         module.AppliedPosition = module.Source.anchoredPosition;
         module.Moved = true;
     }
@@ -1037,8 +1035,8 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         if (inventory == null || DraggedItemField == null || DraggedItemField.GetValue(inventory) != null) return false;
         if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(_window, screen, EventCamera, out Vector2 pointer) ||
             !StatModuleDockLayout.TryModuleBounds(module.Source, _window, out _dragStartBounds)) return false;
-        Transform mirrorSource = _window.Find("VIT_UniversalSideBar");
-        _mirrorFollower = mirrorSource != null ? mirrorSource.GetComponent<UniversalSideModuleFollower>() : null;
+        Transform sideBar = _window.Find("VIT_UniversalSideBar");
+        _mirrorFollower = sideBar != null ? sideBar.GetComponent<UniversalSideModuleFollower>() : null;
         _dragged = module;
         _dragOwner = this;
         _dropInMirror = false;
