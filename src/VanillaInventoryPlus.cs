@@ -71,9 +71,9 @@ namespace VanillaInventoryPlus
             TMP_Text text = UniversalSideModuleFollower.FindText(source);
             Image icon = UniversalSideModuleFollower.FindIcon(source);
             if (text == null || icon == null) return null;
-            Vector2 text0 = window.InverseTransformPoint(
+            Vector2 textCenter = window.InverseTransformPoint(
                 text.rectTransform.TransformPoint(text.rectTransform.rect.center));
-            Vector2 icon0 = window.InverseTransformPoint(
+            Vector2 iconCenter = window.InverseTransformPoint(
                 icon.rectTransform.TransformPoint(icon.rectTransform.rect.center));
             Image best = null;
             float bestArea = 0f;
@@ -84,7 +84,7 @@ namespace VanillaInventoryPlus
                 if (image == icon || image.sprite == null || !image.enabled ||
                     image.color.a <= 0f ||
                     !StatModuleDockLayout.TryImageBounds(image, window, out Rect rect) ||
-                    !(rect.Contains(text0) && !rect.Contains(icon0))) continue;
+                    !(rect.Contains(textCenter) && !rect.Contains(iconCenter))) continue;
                 float area = rect.width * rect.height;
                 if (area <= bestArea) continue;
                 best = image;
@@ -105,8 +105,8 @@ namespace VanillaInventoryPlus
             // entries, while every other module gets per-id external entries.
             bool armor = !storage && source == window.Find("Armor"),
                 weight = source == window.Find("Weight");
-            StatModuleIdentity piece = source.GetComponent<StatModuleIdentity>();
-            string id = explicitId ?? (piece != null ? piece.Id : null);
+            StatModuleIdentity identity = source.GetComponent<StatModuleIdentity>();
+            string id = explicitId ?? (identity != null ? identity.Id : null);
             // Without an explicit or stored id, the id is the hierarchy path up to the inventory
             // root with "(Clone)" removed. Same-named earlier siblings add "#n", so the second
             // "Slot" becomes "Slot#1".
@@ -138,8 +138,8 @@ namespace VanillaInventoryPlus
             // one is refused.
             foreach (Entry other in ForWindow(window))
                 if (other.Id == id && other.Source != source) return null;
-            if (piece == null) piece = source.gameObject.AddComponent<StatModuleIdentity>();
-            piece.Id = id;
+            if (identity == null) identity = source.gameObject.AddComponent<StatModuleIdentity>();
+            identity.Id = id;
             ConfigEntry<StatDisplayMode> mode = armor ? ModConfig.PlayerArmorDisplay
                 : weight ? (storage ? ModConfig.StorageWeightDisplay : ModConfig.PlayerWeightDisplay)
                 : ModConfig.GetExternalModuleMode(storage, id);
@@ -198,16 +198,16 @@ namespace VanillaInventoryPlus
                 if (Find(child) == null && child != window.Find("Armor") && child != window.Find("Weight"))
                 {
                     Image flag = FindFlagBackground(rect, window);
-                    RectTransform trash = storage ? InventoryUiBuilder.FindStorageBackground(window)
+                    RectTransform background = storage ? InventoryUiBuilder.FindStorageBackground(window)
                         : InventoryUiBuilder.FindPlayerBackground(window);
                     if (flag == null || !StatModuleDockLayout.TryImageBounds(flag, window, out Rect flagBounds) ||
-                        !StatModuleDockLayout.TryBounds(trash, window, out Rect trashBounds)) continue;
-                    bool right = flagBounds.xMax > trashBounds.xMax &&
-                        flagBounds.xMin < trashBounds.xMax + 120f &&
-                        flagBounds.yMax >= trashBounds.yMin && flagBounds.yMin <= trashBounds.yMax;
-                    bool below = flagBounds.yMin < trashBounds.yMin &&
-                        flagBounds.yMax > trashBounds.yMin - 120f &&
-                        flagBounds.xMax >= trashBounds.xMin && flagBounds.xMin <= trashBounds.xMax;
+                        !StatModuleDockLayout.TryBounds(background, window, out Rect backgroundBounds)) continue;
+                    bool right = flagBounds.xMax > backgroundBounds.xMax &&
+                        flagBounds.xMin < backgroundBounds.xMax + 120f &&
+                        flagBounds.yMax >= backgroundBounds.yMin && flagBounds.yMin <= backgroundBounds.yMax;
+                    bool below = flagBounds.yMin < backgroundBounds.yMin &&
+                        flagBounds.yMax > backgroundBounds.yMin - 120f &&
+                        flagBounds.xMax >= backgroundBounds.xMin && flagBounds.xMin <= backgroundBounds.xMax;
                     if (!right && !below) continue;
                 }
                 // Rich-text tags are stripped before the digit check, so markup such as color
@@ -356,22 +356,22 @@ namespace VanillaInventoryPlus
             }
             bool found = false;
             float best = float.PositiveInfinity, chosen = start;
-            foreach (float start0 in starts)
+            foreach (float candidateStart in starts)
             {
-                if (!Finite(start0) || start0 < min || start0 > max) continue;
+                if (!Finite(candidateStart) || candidateStart < min || candidateStart > max) continue;
                 Rect candidate = vertical
-                    ? new Rect(lane.center.x - size.x * 0.5f, start0, size.x, size.y)
-                    : new Rect(start0, lane.center.y - size.y * 0.5f, size.x, size.y);
+                    ? new Rect(lane.center.x - size.x * 0.5f, candidateStart, size.x, size.y)
+                    : new Rect(candidateStart, lane.center.y - size.y * 0.5f, size.x, size.y);
                 bool blocked = false;
                 foreach (Rect obstacle in obstacles)
                     if (candidate.Overlaps(obstacle)) { blocked = true; break; }
                 if (blocked) continue;
-                float distance = Mathf.Abs(start0 - start);
+                float distance = Mathf.Abs(candidateStart - start);
                 // On equal distance, vertical lanes keep the higher start and horizontal lanes
                 // keep the lower one, so ties resolve the same way every time.
                 if (found && (distance > best || (distance == best &&
-                    (vertical ? start0 <= chosen : start0 >= chosen)))) continue;
-                found = true; chosen = start0; best = distance; result = candidate;
+                    (vertical ? candidateStart <= chosen : candidateStart >= chosen)))) continue;
+                found = true; chosen = candidateStart; best = distance; result = candidate;
             }
             return found;
         }
