@@ -16,7 +16,7 @@ namespace VanillaInventoryPlus;
 /// </summary>
 internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
 {
-    private const float DiagramWindowWidth = 400f;
+    private const float PlayerWindowWidth = 400f;
     private const float StorageWindowWidth = 400f;
     private const float SectionLeft = 16f;
     private const float DiagramWidth = 174f;
@@ -51,7 +51,7 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
     private TMP_Text _fontReference;
     private bool _subscribed;
 
-    private float WindowWidth => _storage ? StorageWindowWidth : DiagramWindowWidth;
+    private float WindowWidth => _storage ? StorageWindowWidth : PlayerWindowWidth;
     /// <summary>
     /// Storage layouts sit 34 units higher than player layouts throughout, because storage has no
     /// armor row. Here the result is 187 for the player and 153 for storage.
@@ -385,11 +385,11 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
     {
         var inventory = InventoryGui.instance;
         // Storage looks for the stat under the container panel, the player under the player panel.
-        var player = inventory != null ? inventory.transform.Find(_storage ? "root/Player/Container" : "root/Player") : null;
+        var panel = inventory != null ? inventory.transform.Find(_storage ? "root/Player/Container" : "root/Player") : null;
         for (int i = 0; i < _statModuleIcons.Count; i++)
         {
             var moduleName = _statModuleNames[i];
-            var source = player != null ? player.Find(moduleName + "/" + moduleName.ToLowerInvariant() + "_icon") : null;
+            var source = panel != null ? panel.Find(moduleName + "/" + moduleName.ToLowerInvariant() + "_icon") : null;
             var image = source != null ? source.GetComponent<Image>() : null;
             var target = _statModuleIcons[i];
             // When the source icon cannot be found, the last copied sprite is kept. The image is
