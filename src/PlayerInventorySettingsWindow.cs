@@ -651,8 +651,8 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
             // shrinks by 34 for storage, for example 512 - 8 = 504 for a player with a bottom
             // slot.
             _owner.ResizeSettingsPopup((bottomSelected
-                ? (_storage ? 478f : 512f)
-                : (_storage ? 392f : 426f)) + StatLayoutOffset);
+                ? (_storage ? PlayerToolbarPlacementQuickControl.StoragePopupHeight : PlayerToolbarPlacementQuickControl.PopupHeight)
+                : (_storage ? PlayerToolbarPlacementQuickControl.StorageCompactPopupHeight : PlayerToolbarPlacementQuickControl.CompactPopupHeight)) + StatLayoutOffset);
         }
 
         var placementEntry = GetPlacementEntry();
