@@ -151,7 +151,7 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
         CreateRectBorder(rect, new Color(0.82f, 0.63f, 0.37f, 0.88f));
         CreateText(rect, "InventoryLabel",
             LocalizationManager.Translate(_storage ? "vit_settings_storage" : "vit_settings_inventory"),
-            SectionLeft, FontStyles.Normal, Color.white, TextAlignmentOptions.Center,
+            16f, FontStyles.Normal, Color.white, TextAlignmentOptions.Center,
             new Vector2(8f, -16f), new Vector2(158f, 40f));
 
         // The slot indices 0 to 5 are shared with SelectSide, GetCurrentSideIndex and
@@ -314,11 +314,11 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
                 new Vector2(StatContentInset + (i * width), -27f), new Vector2(width, 26f),
                 () => SelectPlacement(index), out _placementMarks[i], false, false, 0f);
             var label = CreateText(_placementButtons[i].GetComponent<RectTransform>(), "Label",
-                LocalizationManager.Translate(keys[i]), SectionLeft, FontStyles.Normal, Color.white, TextAlignmentOptions.Left,
+                LocalizationManager.Translate(keys[i]), 16f, FontStyles.Normal, Color.white, TextAlignmentOptions.Left,
                 new Vector2(27f, 0f), new Vector2(width - 29f, 26f));
             label.enableAutoSizing = true;
-            label.fontSizeMin = StatRowGap;
-            label.fontSizeMax = SectionLeft;
+            label.fontSizeMin = 10f;
+            label.fontSizeMax = 16f;
         }
     }
 
@@ -361,7 +361,7 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
         float labelLeft = StatContentInset + StatRowHeight + StatControlGap;
         CreateText(section, name + "Title",
             LocalizationManager.Translate(title),
-            SectionLeft, FontStyles.Normal, Color.white, TextAlignmentOptions.Left,
+            16f, FontStyles.Normal, Color.white, TextAlignmentOptions.Left,
             new Vector2(labelLeft, -top), new Vector2(visibilityX - labelLeft - StatControlGap, StatRowHeight));
         var visibility = CreateStatIconButton(section, name + "Visibility",
             new Vector2(visibilityX, -top), _showModuleIcon,
@@ -420,7 +420,7 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
         var iconRect = iconObject.GetComponent<RectTransform>();
         iconRect.anchorMin = iconRect.anchorMax = iconRect.pivot = new Vector2(0.5f, 0.5f);
         iconRect.anchoredPosition = Vector2.zero;
-        iconRect.sizeDelta = Vector2.one * SectionLeft;
+        iconRect.sizeDelta = Vector2.one * 16f;
         icon = iconObject.GetComponent<Image>();
         icon.sprite = sprite;
         icon.color = Color.white;
@@ -460,7 +460,7 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
 
         CreateText(rect, objectName + "Title",
             LocalizationManager.Translate(titleKey),
-            PositionSelectorInset, FontStyles.Normal,
+            15f, FontStyles.Normal,
             new Color(1f, 0.78f, 0.47f, 1f),
             TextAlignmentOptions.Center,
             new Vector2(titleLeft, 13f),
@@ -491,7 +491,7 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
         var ringRect = ring.GetComponent<RectTransform>();
         ringRect.anchorMin = ringRect.anchorMax = new Vector2(0.5f, 0.5f);
         ringRect.pivot = new Vector2(0.5f, 0.5f);
-        ringRect.sizeDelta = new Vector2(PositionSelectorInset, PositionSelectorInset);
+        ringRect.sizeDelta = new Vector2(15f, 15f);
         // Centered rings use the given offset. Otherwise the ring sits 15 units in from the left
         // edge, which leaves room for a label that starts at 27.
         ringRect.anchoredPosition = centerRing ? new Vector2(ringOffsetX, 0f) : new Vector2(-size.x * 0.5f + PositionSelectorInset, 0f);
