@@ -802,15 +802,13 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
     {
         if (template != null)
         {
-            var inTemplate = template.GetComponentsInChildren<TMP_Text>(true);
-            foreach (var text in inTemplate)
+            foreach (var text in template.GetComponentsInChildren<TMP_Text>(true))
                 if (text != null && text.font != null) return text;
         }
 
         if (source != null)
         {
-            var inSource = source.GetComponentsInChildren<TMP_Text>(true);
-            foreach (var text in inSource)
+            foreach (var text in source.GetComponentsInChildren<TMP_Text>(true))
                 if (text != null && text.font != null) return text;
         }
 
