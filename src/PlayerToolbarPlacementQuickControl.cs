@@ -15,7 +15,7 @@ internal sealed class PlayerToolbarPlacementQuickControl : MonoBehaviour, IPoint
 	/// Both the dots and the plate are drawn inside a 24 px wide hit box, which is anchored to the
 	/// toolbar edge.
 	/// </summary>
-	private const float VisibleWidth = 4f;
+	private const float DotSize = 4f;
 	/// <summary>
 	/// Popup state that outlives a single control instance. Index 0 holds the player toolbar and
 	/// index 1 the storage toolbar, matching GetStateIndex. Because these arrays are static, a
@@ -179,7 +179,7 @@ internal sealed class PlayerToolbarPlacementQuickControl : MonoBehaviour, IPoint
 			RectTransform dot = dotObject.GetComponent<RectTransform>();
 			dot.anchorMin = dot.anchorMax = new Vector2(0.5f, 0.5f);
 			dot.pivot = new Vector2(0.5f, 0.5f);
-			dot.sizeDelta = new Vector2(VisibleWidth, VisibleWidth);
+			dot.sizeDelta = new Vector2(DotSize, DotSize);
 			dot.anchoredPosition = new Vector2(0f, offsets[i]);
 			_dots[i] = dot;
 			Image image = dotObject.GetComponent<Image>();
