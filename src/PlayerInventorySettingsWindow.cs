@@ -16,7 +16,7 @@ namespace VanillaInventoryPlus;
 /// </summary>
 internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
 {
-    private const float DiagramWindowWidth = 400f;
+    private const float PlayerWindowWidth = 400f;
     private const float StorageWindowWidth = 400f;
     private const float SectionLeft = 16f;
     private const float DiagramWidth = 174f;
@@ -51,7 +51,7 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
     private TMP_Text _fontReference;
     private bool _subscribed;
 
-    private float WindowWidth => _storage ? StorageWindowWidth : DiagramWindowWidth;
+    private float WindowWidth => _storage ? StorageWindowWidth : PlayerWindowWidth;
     /// <summary>
     /// Storage layouts sit 34 units higher than player layouts throughout, because storage has no
     /// armor row. Here the result is 187 for the player and 153 for storage.
@@ -151,7 +151,7 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
         CreateRectBorder(rect, new Color(0.82f, 0.63f, 0.37f, 0.88f));
         CreateText(rect, "InventoryLabel",
             LocalizationManager.Translate(_storage ? "vit_settings_storage" : "vit_settings_inventory"),
-            SectionLeft, FontStyles.Normal, Color.white, TextAlignmentOptions.Center,
+            16f, FontStyles.Normal, Color.white, TextAlignmentOptions.Center,
             new Vector2(8f, -16f), new Vector2(158f, 40f));
 
         // The slot indices 0 to 5 are shared with SelectSide, GetCurrentSideIndex and
@@ -314,11 +314,11 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
                 new Vector2(StatContentInset + (i * width), -27f), new Vector2(width, 26f),
                 () => SelectPlacement(index), out _placementMarks[i], false, false, 0f);
             var label = CreateText(_placementButtons[i].GetComponent<RectTransform>(), "Label",
-                LocalizationManager.Translate(keys[i]), SectionLeft, FontStyles.Normal, Color.white, TextAlignmentOptions.Left,
+                LocalizationManager.Translate(keys[i]), 16f, FontStyles.Normal, Color.white, TextAlignmentOptions.Left,
                 new Vector2(27f, 0f), new Vector2(width - 29f, 26f));
             label.enableAutoSizing = true;
-            label.fontSizeMin = StatRowGap;
-            label.fontSizeMax = SectionLeft;
+            label.fontSizeMin = 10f;
+            label.fontSizeMax = 16f;
         }
     }
 
@@ -361,7 +361,7 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
         float labelLeft = StatContentInset + StatRowHeight + StatControlGap;
         CreateText(section, name + "Title",
             LocalizationManager.Translate(title),
-            SectionLeft, FontStyles.Normal, Color.white, TextAlignmentOptions.Left,
+            16f, FontStyles.Normal, Color.white, TextAlignmentOptions.Left,
             new Vector2(labelLeft, -top), new Vector2(visibilityX - labelLeft - StatControlGap, StatRowHeight));
         var visibility = CreateStatIconButton(section, name + "Visibility",
             new Vector2(visibilityX, -top), _showModuleIcon,
@@ -385,11 +385,11 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
     {
         var inventory = InventoryGui.instance;
         // Storage looks for the stat under the container panel, the player under the player panel.
-        var player = inventory != null ? inventory.transform.Find(_storage ? "root/Player/Container" : "root/Player") : null;
+        var panel = inventory != null ? inventory.transform.Find(_storage ? "root/Player/Container" : "root/Player") : null;
         for (int i = 0; i < _statModuleIcons.Count; i++)
         {
             var moduleName = _statModuleNames[i];
-            var source = player != null ? player.Find(moduleName + "/" + moduleName.ToLowerInvariant() + "_icon") : null;
+            var source = panel != null ? panel.Find(moduleName + "/" + moduleName.ToLowerInvariant() + "_icon") : null;
             var image = source != null ? source.GetComponent<Image>() : null;
             var target = _statModuleIcons[i];
             // When the source icon cannot be found, the last copied sprite is kept. The image is
@@ -420,7 +420,7 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
         var iconRect = iconObject.GetComponent<RectTransform>();
         iconRect.anchorMin = iconRect.anchorMax = iconRect.pivot = new Vector2(0.5f, 0.5f);
         iconRect.anchoredPosition = Vector2.zero;
-        iconRect.sizeDelta = Vector2.one * SectionLeft;
+        iconRect.sizeDelta = Vector2.one * 16f;
         icon = iconObject.GetComponent<Image>();
         icon.sprite = sprite;
         icon.color = Color.white;
@@ -460,7 +460,7 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
 
         CreateText(rect, objectName + "Title",
             LocalizationManager.Translate(titleKey),
-            PositionSelectorInset, FontStyles.Normal,
+            15f, FontStyles.Normal,
             new Color(1f, 0.78f, 0.47f, 1f),
             TextAlignmentOptions.Center,
             new Vector2(titleLeft, 13f),
@@ -491,7 +491,7 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
         var ringRect = ring.GetComponent<RectTransform>();
         ringRect.anchorMin = ringRect.anchorMax = new Vector2(0.5f, 0.5f);
         ringRect.pivot = new Vector2(0.5f, 0.5f);
-        ringRect.sizeDelta = new Vector2(PositionSelectorInset, PositionSelectorInset);
+        ringRect.sizeDelta = new Vector2(15f, 15f);
         // Centered rings use the given offset. Otherwise the ring sits 15 units in from the left
         // edge, which leaves room for a label that starts at 27.
         ringRect.anchoredPosition = centerRing ? new Vector2(ringOffsetX, 0f) : new Vector2(-size.x * 0.5f + PositionSelectorInset, 0f);
@@ -651,8 +651,8 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
             // shrinks by 34 for storage, for example 512 - 8 = 504 for a player with a bottom
             // slot.
             _owner.ResizeSettingsPopup((bottomSelected
-                ? (_storage ? 478f : 512f)
-                : (_storage ? 392f : 426f)) + StatLayoutOffset);
+                ? (_storage ? PlayerToolbarPlacementQuickControl.StoragePopupHeight : PlayerToolbarPlacementQuickControl.PopupHeight)
+                : (_storage ? PlayerToolbarPlacementQuickControl.StorageCompactPopupHeight : PlayerToolbarPlacementQuickControl.CompactPopupHeight)) + StatLayoutOffset);
         }
 
         var placementEntry = GetPlacementEntry();
@@ -802,15 +802,13 @@ internal sealed class PlayerInventorySettingsWindow : MonoBehaviour
     {
         if (template != null)
         {
-            var inTemplate = template.GetComponentsInChildren<TMP_Text>(true);
-            foreach (var text in inTemplate)
+            foreach (var text in template.GetComponentsInChildren<TMP_Text>(true))
                 if (text != null && text.font != null) return text;
         }
 
         if (source != null)
         {
-            var inSource = source.GetComponentsInChildren<TMP_Text>(true);
-            foreach (var text in inSource)
+            foreach (var text in source.GetComponentsInChildren<TMP_Text>(true))
                 if (text != null && text.font != null) return text;
         }
 
