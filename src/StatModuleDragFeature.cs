@@ -24,14 +24,14 @@ namespace VanillaInventoryPlus {
                 // A text component with blank content still has a rect. Counting it would make the
                 // module look larger than what the player sees.
                 if (text != null && string.IsNullOrWhiteSpace(text.text)) continue;
-                Rect rounded;
+                Rect graphicBounds;
                 bool measured = graphic is Image image
-                    ? TryImageBounds(image, space, out rounded, backgroundQuarterTurn)
-                    : TryBounds(graphic.rectTransform, space, out rounded);
+                    ? TryImageBounds(image, space, out graphicBounds, backgroundQuarterTurn)
+                    : TryBounds(graphic.rectTransform, space, out graphicBounds);
                 if (!measured) continue;
                 bounds = found
-                    ? Rect.MinMaxRect(Mathf.Min(bounds.xMin, rounded.xMin), Mathf.Min(bounds.yMin, rounded.yMin), Mathf.Max(bounds.xMax, rounded.xMax), Mathf.Max(bounds.yMax, rounded.yMax))
-                    : rounded;
+                    ? Rect.MinMaxRect(Mathf.Min(bounds.xMin, graphicBounds.xMin), Mathf.Min(bounds.yMin, graphicBounds.yMin), Mathf.Max(bounds.xMax, graphicBounds.xMax), Mathf.Max(bounds.yMax, graphicBounds.yMax))
+                    : graphicBounds;
                 found = true;
             }
             // If no visible graphic could be measured, the source's own rect is used as the
@@ -386,14 +386,14 @@ namespace VanillaInventoryPlus {
             // This walks up to the ancestor of windowBackground that is a direct child of the
             // window. If there is none, the backdrop cannot be ordered against it and stays
             // hidden.
-            Transform first = windowBackground;
-            while (first.parent != null && first.parent != _window) first = first.parent;
-            if (first.parent != _window) { Hide(); return; }
+            Transform windowChild = windowBackground;
+            while (windowChild.parent != null && windowChild.parent != _window) windowChild = windowChild.parent;
+            if (windowChild.parent != _window) { Hide(); return; }
 
             _backdrop.gameObject.SetActive(true);
             // The backdrop is only ever moved earlier, so it draws behind the window background.
             // It is never moved later than that.
-            if (_rect.GetSiblingIndex() >= first.GetSiblingIndex()) _rect.SetSiblingIndex(first.GetSiblingIndex());
+            if (_rect.GetSiblingIndex() >= windowChild.GetSiblingIndex()) _rect.SetSiblingIndex(windowChild.GetSiblingIndex());
             RectTransform sourceRect = _source.rectTransform;
             _rect.pivot = sourceRect.pivot;
             _rect.sizeDelta = sourceRect.rect.size;
@@ -416,7 +416,7 @@ namespace VanillaInventoryPlus {
             _backdrop.fillAmount = _source.fillAmount;
             _backdrop.fillClockwise = _source.fillClockwise;
             _backdrop.pixelsPerUnitMultiplier = _source.pixelsPerUnitMultiplier;
-            Color alpha = _source.color;
+            Color color = _source.color;
             // CanvasGroup alphas are multiplied up to the window, because the copy sits outside
             // those groups. The walk stops at a group that ignores its parents.
             for (Transform current = _source.transform; current != null && current != _window; current = current.parent) {
@@ -425,12 +425,12 @@ namespace VanillaInventoryPlus {
                 for (int i = 0; i < groups.Length; i++) {
                     CanvasGroup group = groups[i];
                     if (!group.enabled) continue;
-                    alpha.a *= group.alpha;
+                    color.a *= group.alpha;
                     blocked |= group.ignoreParentGroups;
                 }
                 if (blocked) break;
             }
-            _backdrop.color = alpha;
+            _backdrop.color = color;
             _rotation.SetQuarterTurn(bottom);
             // The source is suppressed only after the backdrop is fully set up. This keeps a frame
             // without either image from being drawn.
