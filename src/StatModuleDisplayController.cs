@@ -1183,7 +1183,7 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         _mirrorMarker?.Hide();
         _mirrorFollower?.ClearInsertionPreview(true);
         _mirrorFollower?.EndHeldModule(true);
-        module.Handle?.HideTargets();
+        module.Handle?.RestoreSource();
         _dragged = null;
         _dropInMirror = false;
         _dragHasCompactVisual = _dragShowsCompact = false;

@@ -344,8 +344,8 @@ namespace VanillaInventoryPlus {
         /// The restore goes through the owner's queue rather than happening at once. The index is
         /// reset so that a second call, such as from OnDestroy, does not queue it twice.
         /// </summary>
-        internal void HideTargets() { if (_sourceSibling >= 0 && _owner != null) _owner.QueueSiblingRestore(_module.Source, _module.Parent, _sourceSibling); _sourceSibling = -1; }
-        private void OnDestroy() { HideTargets(); }
+        internal void RestoreSource() { if (_sourceSibling >= 0 && _owner != null) _owner.QueueSiblingRestore(_module.Source, _module.Parent, _sourceSibling); _sourceSibling = -1; }
+        private void OnDestroy() { RestoreSource(); }
     }
 
     internal sealed class StatModuleBackgroundMask : BaseMeshEffect {
