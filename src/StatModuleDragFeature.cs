@@ -145,7 +145,7 @@ namespace VanillaInventoryPlus {
         /// The default 3-unit padding treats rects that come within 3 units of each other as
         /// overlapping.
         /// </summary>
-        internal static bool Intersects(Rect a, Rect b, float padding = 3f) {
+        internal static bool Intersects(Rect a, Rect b, float padding = StatModuleDockStyle.Separation) {
             return a.xMin < b.xMax + padding && a.xMax > b.xMin - padding && a.yMin < b.yMax + padding && a.yMax > b.yMin - padding;
         }
 
@@ -153,7 +153,7 @@ namespace VanillaInventoryPlus {
         /// Rects count as unchanged when both position and size have moved by at most half a unit.
         /// </summary>
         internal static bool Stable(Rect a, Rect b) {
-            return Vector2.Distance(a.position, b.position) <= 0.5f && Vector2.Distance(a.size, b.size) <= 0.5f;
+            return Vector2.Distance(a.position, b.position) <= StatModuleDockStyle.StableTolerance && Vector2.Distance(a.size, b.size) <= StatModuleDockStyle.StableTolerance;
         }
 
         internal static bool OnScreen(Rect bounds, RectTransform space, Camera camera) {
