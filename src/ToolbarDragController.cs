@@ -313,7 +313,7 @@ namespace VanillaInventoryPlus
                     var moduleDock = _window.GetComponent<StatModuleDisplayController>();
                     // Targets that are off-screen or blocked by stat modules are still listed but
                     // marked unavailable, so Pick skips them.
-                    bool visual = ToolbarDockTargets.IsReachable(
+                    bool available = ToolbarDockTargets.IsReachable(
                             bounds, _window, targetCamera, verticalSide)
                         && moduleDock != null
                         && moduleDock.CanPlaceToolbar(bounds);
@@ -322,7 +322,7 @@ namespace VanillaInventoryPlus
                         Side = side,
                         Placement = placement,
                         Bounds = bounds,
-                        Available = visual
+                        Available = available
                     });
                 }
             }
