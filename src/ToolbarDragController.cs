@@ -309,12 +309,11 @@ namespace VanillaInventoryPlus
                                 verticalSide ? vertical : horizontal,
                                 out bounds);
                     if (!found) continue;
-                    var targetCamera = EventCamera;
                     var moduleDock = _window.GetComponent<StatModuleDisplayController>();
                     // Targets that are off-screen or blocked by stat modules are still listed but
                     // marked unavailable, so Pick skips them.
                     bool available = ToolbarDockTargets.IsReachable(
-                            bounds, _window, targetCamera, verticalSide)
+                            bounds, _window, EventCamera, verticalSide)
                         && moduleDock != null
                         && moduleDock.CanPlaceToolbar(bounds);
                     _targets.Add(new ToolbarDockTarget
