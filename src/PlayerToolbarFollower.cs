@@ -138,18 +138,18 @@ internal sealed class PlayerToolbarFollower : MonoBehaviour
         {
             // The root may be stored as a GameObject, a Transform or another Component, so each
             // form is accepted.
-            object? rootObj = HarmonyLib.Traverse.Create(_playerGrid).Field("m_gridRoot").GetValue();
-            if (rootObj is GameObject go)
+            object? root = HarmonyLib.Traverse.Create(_playerGrid).Field("m_gridRoot").GetValue();
+            if (root is GameObject go)
             {
                 _gridRoot = go.transform;
                 return;
             }
-            if (rootObj is Transform t)
+            if (root is Transform t)
             {
                 _gridRoot = t;
                 return;
             }
-            if (rootObj is Component c)
+            if (root is Component c)
             {
                 _gridRoot = c.transform;
                 return;
