@@ -93,12 +93,12 @@ internal sealed class ExtraSlotsWindowDock : MonoBehaviour
         // The predicted rect is measured from the window's top-left corner. Adding (rect.xMin,
         // rect.yMax) moves it into the window-local space that ReadBounds uses.
         predicted.position = predicted.position + new Vector2(_current._window.rect.xMin, _current._window.rect.yMax);
-        if (!StatModuleDockLayout.TryBounds(_current._equipment, _current._window, out Rect result)) return;
+        if (!StatModuleDockLayout.TryBounds(_current._equipment, _current._window, out Rect panel)) return;
         Rect simulated = equipment;
         // The predicted rect covers the whole panel, but the join geometry uses the Bkg image. The
         // image bounds are moved by the same delta as the panel. For example, if the panel
         // predicts 20 units right of where it sits now, the image rect moves 20 units right too.
-        simulated.position += predicted.position - result.position;
+        simulated.position += predicted.position - panel.position;
         if ((_current._joined ? ExtraSlotsDockGeometry.TryKeepJoined(inventory, simulated, out Vector2 shift, GapWidth) : ExtraSlotsDockGeometry.TrySnap(inventory, simulated, out shift, GapWidth))
             && _current.ContentFits(inventory, simulated.position - equipment.position + shift, equipment))
             __result = offset + new Vector2(shift.x, -shift.y);
@@ -237,8 +237,8 @@ internal sealed class ExtraSlotsWindowDock : MonoBehaviour
         // The drag surface is placed after the panel so it receives the raycast before the hidden
         // Bkg does.
         OrderAfter(_dragProxy.transform, _equipment);
-        Transform playerDarken = _equipment.Find("Darken");
-        if (playerDarken != null) Mask(playerDarken.GetComponent<Image>());
+        Transform equipmentDarken = _equipment.Find("Darken");
+        if (equipmentDarken != null) Mask(equipmentDarken.GetComponent<Image>());
         Transform windowDarken = _window.Find("Darken");
         Image shadowSource = windowDarken != null ? windowDarken.GetComponent<Image>() : null;
         if (shadowSource != null && StatModuleDockLayout.TryBounds(shadowSource.rectTransform, _window, out Rect shadow)) {
