@@ -50,7 +50,7 @@ internal sealed class ExtraSlotsWindowDock : MonoBehaviour
     /// sets _predict back to null.
     /// </summary>
     internal static bool Available => _predict != null;
-    private static float GapWidth => ModConfig.ExtraSlotsJoinedGap?.Value ?? 30f;
+    private static float GapWidth => ModConfig.ExtraSlotsJoinedGap?.Value ?? ExtraSlotsDockGeometry.Gap;
     internal static bool IsAttached => _current != null && _current._joined && _current.isActiveAndEnabled && UniversalSideModuleMirror.IsInventoryOpen;
 
     internal static void InstallHooks(Harmony harmony)
@@ -119,10 +119,10 @@ internal sealed class ExtraSlotsWindowDock : MonoBehaviour
         // The shared lists are refilled in place to avoid allocating every call.
         playerGrid.GetComponentsInChildren(false, _current._cells);
         foreach (InventoryElement cell in _current._cells)
-            if (StatModuleDockLayout.TryBounds(cell.transform as RectTransform, window, out Rect cellBounds) && StatModuleDockLayout.Intersects(flag, cellBounds, 3f)) return false;
+            if (StatModuleDockLayout.TryBounds(cell.transform as RectTransform, window, out Rect cellBounds) && StatModuleDockLayout.Intersects(flag, cellBounds, StatModuleDockStyle.Separation)) return false;
         _current._equipment.GetComponentsInChildren(false, _current._flagControls);
         foreach (Selectable control in _current._flagControls)
-            if (control.isActiveAndEnabled && control.targetGraphic != null && StatModuleDockLayout.TryBounds(control.targetGraphic.rectTransform, window, out Rect controlBounds) && StatModuleDockLayout.Intersects(flag, controlBounds, 3f)) return false;
+            if (control.isActiveAndEnabled && control.targetGraphic != null && StatModuleDockLayout.TryBounds(control.targetGraphic.rectTransform, window, out Rect controlBounds) && StatModuleDockLayout.Intersects(flag, controlBounds, StatModuleDockStyle.Separation)) return false;
         return true;
     }
 
