@@ -147,25 +147,25 @@ internal sealed class PlayerBackgroundToggleControl : MonoBehaviour, IPointerEnt
 
         _background.GetWorldCorners(_backgroundCorners);
         Vector3 bottomLeft = _parentRect.InverseTransformPoint(_backgroundCorners[0]);
-        float edgeInset = ToolbarLayout.ScreenPixelsToLocalUnits(_parentRect, CornerInsetPixels, true);
+        float insetY = ToolbarLayout.ScreenPixelsToLocalUnits(_parentRect, CornerInsetPixels, true);
         // The horizontal inset is a fixed 7 screen pixels and the vertical one is
         // CornerInsetPixels, both converted to the parent's local units.
         float insetX = ToolbarLayout.ScreenPixelsToLocalUnits(_parentRect, 7f, false);
-        _rect.localPosition = new Vector3(bottomLeft.x + insetX, bottomLeft.y + edgeInset, 0f);
+        _rect.localPosition = new Vector3(bottomLeft.x + insetX, bottomLeft.y + insetY, 0f);
         // The hit area is a fixed 24×32 local units, larger than the 14-unit plate, to make it
         // easier to hover.
         _rect.sizeDelta = new Vector2(24f, 32f);
 
-        float size = ToolbarLayout.ScreenPixelsToLocalUnits(_parentRect, ArrowSizePixels, false);
-        float vertical = ToolbarLayout.ScreenPixelsToLocalUnits(_parentRect, ArrowSizePixels, true);
-        _arrowRect.sizeDelta = new Vector2(size, vertical);
-        float offsetX = size * 0.340f;
-        float offsetY = vertical * 0.340f;
+        float width = ToolbarLayout.ScreenPixelsToLocalUnits(_parentRect, ArrowSizePixels, false);
+        float height = ToolbarLayout.ScreenPixelsToLocalUnits(_parentRect, ArrowSizePixels, true);
+        _arrowRect.sizeDelta = new Vector2(width, height);
+        float offsetX = width * 0.340f;
+        float offsetY = height * 0.340f;
         // Each leg is a slope of 2·offsetY rise over offsetX run. For an 8×8 box: offsetX =
         // offsetY = 2.72, legLength = √(2.72² + 5.44²) ≈ 6.08, angle = atan2(5.44, 2.72) ≈ 63.4°.
         float legLength = Mathf.Sqrt((offsetX * offsetX) + (4f * offsetY * offsetY));
         float angle = Mathf.Atan2(2f * offsetY, offsetX) * Mathf.Rad2Deg;
-        float thickness = vertical * 0.2f;
+        float thickness = height * 0.2f;
         for (int i = 0; i < _arrowStrokes.Length; i++)
         {
             RectTransform strokeRect = _arrowStrokes[i];
@@ -197,13 +197,13 @@ internal sealed class PlayerBackgroundToggleControl : MonoBehaviour, IPointerEnt
     internal void SetWindowVisible(bool visible)
     {
         _windowVisible = visible;
-        bool playerWindowVisible = visible;
+        bool shown = visible;
         if (_storage)
         {
             // The storage background toggle is only shown while the storage window is open
-            playerWindowVisible = visible && UniversalSideModuleMirror.IsStorageWindowOpen();
+            shown = visible && UniversalSideModuleMirror.IsStorageWindowOpen();
         }
-        ApplyWindowVisibility(playerWindowVisible);
+        ApplyWindowVisibility(shown);
         // A hidden window may never send a pointer-exit event, so hover is cleared here. Otherwise
         // the arrow could reappear when the window is next shown.
         if (!visible)
