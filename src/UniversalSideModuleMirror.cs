@@ -199,8 +199,8 @@ namespace VanillaInventoryPlus
 
         internal static bool IsExtended(bool storage)
         {
-            var channel = storage ? ModConfig.ExtendStorageBackground : ModConfig.ExtendPlayerBackground;
-            return channel != null && channel.Value;
+            var setting = storage ? ModConfig.ExtendStorageBackground : ModConfig.ExtendPlayerBackground;
+            return setting != null && setting.Value;
         }
 
         internal static bool HasMirrorArea(bool storage)
@@ -250,12 +250,12 @@ namespace VanillaInventoryPlus
             // A registered module's own mode takes precedence over the per-stat config entries.
             // Armor has a setting only on the player side.
             if (entry != null) return entry.Mode.Value;
-            ConfigEntry<StatDisplayMode> channel = null;
+            ConfigEntry<StatDisplayMode> setting = null;
             if (string.Equals(source.name, "Weight", StringComparison.OrdinalIgnoreCase))
-                channel = storage ? ModConfig.StorageWeightDisplay : ModConfig.PlayerWeightDisplay;
+                setting = storage ? ModConfig.StorageWeightDisplay : ModConfig.PlayerWeightDisplay;
             else if (string.Equals(source.name, "Armor", StringComparison.OrdinalIgnoreCase) && !storage)
-                channel = ModConfig.PlayerArmorDisplay;
-            return channel != null ? channel.Value : StatDisplayMode.Original;
+                setting = ModConfig.PlayerArmorDisplay;
+            return setting != null ? setting.Value : StatDisplayMode.Original;
         }
 
         internal static bool IsModuleEnabled(Transform source, bool storage)
