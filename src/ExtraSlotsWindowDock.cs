@@ -50,7 +50,7 @@ internal sealed class ExtraSlotsWindowDock : MonoBehaviour
     /// sets _predict back to null.
     /// </summary>
     internal static bool Available => _predict != null;
-    private static float GapWidth => ModConfig.ExtraSlotsJoinedGap?.Value ?? 30f;
+    private static float GapWidth => ModConfig.ExtraSlotsJoinedGap?.Value ?? ExtraSlotsDockGeometry.Gap;
     internal static bool IsAttached => _current != null && _current._joined && _current.isActiveAndEnabled && UniversalSideModuleMirror.IsInventoryOpen;
 
     internal static void InstallHooks(Harmony harmony)
@@ -93,12 +93,12 @@ internal sealed class ExtraSlotsWindowDock : MonoBehaviour
         // The predicted rect is measured from the window's top-left corner. Adding (rect.xMin,
         // rect.yMax) moves it into the window-local space that ReadBounds uses.
         predicted.position = predicted.position + new Vector2(_current._window.rect.xMin, _current._window.rect.yMax);
-        if (!StatModuleDockLayout.TryBounds(_current._equipment, _current._window, out Rect result)) return;
+        if (!StatModuleDockLayout.TryBounds(_current._equipment, _current._window, out Rect panel)) return;
         Rect simulated = equipment;
         // The predicted rect covers the whole panel, but the join geometry uses the Bkg image. The
         // image bounds are moved by the same delta as the panel. For example, if the panel
         // predicts 20 units right of where it sits now, the image rect moves 20 units right too.
-        simulated.position += predicted.position - result.position;
+        simulated.position += predicted.position - panel.position;
         if ((_current._joined ? ExtraSlotsDockGeometry.TryKeepJoined(inventory, simulated, out Vector2 shift, GapWidth) : ExtraSlotsDockGeometry.TrySnap(inventory, simulated, out shift, GapWidth))
             && _current.ContentFits(inventory, simulated.position - equipment.position + shift, equipment))
             __result = offset + new Vector2(shift.x, -shift.y);
@@ -119,10 +119,10 @@ internal sealed class ExtraSlotsWindowDock : MonoBehaviour
         // The shared lists are refilled in place to avoid allocating every call.
         playerGrid.GetComponentsInChildren(false, _current._cells);
         foreach (InventoryElement cell in _current._cells)
-            if (StatModuleDockLayout.TryBounds(cell.transform as RectTransform, window, out Rect cellBounds) && StatModuleDockLayout.Intersects(flag, cellBounds, 3f)) return false;
+            if (StatModuleDockLayout.TryBounds(cell.transform as RectTransform, window, out Rect cellBounds) && StatModuleDockLayout.Intersects(flag, cellBounds, StatModuleDockStyle.Separation)) return false;
         _current._equipment.GetComponentsInChildren(false, _current._flagControls);
         foreach (Selectable control in _current._flagControls)
-            if (control.isActiveAndEnabled && control.targetGraphic != null && StatModuleDockLayout.TryBounds(control.targetGraphic.rectTransform, window, out Rect controlBounds) && StatModuleDockLayout.Intersects(flag, controlBounds, 3f)) return false;
+            if (control.isActiveAndEnabled && control.targetGraphic != null && StatModuleDockLayout.TryBounds(control.targetGraphic.rectTransform, window, out Rect controlBounds) && StatModuleDockLayout.Intersects(flag, controlBounds, StatModuleDockStyle.Separation)) return false;
         return true;
     }
 
@@ -237,8 +237,8 @@ internal sealed class ExtraSlotsWindowDock : MonoBehaviour
         // The drag surface is placed after the panel so it receives the raycast before the hidden
         // Bkg does.
         OrderAfter(_dragProxy.transform, _equipment);
-        Transform playerDarken = _equipment.Find("Darken");
-        if (playerDarken != null) Mask(playerDarken.GetComponent<Image>());
+        Transform equipmentDarken = _equipment.Find("Darken");
+        if (equipmentDarken != null) Mask(equipmentDarken.GetComponent<Image>());
         Transform windowDarken = _window.Find("Darken");
         Image shadowSource = windowDarken != null ? windowDarken.GetComponent<Image>() : null;
         if (shadowSource != null && StatModuleDockLayout.TryBounds(shadowSource.rectTransform, _window, out Rect shadow)) {
