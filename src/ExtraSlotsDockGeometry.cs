@@ -107,13 +107,13 @@ namespace VanillaInventoryPlus
                 0f,
                 Mathf.Max(0f, Mathf.Min(flag.width, flag.height) * 0.5f - 1f));
             // Half a unit of slack absorbs float rounding at the panel edges.
-            const float join = 0.5f;
+            const float slack = 0.5f;
             // The flag must remain on the outside of the joined panel.
             return flag.center.x > joined.xMax
-                && flag.xMin >= joined.xMax - overlap - join
-                && flag.xMin <= joined.xMax + join
-                && flag.yMin >= joined.yMin - join
-                && flag.yMax <= joined.yMax + join;
+                && flag.xMin >= joined.xMax - overlap - slack
+                && flag.xMin <= joined.xMax + slack
+                && flag.yMin >= joined.yMin - slack
+                && flag.yMax <= joined.yMax + slack;
         }
 
         /// <summary>
