@@ -158,10 +158,10 @@ namespace VanillaInventoryPlus
                     if (StatModuleDockLayout.Intersects(
                         candidate,
                         obstacle,
-                        3f))
+                        StatModuleDockStyle.Separation))
                         limit = Mathf.Min(
                             limit,
-                            obstacle.yMin - 3f);
+                            obstacle.yMin - StatModuleDockStyle.Separation);
                 // Limit drops below the cursor only when some obstacle overlapped, so retry from
                 // there without adding the slot.
                 if (limit < cursor)
