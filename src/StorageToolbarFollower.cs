@@ -170,13 +170,13 @@ internal sealed class StorageToolbarFollower : MonoBehaviour
                 var extendBackground = ModConfig.ExtendStorageBackground != null &&
                                        ModConfig.ExtendStorageBackground.Value;
                 var topY = _parentRect.InverseTransformPoint(_corners[1]).y;
-                const float cellPadding = 6f;
-                const float cellSize = 7f;
+                const float paddingUnits = 6f;
+                const float paddingPixels = 7f;
                 if (!extendBackground || !ToolbarLayout.TryGetStorageFooterCenterY(
                         parentLocal.y,
                         topY,
                         height,
-                        cellPadding + ToolbarLayout.ScreenPixelsToLocalUnits(_parentRect, cellSize, true),
+                        paddingUnits + ToolbarLayout.ScreenPixelsToLocalUnits(_parentRect, paddingPixels, true),
                         out var fittedY))
                 {
                     placement = ToolbarPlacement.OnBorder;
