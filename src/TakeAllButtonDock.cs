@@ -164,12 +164,12 @@ namespace VanillaInventoryPlus {
             bool inside = follower != null && follower.TryGetTakeAllInsertion(
                 new Vector2(OutsideCenterX, pointer.y + _grabOffsetY), out _);
             RectTransform background = InventoryUiBuilder.FindStorageBackground(_window);
-            bool aboveStorage = background != null && StatModuleDockLayout.TryBounds(background, _window, out Rect content)
+            bool belowStorage = background != null && StatModuleDockLayout.TryBounds(background, _window, out Rect content)
                 && pointer.y < content.yMin;
             CancelDrag();
             // Dropping anywhere other than a side-panel slot or below the storage area changes
             // nothing. Below the storage area with no slot saves "outside".
-            if (!inside && !aboveStorage) return;
+            if (!inside && !belowStorage) return;
             // The setting write is batched, and the follower is refreshed afterwards so the new
             // placement shows at once.
             ModConfig.BatchModuleSettings(() => { if (ModConfig.TakeAllInside != null) ModConfig.TakeAllInside.Value = inside; });
