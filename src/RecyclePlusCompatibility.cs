@@ -26,13 +26,13 @@ namespace VanillaInventoryPlus
             _clicked = AccessTools.Field(type, "_clickedTrash");
             var hover = AccessTools.Method(type, "IsPointerOverTrash", System.Type.EmptyTypes);
             var update = AccessTools.Method(type, "UpdateItemDrag_Postfix");
-            var clean = AccessTools.Method(type, "TrashItem", System.Type.EmptyTypes);
+            var trashItem = AccessTools.Method(type, "TrashItem", System.Type.EmptyTypes);
             // Every member must exist and be static with the expected types, since all are called
             // or read with a null target; a partial match patches nothing.
             if (_trash == null || !_trash.IsStatic || _clicked == null || !_clicked.IsStatic ||
                 _clicked.FieldType != typeof(bool) || hover == null || !hover.IsStatic ||
                 hover.ReturnType != typeof(bool) || update == null || !update.IsStatic ||
-                clean == null || !clean.IsStatic) {
+                trashItem == null || !trashItem.IsStatic) {
                 Plugin.Log.LogWarning("RecyclePlus integration is unavailable: the native Trash API was not found.");
                 return;
             }
@@ -41,7 +41,7 @@ namespace VanillaInventoryPlus
                     nameof(PointerOverTrash)));
                 harmony.Patch(update, prefix: new HarmonyMethod(typeof(RecyclePlusCompatibility),
                     nameof(AllowNativeAction)));
-                harmony.Patch(clean, prefix: new HarmonyMethod(typeof(RecyclePlusCompatibility),
+                harmony.Patch(trashItem, prefix: new HarmonyMethod(typeof(RecyclePlusCompatibility),
                     nameof(AllowNativeAction)));
                 // Set only after all three patches succeed, so a throw part-way leaves mirror
                 // input reported as unavailable.
@@ -95,11 +95,11 @@ namespace VanillaInventoryPlus
             if (LayoutGesture) __result = false;
             else if (Source != null && UniversalSideModuleMirror.TryGetMirrorSurface(Source, out var surface))
             {
-                var parent = surface.GetComponentInParent<Canvas>();
+                var canvas = surface.GetComponentInParent<Canvas>();
                 // Screen-space overlay canvases need a null camera for the screen-point test;
                 // other modes use the canvas's world camera.
-                var camera = parent != null && parent.renderMode != RenderMode.ScreenSpaceOverlay ?
-                    parent.worldCamera : null;
+                var camera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay ?
+                    canvas.worldCamera : null;
                 __result = RectTransformUtility.RectangleContainsScreenPoint(surface, Input.mousePosition, camera);
             }
             else if (Source != null)
@@ -143,14 +143,14 @@ namespace VanillaInventoryPlus
         {
             // Looks up the vanilla StackAll button to copy its look; if it is absent the mirror
             // keeps its default style and colours.
-            var vanillaTrash = InventoryGui.instance != null ?
+            var vanillaStackAll = InventoryGui.instance != null ?
                 InventoryGui.instance.transform.Find("root/Player/Container/StackAll") : null;
-            if (vanillaTrash != null)
-                PlayerToolbarPlacementQuickControl.CopyVanillaButtonStyle(background, vanillaTrash.gameObject);
+            if (vanillaStackAll != null)
+                PlayerToolbarPlacementQuickControl.CopyVanillaButtonStyle(background, vanillaStackAll.gameObject);
             var button = target.AddComponent<Button>();
             button.targetGraphic = background;
             button.transition = Selectable.Transition.ColorTint;
-            var nativeButton = vanillaTrash != null ? vanillaTrash.GetComponent<Button>() : null;
+            var nativeButton = vanillaStackAll != null ? vanillaStackAll.GetComponent<Button>() : null;
             if (nativeButton != null) button.colors = nativeButton.colors;
             button.navigation = new Navigation { mode = Navigation.Mode.None };
             TooltipUtility.AddDynamic(target, "", () => LocalizationManager.Translate("$vit_trash_tooltip"),
