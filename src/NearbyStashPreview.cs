@@ -44,7 +44,7 @@ internal static class NearbyStashPreview
         // Null and duplicate targets are dropped once here so each chest is simulated a single
         // time.
         var uniqueTargets = targets.Where(target => target != null).Distinct().ToArray();
-        var previews = StorageFilterIntegration.PreviewTargets(uniqueTargets);
+        var containers = StorageFilterIntegration.PreviewTargets(uniqueTargets);
         var projectedItems = new System.Collections.Generic.Dictionary<Inventory,
             System.Collections.Generic.List<Stack>>();
         var remainingEmptySlots = new System.Collections.Generic.Dictionary<Inventory, int>();
@@ -101,9 +101,9 @@ internal static class NearbyStashPreview
                     // target and only if the filter accepts it there.
                     if (remaining[index] <=
                         0 || StorageFilterIntegration.PreviewPriority(
-                        target, item, previews) != priority ||
+                        target, item, containers) != priority ||
                         !StorageFilterIntegration.PreviewDestination(
-                        target, item, previews))
+                        target, item, containers))
                     {
                         continue;
                     }
