@@ -44,10 +44,10 @@ namespace VanillaInventoryPlus
             _background.GetWorldCorners(_corners);
             // The corner at index 1 is held fixed in world space while the height grows, then the
             // position is shifted back onto it.
-            var bottom = _corners[1];
+            var topLeft = _corners[1];
             _background.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, current + _addedHeight);
             _background.GetWorldCorners(_corners);
-            _background.position += bottom - _corners[1];
+            _background.position += topLeft - _corners[1];
             _lastAppliedHeight = _background.rect.height;
         }
     }
