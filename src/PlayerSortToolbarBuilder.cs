@@ -27,37 +27,37 @@ internal static class PlayerSortToolbarBuilder
         if (showStash) buttonCount++;
         if (buttonCount == 0) return;
 
-        float buttonSize = standardButtonSize * ToolbarLayout.GetCustomButtonScale(false);
+        float buttonWidth = standardButtonSize * ToolbarLayout.GetCustomButtonScale(false);
         // Height is three quarters of the standard size before its own scale, e.g. 32 gives 24 at
         // scale 1.
         float buttonHeight = standardButtonSize * 0.75f * ToolbarLayout.GetCustomButtonHeightScale(false);
-        // Font follows the button height with a floor of 9, e.g. height 24 gives 22 and height 8
+        // Icon follows the button height with a floor of 9, e.g. height 24 gives 22 and height 8
         // still gives 9.
-        float fontSize = Mathf.Max(9f, buttonHeight - 2f);
+        float iconSize = Mathf.Max(9f, buttonHeight - 2f);
         float spacing = ModConfig.PlayerToolbarSpacing != null ? ModConfig.PlayerToolbarSpacing.Value : 2f;
 
-        GameObject toolbar = PlayerSortToolbarLayout.Create(playerTransform, buttonCount, buttonSize, buttonHeight, spacing);
+        GameObject toolbar = PlayerSortToolbarLayout.Create(playerTransform, buttonCount, buttonWidth, buttonHeight, spacing);
         Transform toolbarTransform = toolbar.transform;
 
         // The order of these calls sets the order of the buttons in the toolbar.
         if (showName)
         {
-            PlayerSortNameButton.Create(buttonTemplate, toolbarTransform, buttonSize, buttonHeight, fontSize);
+            PlayerSortNameButton.Create(buttonTemplate, toolbarTransform, buttonWidth, buttonHeight, iconSize);
         }
 
         if (showWeight)
         {
-            PlayerSortWeightButton.Create(buttonTemplate, toolbarTransform, buttonSize, buttonHeight, fontSize);
+            PlayerSortWeightButton.Create(buttonTemplate, toolbarTransform, buttonWidth, buttonHeight, iconSize);
         }
 
         if (showType)
         {
-            PlayerSortTypeButton.Create(buttonTemplate, toolbarTransform, buttonSize, buttonHeight, fontSize);
+            PlayerSortTypeButton.Create(buttonTemplate, toolbarTransform, buttonWidth, buttonHeight, iconSize);
         }
 
         if (showStash)
         {
-            NearbyStashButton.Create(buttonTemplate, toolbarTransform, buttonSize, buttonHeight, fontSize);
+            NearbyStashButton.Create(buttonTemplate, toolbarTransform, buttonWidth, buttonHeight, iconSize);
         }
     }
 }
