@@ -90,12 +90,12 @@ namespace VanillaInventoryPlus
                 ToolbarDockTarget target = targets[i];
                 if (!target.Available) continue;
                 Rect bounds = target.Bounds;
-                Vector2 closest = pointer - new Vector2(
+                Vector2 offset = pointer - new Vector2(
                     Mathf.Clamp(pointer.x, bounds.xMin, bounds.xMax),
                     Mathf.Clamp(pointer.y, bounds.yMin, bounds.yMax));
-                float distance = closest.x * closest.x
+                float distance = offset.x * offset.x
                     / (step.x * step.x * 0.25f)
-                    + closest.y * closest.y / (step.y * step.y * 0.25f);
+                    + offset.y * offset.y / (step.y * step.y * 0.25f);
                 if (distance > 1f) continue;
                 // A tiny centre-distance term breaks ties between targets that both contain the
                 // pointer, favouring the nearer centre.
