@@ -52,10 +52,10 @@ namespace VanillaInventoryPlus
             // a stale or empty key.
             if (ModConfig.NearbyStashEnableHotkey == null || !ModConfig.NearbyStashEnableHotkey.Value) return null;
             if (ModConfig.NearbyStashHotkey == null) return null;
-            var hk = ModConfig.NearbyStashHotkey.Value;
+            var hotkey = ModConfig.NearbyStashHotkey.Value;
             // A binding with MainKey None counts as unset, so nothing is shown.
-            if (hk.MainKey == KeyCode.None) return null;
-            return hk.ToString();
+            if (hotkey.MainKey == KeyCode.None) return null;
+            return hotkey.ToString();
         }
     }
 }
