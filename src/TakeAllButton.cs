@@ -57,15 +57,15 @@ namespace VanillaInventoryPlus
             cloneRect.sizeDelta = new Vector2(w, h);
 
             // LayoutElement родителя переназначит размер — жёстко фиксируем.
-            LayoutElement le = clone.GetComponent<LayoutElement>();
-            if (le != null)
+            LayoutElement layout = clone.GetComponent<LayoutElement>();
+            if (layout != null)
             {
-                le.minWidth = w;
-                le.preferredWidth = w;
-                le.minHeight = h;
-                le.preferredHeight = h;
-                le.flexibleWidth = 0f;
-                le.flexibleHeight = 0f;
+                layout.minWidth = w;
+                layout.preferredWidth = w;
+                layout.minHeight = h;
+                layout.preferredHeight = h;
+                layout.flexibleWidth = 0f;
+                layout.flexibleHeight = 0f;
             }
 
             // Позиционирование под панелью: якорь на нижнем центре родителя,
