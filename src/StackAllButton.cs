@@ -29,8 +29,7 @@ namespace VanillaInventoryPlus
                 _icon = SpriteLoader.Load("stack.png");
             }
 
-            Sprite selectedIcon = _icon;
-            ToolbarButtonView buttonView = ToolbarButtonFactory.Create(source.gameObject, parent, "VIT_StackAll", selectedIcon, buttonWidth, buttonHeight, iconSize);
+            ToolbarButtonView buttonView = ToolbarButtonFactory.Create(source.gameObject, parent, "VIT_StackAll", _icon, buttonWidth, buttonHeight, iconSize);
             buttonView.Button.onClick.RemoveAllListeners();
             buttonView.Button.onClick.AddListener(() =>
             {
