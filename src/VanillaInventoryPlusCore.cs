@@ -97,9 +97,9 @@ internal static class MirrorPointerForwarder {
     /// does.
     /// </summary>
     [HarmonyPostfix] private static void RegisterCommands(){if(_registered)return;_registered=true;
-        var command=new Terminal.ConsoleCommand("vip_statscan","Scan active side UI modules for Player Inventory and Storage.",
+        new Terminal.ConsoleCommand("vip_statscan","Scan active side UI modules for Player Inventory and Storage.",
             args=>{SideModuleScanner.Run(args.Context,false);});
-        var full=new Terminal.ConsoleCommand("vip_statscan_full","Detailed scan of active side UI modules for Player Inventory and Storage.",
+        new Terminal.ConsoleCommand("vip_statscan_full","Detailed scan of active side UI modules for Player Inventory and Storage.",
             args=>{SideModuleScanner.Run(args.Context,true);});
     }
 }
