@@ -53,11 +53,11 @@ internal static class MirrorPointerForwarder {
         Canvas c=source.GetComponentInParent<Canvas>();return c!=null&&c.renderMode!=RenderMode.ScreenSpaceOverlay?c.worldCamera:null;
     }
     private static Vector2 SourcePoint(Transform source,RectTransform mirror,PointerEventData data){
-        RectTransform s=source as RectTransform;if(s==null||mirror==null)return data.position;
+        RectTransform sourceRect=source as RectTransform;if(sourceRect==null||mirror==null)return data.position;
         RectTransformUtility.ScreenPointToLocalPointInRectangle(mirror,data.position,CameraFor(mirror),out Vector2 local);
         // The pointer is mapped by its relative position, so a click at (0.25, 0.5) of the mirror
         // lands at (0.25, 0.5) of the source rect whatever the two sizes.
-        Vector2 n=Rect.PointToNormalized(mirror.rect,local);Vector2 point=Rect.NormalizedToPoint(s.rect,n);
+        Vector2 normalized=Rect.PointToNormalized(mirror.rect,local);Vector2 point=Rect.NormalizedToPoint(sourceRect.rect,normalized);
         return RectTransformUtility.WorldToScreenPoint(CameraFor(source),source.TransformPoint(point));
     }
     internal static GameObject FindTarget(Transform source,RectTransform mirror,PointerEventData data){
