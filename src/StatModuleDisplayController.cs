@@ -790,7 +790,7 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         if (Available(module, wanted)) return true;
         if (!TryDockBackground(out Rect background)) return false;
         List<Rect> candidates = new List<Rect> { wanted };
-        foreach (Rect obstacle in _obstacles) AddClearances(candidates, wanted, obstacle, 3f);
+        foreach (Rect obstacle in _obstacles) AddClearances(candidates, wanted, obstacle, StatModuleDockStyle.Separation);
         // Negative padding lets neighbouring flags overlap each other by the allowed border.
         foreach (Rect placed in _placed) AddClearances(candidates, wanted, placed, -FlagBorderOverlap);
         bool prefersBottom = wanted.center.y < background.yMin;
@@ -865,7 +865,7 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
         CollectObstacles(bounds);
         _placed.Clear();
         foreach (Rect obstacle in _fixedObstacles)
-            if (StatModuleDockLayout.Intersects(bounds, obstacle, 3f)) return false;
+            if (StatModuleDockLayout.Intersects(bounds, obstacle, StatModuleDockStyle.Separation)) return false;
         foreach (Module module in _modules)
         {
             if (!UsesOriginal(module)) continue;
@@ -884,7 +884,7 @@ internal sealed class StatModuleDisplayController : MonoBehaviour
             if (Mathf.Min(target.xMax, placed.xMax) - Mathf.Max(target.xMin, placed.xMin) > FlagBorderOverlap &&
                 Mathf.Min(target.yMax, placed.yMax) - Mathf.Max(target.yMin, placed.yMin) > FlagBorderOverlap) return false;
         foreach (Rect obstacle in _obstacles)
-            if (StatModuleDockLayout.Intersects(target, obstacle, 3f))
+            if (StatModuleDockLayout.Intersects(target, obstacle, StatModuleDockStyle.Separation))
             {
                 // A flag may touch the joined equipment panel when that panel accepts it as a side
                 // flag.

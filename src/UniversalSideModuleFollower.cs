@@ -413,7 +413,7 @@ namespace VanillaInventoryPlus
             text.raycastTarget = false; text.enableAutoSizing = false; text.textWrappingMode = TMPro.TextWrappingModes.NoWrap;
             text.overflowMode = TMPro.TextOverflowModes.Overflow;
             // Mirrored font size is held between 12 and 20, whatever size the original uses.
-            text.font = original.font; text.fontSize = Mathf.Clamp(original.fontSize, ModuleGap, 20f);
+            text.font = original.font; text.fontSize = Mathf.Clamp(original.fontSize, 12f, 20f);
             text.fontStyle = original.fontStyle; text.color = original.color;
             text.alignment = TMPro.TextAlignmentOptions.MidlineLeft; text.text = original.text;
             valueObject.SetActive(true);
@@ -689,7 +689,7 @@ namespace VanillaInventoryPlus
             item.Text.enableAutoSizing = false;
             if (item.Text.font != item.OriginalText.font) item.Text.font = item.OriginalText.font;
             item.Text.fontStyle = item.OriginalText.fontStyle;
-            item.Text.fontSize = Mathf.Clamp(item.OriginalText.fontSize, ModuleGap, 20f);
+            item.Text.fontSize = Mathf.Clamp(item.OriginalText.fontSize, 12f, 20f);
             item.Text.color = item.OriginalText.color;
             item.Text.text = item.OriginalText.text;
             bool hasOriginalIcon = item.Icon != null && item.OriginalImage != null && item.OriginalImage.sprite != null;
@@ -908,7 +908,7 @@ namespace VanillaInventoryPlus
             RectTransform textRect = item.Text.rectTransform;
             textRect.pivot = textRect.anchorMax = textRect.anchorMin = new Vector2(vertical ? 0.5f : 0f, 0.5f);
             item.Text.enableAutoSizing = false;
-            item.Text.fontSize = Mathf.Clamp(item.OriginalText.fontSize, ModuleGap, 20f);
+            item.Text.fontSize = Mathf.Clamp(item.OriginalText.fontSize, 12f, 20f);
             item.Text.alignment = vertical ? TMPro.TextAlignmentOptions.Center : TMPro.TextAlignmentOptions.MidlineLeft;
             if (vertical)
             {
@@ -917,7 +917,7 @@ namespace VanillaInventoryPlus
             }
             else
             {
-                item.Text.fontSize = Mathf.Clamp(item.OriginalText.fontSize, ModuleGap, 20f);
+                item.Text.fontSize = Mathf.Clamp(item.OriginalText.fontSize, 12f, 20f);
                 float iconWidth = item.Icon != null && item.Icon.gameObject.activeSelf ? IconSize + IconTextGap : 0f;
                 textRect.sizeDelta = new Vector2(item.Width - iconWidth, RowHeight);
                 textRect.anchoredPosition = new Vector2(iconWidth, 0f);
@@ -981,7 +981,7 @@ namespace VanillaInventoryPlus
             {
                 TMP_Text original = FindText(source);
                 if (original == null || original.font == null || string.IsNullOrWhiteSpace(original.text)) return false;
-                float fontSize = Mathf.Clamp(original.fontSize, ModuleGap, 20f);
+                float fontSize = Mathf.Clamp(original.fontSize, 12f, 20f);
                 Vector2 preferred = original.GetPreferredValues(original.text, float.PositiveInfinity, RowHeight);
                 // The width is scaled from the original font size to the clamped mirror size; for
                 // example, 60 wide at size 24 clamped to 20 gives ceil(50)+3=53.
